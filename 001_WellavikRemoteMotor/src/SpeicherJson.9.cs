@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Wellavik.Remote.Motor;
+
+/// <summary>Quellgenerierter Kontext für AOT-freundliche Serialisierung (trimmbar, native).</summary>
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    UseStringEnumConverter = true)]
+[JsonSerializable(typeof(List<Sitzungsprofil>))]
+[JsonSerializable(typeof(List<Arbeitsbereich>))]
+[JsonSerializable(typeof(List<Uebertragungsvorlage>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+internal sealed partial class SpeicherJson : JsonSerializerContext
+{
+}
