@@ -43,7 +43,7 @@ public interface ISigner {
 /// <summary>Gemeinsamer Transport für alle Anmeldeverfahren.</summary>
 internal interface ISshAnmeldeTransport {
 	ReadOnlySpan<byte> SitzungsId { get; }
-	IReadOnlyList<string> ServerSignaturalgorithmen { get; }
+	IReadOnlyList<string>? ServerSignaturalgorithmen { get; }
 	ValueTask SendeAsync(ReadOnlyMemory<byte> nutzlast, CancellationToken abbruch);
 	ValueTask<ReadOnlyMemory<byte>> EmpfangeAsync(CancellationToken abbruch);
 	void AnmeldungErfolgreich();

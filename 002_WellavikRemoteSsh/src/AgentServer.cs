@@ -199,41 +199,41 @@ public sealed class AgentServer : IAsyncDisposable
         {
             if (anfrage.Length == 0)
             {
-                return [AgentNachricht.Versagen];
+                return [AgentNachricht.Failure];
             }
 
             switch (anfrage[0])
             {
-                case AgentNachricht.Identitaetenanfrage:
+                case AgentNachricht.RequestIdentities:
                     return Liste();
-                case AgentNachricht.Signieranfrage:
+                case AgentNachricht.SignRequest:
                     return await SigniereAsync(anfrage, abbruch).ConfigureAwait(false);
-                case AgentNachricht.Hinzufuegen:
-                case AgentNachricht.HinzufuegenMitRahmen:
+                case AgentNachricht.AddIdentity:
+                case AgentNachricht.AddIdConstrained:
                     return Hinzufuegen(anfrage);
-                case AgentNachricht.Entfernen:
+                case AgentNachricht.RemoveIdentity:
                     // Removal is refused while locked so a locked agent cannot be changed through
                     // the socket.
                     return Gesperrt ? Ergebnis(false) : Ergebnis(Entferne(LiesOeffentlich(anfrage)));
-                case AgentNachricht.AllesEntfernen:
+                case AgentNachricht.RemoveAllIdentities:
                     if (Gesperrt)
                     {
                         return Ergebnis(false);
                     }
 
                     EntferneAlle();
-                    return [AgentNachricht.Erfolg];
-                case AgentNachricht.Sperre:
+                    return [AgentNachricht.Success];
+                case AgentNachricht.Lock:
                     return Ergebnis(Sperre(LiesKennwort(anfrage)));
-                case AgentNachricht.Entsperre:
+                case AgentNachricht.Unlock:
                     return Ergebnis(Entsperre(LiesKennwort(anfrage)));
                 default:
-                    return [AgentNachricht.Versagen];
+                    return [AgentNachricht.Failure];
             }
         }
-        catch (Wellavik.Remote.Gemeinsam.ProtokollException) { return [AgentNachricht.Versagen]; }
-        catch (ArgumentException) { return [AgentNachricht.Versagen]; }
-        catch (CryptographicException) { return [AgentNachricht.Versagen]; }
+        catch (Wellavik.Remote.Gemeinsam.ProtokollException) { return [AgentNachricht.Failure]; }
+        catch (ArgumentException) { return [AgentNachricht.Failure]; }
+        catch (CryptographicException) { return [AgentNachricht.Failure]; }
     }
 
     /// <summary>Schließt den Horcher und räumt die Schlüssel aus dem Speicher
@@ -362,7 +362,7 @@ public sealed class AgentServer : IAsyncDisposable
     private byte[] Liste()
     {
         var schreiber = new SshSchreiber(1024);
-        schreiber.Byte(AgentNachricht.Identitaeten);
+        schreiber.Byte(AgentNachricht.IdentitiesAnswer);
         // A locked agent answers with an empty list rather than Failure, so clients see no keys
         // instead of an error.
         IReadOnlyList<AgentEintrag> schluessel = Gesperrt ? [] : Schluessel;
@@ -383,7 +383,7 @@ public sealed class AgentServer : IAsyncDisposable
         var (blob, daten, flags) = LiesSignieranfrage(anfrage);
         if (Gesperrt)
         {
-            return [AgentNachricht.Versagen];
+            return [AgentNachricht.Failure];
         }
 
         AgentEintrag? eintrag;
@@ -397,7 +397,7 @@ public sealed class AgentServer : IAsyncDisposable
 
         if (eintrag == null)
         {
-            return [AgentNachricht.Versagen];
+            return [AgentNachricht.Failure];
         }
 
         var schluessel = eintrag.Schluessel;
@@ -407,20 +407,20 @@ public sealed class AgentServer : IAsyncDisposable
                 $"Schlüssel {schluessel.Kommentar} ({schluessel.Oeffentlich.FingerabdruckSha256}) benutzen?",
                 abbruch).ConfigureAwait(false)))
         {
-            return [AgentNachricht.Versagen];
+            return [AgentNachricht.Failure];
         }
 
         // die gewünschte RSA-Signaturart (aus den Flags der Anfrage)
         var algorithmus = schluessel.Typ == "ssh-rsa"
-            ? (flags & AgentNachricht.SignierForderung512) != 0 ? "rsa-sha2-512"
-               : (flags & AgentNachricht.SignierForderung256) != 0 ? "rsa-sha2-256"
+            ? (flags & AgentNachricht.RsaSha512) != 0 ? "rsa-sha2-512"
+               : (flags & AgentNachricht.RsaSha256) != 0 ? "rsa-sha2-256"
                : "ssh-rsa"
             : schluessel.Oeffentlich.Signaturalgorithmen[0];
 
         var signatur = schluessel.Signiere(algorithmus, daten);
         Geaendert?.Invoke(this, $"Signiert mit {schluessel.Kommentar} ({algorithmus})");
         var schreiber = new SshSchreiber(signatur.Length + 16);
-        schreiber.Byte(AgentNachricht.SignierAntwort);
+        schreiber.Byte(AgentNachricht.SignResponse);
         schreiber.Text(signatur);
         return schreiber.Inhalt.ToArray();
     }
@@ -441,7 +441,7 @@ public sealed class AgentServer : IAsyncDisposable
     {
         if (Gesperrt)
         {
-            return [AgentNachricht.Versagen];
+            return [AgentNachricht.Failure];
         }
 
         var leser = new SshLeser(anfrage.AsSpan(1));
@@ -452,7 +452,7 @@ public sealed class AgentServer : IAsyncDisposable
 
         TimeSpan? lebensdauer = null;
         var bestaetigen = false;
-        if (anfrage[0] == AgentNachricht.HinzufuegenMitRahmen)
+        if (anfrage[0] == AgentNachricht.AddIdConstrained)
         {
             // Constraints are a sequence of a type byte plus its value; any unknown type rejects
             // the whole add so a key is never loaded with a constraint ignored.
@@ -472,13 +472,13 @@ public sealed class AgentServer : IAsyncDisposable
                         // The parsed key is not in the list yet, so it is disposed here to avoid
                         // leaving its material in memory.
                         schluessel.Dispose();
-                        return [AgentNachricht.Versagen]; // unbekannte Zwangsbedingung
+                        return [AgentNachricht.Failure]; // unbekannte Zwangsbedingung
                 }
             }
         }
 
         FuegeHinzu(schluessel, lebensdauer, bestaetigen);
-        return [AgentNachricht.Erfolg];
+        return [AgentNachricht.Success];
     }
 
     private static OeffentlicherSchluessel LiesOeffentlich(byte[] anfrage)
@@ -584,7 +584,7 @@ public sealed class AgentServer : IAsyncDisposable
         }
     }
 
-    private static byte[] Ergebnis(bool ok) => [ok ? AgentNachricht.Erfolg : AgentNachricht.Versagen];
+    private static byte[] Ergebnis(bool ok) => [ok ? AgentNachricht.Success : AgentNachricht.Failure];
 }
 
 /// <summary>Leitet Kanäle der Art <c>auth-agent@openssh.com</c> an einen

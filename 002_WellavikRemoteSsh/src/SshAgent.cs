@@ -42,7 +42,7 @@ public static class AgentNachricht
 
     /// <summary>Eine Nachricht (mit ihrer Vierbyte-Länge) lesen</summary>
     /// <remarks>null bei einem sauberen Verbindungsende vor der Länge</remarks>
-    public static async Task<byte[]> LiesAsync(Stream stream,
+    public static async Task<byte[]?> LiesAsync(Stream stream,
         CancellationToken abbruch = default)
     {
         ArgumentNullException.ThrowIfNull(stream);
@@ -116,13 +116,13 @@ public sealed class SshAgent : IAsyncDisposable
     public string Ort { get; }
 
     /// <summary>Der Ort aus der Umgebung (<c>SSH_AUTH_SOCK</c>, unter Windows die benannte Röhre)</summary>
-    public static string StandardOrt =>
+    public static string? StandardOrt =>
         Environment.GetEnvironmentVariable("SSH_AUTH_SOCK") is { Length: > 0 } umgebung ? umgebung :
         OperatingSystem.IsWindows() ? @"\\.\pipe\openssh-ssh-agent" : null;
 
     /// <summary>Den Agenten anschließen</summary>
     /// <remarks>null, wenn kein Agent erreichbar ist</remarks>
-    public static async Task<SshAgent> VerbindeAsync(string ort = null,
+    public static async Task<SshAgent?> VerbindeAsync(string? ort = null,
         CancellationToken abbruch = default)
     {
         // A null location falls back to the environment. An empty result means no agent, and no

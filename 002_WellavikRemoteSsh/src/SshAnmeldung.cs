@@ -23,16 +23,16 @@ public sealed class AnmeldeOptionen
     public IReadOnlyList<ISigner> Schluessel { get; set; } = Array.Empty<ISigner>();
 
     /// <summary>Das Kennwort zum einzelnen Versuch; liefert null, wenn der Versuch aufgegeben wird</summary>
-    public Func<int, CancellationToken, ValueTask<string>> Kennwort { get; set; }
+    public Func<int, CancellationToken, ValueTask<string?>>? Kennwort { get; set; }
 
     /// <summary>Ein neues Kennwort für Versuche zum Wechsel des abgelaufenen Kennworts</summary>
-    public Func<KennwortWechsel, CancellationToken, ValueTask<string>> NeuesKennwort { get; set; }
+    public Func<KennwortWechsel, CancellationToken, ValueTask<string?>>? NeuesKennwort { get; set; }
 
     /// <summary>Die Tastatur-Fragen zum einzelnen Versuch</summary>
-    public Func<TastaturAbfrage, CancellationToken, ValueTask<string[]>> Tastatur { get; set; }
+    public Func<TastaturAbfrage, CancellationToken, ValueTask<string[]?>>? Tastatur { get; set; }
 
     /// <summary>Der Willkommentext, nach dem Bereinigen</summary>
-    public Action<string> Banner { get; set; }
+    public Action<string>? Banner { get; set; }
 
     /// <summary>Die Verfahren in der Reihenfolge ihrer Versuche</summary>
     public IReadOnlyList<string> Verfahren { get; set; } =
@@ -45,10 +45,10 @@ public sealed class AnmeldeOptionen
     public bool Gssapi { get; set; }
 
     /// <summary>Das Ziel für GSSAPI</summary>
-    public string GssapiZiel { get; set; }
+    public string? GssapiZiel { get; set; }
 
     /// <summary>Protokollzeilen aus GSSAPI</summary>
-    public Action<string> Protokoll { get; set; }
+    public Action<string>? Protokoll { get; set; }
 }
 
 /// <summary>Ein abgelehnter Anmeldeversuch</summary>

@@ -220,7 +220,7 @@ public sealed class SshKanal : IAsyncDisposable
         finally
         {
             // The channel is removed from the table even if closing failed or timed out.
-            _verbindung.Entferne(this, senden: true);
+            _verbindung.Entferne(this, endgueltig: true);
         }
     }
 
@@ -388,7 +388,7 @@ public sealed class SshKanal : IAsyncDisposable
         if (_closeEmpfangen && _closeGesendet)
         {
             _geschlossen.TrySetResult();
-            _verbindung.Entferne(this, senden: false);
+            _verbindung.Entferne(this, endgueltig: false);
         }
     }
 

@@ -61,8 +61,8 @@ public sealed class SshTransport : IAsyncDisposable, IDisposable, ISshAnmeldeTra
     public Aushandlungsergebnis Algorithmen =>
         _ergebnis ?? throw new InvalidOperationException("Noch kein Schlüsseltausch.");
 
-    /// <summary>Die Signatur-Algorithmen, die der Server nach RFC 8308 angeboten hat.</summary>
-    public IReadOnlyList<string> ServerSignaturalgorithmen { get; private set; }
+    /// <summary>Die Signatur-Algorithmen, die der Server nach RFC 8308 angeboten hat; <c>null</c>, solange er keine gemeldet hat.</summary>
+    public IReadOnlyList<string>? ServerSignaturalgorithmen { get; private set; }
 
     /// <summary>Die vom Server per SSH_MSG_EXT_INFO gemeldeten Erweiterungen.</summary>
     public IReadOnlyDictionary<string, byte[]> Erweiterungen { get; private set; } = new Dictionary<string, byte[]>();

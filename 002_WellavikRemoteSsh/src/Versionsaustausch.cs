@@ -180,8 +180,8 @@ public static class Versionsaustausch
 
         return new SshVersion(
             Kennung: zeile,
-            Protokollversion: protokoll,
-            Softwareversion: software,
+            Protokoll: protokoll,
+            Software: software,
             Kommentar: kommentar,
             Vorzeilen: vorzeilen);
     }

@@ -420,7 +420,7 @@ public sealed class Weiterleitung : IAsyncDisposable
                 {
                     // A SOCKS client is told about the rejection before the connection closes.
                     // Local forwardings simply close.
-                    await SocksServer.AntworteAsync(stream, socks, angenommen: false, _ende.Token)
+                    await SocksServer.AntworteAsync(stream, socks, erfolg: false, _ende.Token)
                         .ConfigureAwait(false);
                 }
 
@@ -437,7 +437,7 @@ public sealed class Weiterleitung : IAsyncDisposable
                 {
                     // The SOCKS success reply is sent only once the channel is open, so the client
                     // sends no data before a destination exists.
-                    await SocksServer.AntworteAsync(stream, socks, angenommen: true, _ende.Token)
+                    await SocksServer.AntworteAsync(stream, socks, erfolg: true, _ende.Token)
                         .ConfigureAwait(false);
                 }
 

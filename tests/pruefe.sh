@@ -1,0 +1,21 @@
+#!/usr/bin/env bash
+# Installiert, was die Tests brauchen (Debian-Pakete, nur wenn sie fehlen), baut alles und führt jeden Test aus.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+PAKETE=(
+  openssh-server openssh-client
+)
+
+fehlend=()
+for paket in "${PAKETE[@]}"; do
+  dpkg-query -W -f='${Status}' "$paket" 2>/dev/null | grep -q 'install ok installed' || fehlend+=("$paket")
+done
+if [ ${#fehlend[@]} -gt 0 ]; then
+  SUDO=""; [ "$(id -u)" -eq 0 ] || SUDO="sudo"
+  $SUDO apt-get update
+  DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y --no-install-recommends "${fehlend[@]}"
+fi
+
+dotnet build WellavikRemote.sln -c Release
+dotnet test WellavikRemote.sln -c Release --no-build --logger "console;verbosity=normal"
