@@ -5,6 +5,7 @@ cd "$(dirname "$0")/.."
 
 PAKETE=(
   openssh-server openssh-client
+  dante-server tinyproxy netcat-openbsd passwd
 )
 
 fehlend=()
