@@ -3,6 +3,7 @@
 // eigenem Blowfish; SHA-512 liefert System.Security.Cryptography.
 using System.Buffers.Binary;
 using System.Numerics;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 
 namespace Wellavik.Global.Krypto;
@@ -176,8 +177,11 @@ public static class BcryptPbkdf
         return summe;
     }
 
-    /// <summary>Der Blowfish-Zustand (P-Feld und S-Boxen) mit den Schritten des Eksblowfish-Aufbaus.</summary>
-    private sealed class Blowfish
+    /// <summary>
+    /// Der Blowfish-Zustand (P-Feld und S-Boxen) mit den Schritten des Eksblowfish-Aufbaus. Die
+    /// Verschlüsselung arbeitet über Zeiger, denn bcrypt_pbkdf ruft sie millionenfach auf.
+    /// </summary>
+    private sealed unsafe class Blowfish
     {
         private readonly uint[] _p = new uint[18];
         private readonly uint[] _s = new uint[4 * 256];
@@ -194,79 +198,20 @@ public static class BcryptPbkdf
         /// Blowfish_expandstate: mischt <paramref name="schluessel"/> ins P-Feld und verschlüsselt
         /// dann fortlaufend, wobei vor jedem Block <paramref name="daten"/> eingemischt wird.
         /// </summary>
-        public void Erweitere(byte[] daten, byte[] schluessel)
-        {
-            int j = 0;
-            for (int i = 0; i < 18; i++)
-            {
-                _p[i] ^= Wort(schluessel, ref j);
-            }
-
-            j = 0;
-            uint links = 0;
-            uint rechts = 0;
-            for (int i = 0; i < 18; i += 2)
-            {
-                links ^= Wort(daten, ref j);
-                rechts ^= Wort(daten, ref j);
-                Verschluessele(ref links, ref rechts);
-                _p[i] = links;
-                _p[i + 1] = rechts;
-            }
-
-            for (int i = 0; i < 4 * 256; i += 2)
-            {
-                links ^= Wort(daten, ref j);
-                rechts ^= Wort(daten, ref j);
-                Verschluessele(ref links, ref rechts);
-                _s[i] = links;
-                _s[i + 1] = rechts;
-            }
-        }
+        public void Erweitere(byte[] daten, byte[] schluessel) => Mische(daten, schluessel);
 
         /// <summary>Blowfish_expand0state: wie <see cref="Erweitere"/>, aber ohne Daten.</summary>
-        public void Erweitere0(byte[] schluessel)
-        {
-            int j = 0;
-            for (int i = 0; i < 18; i++)
-            {
-                _p[i] ^= Wort(schluessel, ref j);
-            }
-
-            uint links = 0;
-            uint rechts = 0;
-            for (int i = 0; i < 18; i += 2)
-            {
-                Verschluessele(ref links, ref rechts);
-                _p[i] = links;
-                _p[i + 1] = rechts;
-            }
-
-            for (int i = 0; i < 4 * 256; i += 2)
-            {
-                Verschluessele(ref links, ref rechts);
-                _s[i] = links;
-                _s[i + 1] = rechts;
-            }
-        }
+        public void Erweitere0(byte[] schluessel) => Mische(null, schluessel);
 
         /// <summary>Verschlüsselt einen 64-Bit-Block (zwei Wörter) mit 16 Blowfish-Runden.</summary>
         public void Verschluessele(ref uint links, ref uint rechts)
         {
-            uint l = links;
-            uint r = rechts;
-            for (int i = 0; i < 16; i += 2)
+            fixed (uint* p = _p, s = _s)
             {
-                l ^= _p[i];
-                r ^= F(l);
-                r ^= _p[i + 1];
-                l ^= F(r);
+                ulong block = Verschluessele(p, s, links, rechts);
+                links = (uint)(block >> 32);
+                rechts = (uint)block;
             }
-
-            l ^= _p[16];
-            r ^= _p[17];
-            links = r;
-            rechts = l;
         }
 
         /// <summary>Überschreibt den Zustand.</summary>
@@ -276,8 +221,76 @@ public static class BcryptPbkdf
             Array.Clear(_s);
         }
 
-        private uint F(uint x) =>
-            ((_s[x >> 24] + _s[256 + ((x >> 16) & 0xff)]) ^ _s[512 + ((x >> 8) & 0xff)]) + _s[768 + (x & 0xff)];
+        /// <summary>
+        /// Gemeinsamer Kern von expandstate (mit <paramref name="daten"/>) und expand0state
+        /// (<paramref name="daten"/> ist <see langword="null"/>).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveOptimization)]
+        private void Mische(byte[]? daten, byte[] schluessel)
+        {
+            fixed (uint* p = _p, s = _s)
+            {
+                int j = 0;
+                for (int i = 0; i < 18; i++)
+                {
+                    p[i] ^= Wort(schluessel, ref j);
+                }
+
+                j = 0;
+                uint links = 0;
+                uint rechts = 0;
+                for (int i = 0; i < 18; i += 2)
+                {
+                    if (daten is not null)
+                    {
+                        links ^= Wort(daten, ref j);
+                        rechts ^= Wort(daten, ref j);
+                    }
+
+                    ulong block = Verschluessele(p, s, links, rechts);
+                    links = (uint)(block >> 32);
+                    rechts = (uint)block;
+                    p[i] = links;
+                    p[i + 1] = rechts;
+                }
+
+                for (int i = 0; i < 4 * 256; i += 2)
+                {
+                    if (daten is not null)
+                    {
+                        links ^= Wort(daten, ref j);
+                        rechts ^= Wort(daten, ref j);
+                    }
+
+                    ulong block = Verschluessele(p, s, links, rechts);
+                    links = (uint)(block >> 32);
+                    rechts = (uint)block;
+                    s[i] = links;
+                    s[i + 1] = rechts;
+                }
+            }
+        }
+
+        /// <summary>Der Kern der Verschlüsselung; das Ergebnis trägt die linke Hälfte in den oberen 32 Bit.</summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        private static ulong Verschluessele(uint* p, uint* s, uint l, uint r)
+        {
+            for (int i = 0; i < 16; i += 2)
+            {
+                l ^= p[i];
+                r ^= F(s, l);
+                r ^= p[i + 1];
+                l ^= F(s, r);
+            }
+
+            l ^= p[16];
+            r ^= p[17];
+            return ((ulong)r << 32) | l;
+        }
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        private static uint F(uint* s, uint x) =>
+            ((s[x >> 24] + s[256 + ((x >> 16) & 0xff)]) ^ s[512 + ((x >> 8) & 0xff)]) + s[768 + (x & 0xff)];
 
         /// <summary>Blowfish_stream2word: die nächsten 4 Bytes (Big-Endian), zyklisch über die Daten.</summary>
         private static uint Wort(byte[] daten, ref int j)

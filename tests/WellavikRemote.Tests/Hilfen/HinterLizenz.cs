@@ -26,10 +26,11 @@ internal static class HinterLizenz
     [UnsafeAccessor(UnsafeAccessorKind.Method, Name = "FuehreKexAsync")]
     private static extern Task FuehreKexAsync(SshTransport transport, KexInit server, CancellationToken abbruch);
 
-    /// <summary>Verbindet nach den Optionen, direkt oder über ihren Proxy.</summary>
+    /// <summary>Verbindet nach den Optionen: direkt, über ihren Proxy oder ihre Kette von Sprunghosts.</summary>
     public static async Task<SshVerbindung> VerbindeAsync(SshClientOptionen optionen, CancellationToken abbruch = default)
     {
-        Stream stream = await ProxyVerbindung.VerbindeAsync(optionen.Proxy, optionen.Host, optionen.Port, abbruch);
+        using SshClient.Frist frist = new(optionen.Zeitlimit, abbruch);
+        Stream stream = await SshClient.OeffneStromAsync(optionen, frist, VerbindeAsync, abbruch);
         return await VerbindeAsync(stream, optionen, abbruch);
     }
 
