@@ -6,6 +6,7 @@ cd "$(dirname "$0")/.."
 PAKETE=(
   openssh-server openssh-client
   dante-server tinyproxy netcat-openbsd passwd
+  krb5-kdc krb5-admin-server krb5-user
 )
 
 fehlend=()
