@@ -7,6 +7,8 @@ PAKETE=(
   openssh-server openssh-client
   dante-server tinyproxy netcat-openbsd passwd
   krb5-kdc krb5-admin-server krb5-user
+  lighttpd lighttpd-mod-webdav lighttpd-mod-openssl openssl
+  putty-tools
 )
 
 fehlend=()

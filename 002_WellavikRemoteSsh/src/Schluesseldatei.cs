@@ -439,7 +439,7 @@ public static class Schluesseldatei
                     throw new ProtokollException($"PEM-Art „{art}“ wird nicht unterstützt.");
             }
         }
-        catch (CryptographicException e) when (kopf.ContainsKey("DEK-Info"))
+        catch (Exception e) when (e is CryptographicException or AsnContentException && kopf.ContainsKey("DEK-Info"))
         {
             throw new KennwortException("Das Kennwort der Schlüsseldatei ist falsch.", e);
         }
