@@ -9,6 +9,7 @@ PAKETE=(
   krb5-kdc krb5-admin-server krb5-user
   lighttpd lighttpd-mod-webdav lighttpd-mod-openssl openssl
   putty-tools
+  dbus-daemon gnome-keyring libsecret-tools xdg-utils desktop-file-utils
 )
 
 fehlend=()

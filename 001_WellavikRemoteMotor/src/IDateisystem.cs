@@ -41,7 +41,7 @@ public interface IDateisystem : IAsyncDisposable
     Task<string> HeimatAsync(CancellationToken abbruch);
     Task<string> AbsoluterPfadAsync(string pfad, CancellationToken abbruch);
     Task<IReadOnlyList<Dateieintrag>> ListeAsync(string pfad, CancellationToken abbruch);
-    Task<Dateieintrag> InfoAsync(string pfad, CancellationToken abbruch);
+    Task<Dateieintrag?> InfoAsync(string pfad, CancellationToken abbruch);
 
     /// <param name="ab">Byte, ab dem gelesen wird; 0 liest die ganze Datei.</param>
     Task<Stream> OeffneLesenAsync(string pfad, long ab, CancellationToken abbruch);

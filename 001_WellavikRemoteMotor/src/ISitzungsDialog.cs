@@ -8,7 +8,7 @@ public interface ISitzungsDialog
     /// <summary>
     /// Default implementation: a dialog that does not override this rejects every certificate.
     /// </summary>
-    ValueTask<HostEntscheid> ZertifikatAsync(ZertifikatPruefung pruefung, CancellationToken abbruch) => new(HostEntscheid.Ablehnen);
+    ValueTask<HostEntscheid> ZertifikatAsync(ZertifikatPruefung pruefung, CancellationToken abbruch) => new(HostEntscheid.Abbrechen);
     ValueTask<string?> KennwortAsync(string aufforderung, CancellationToken abbruch);
     /// <summary>
     /// Null presumably means the prompt was abandoned; this is not settled by the code shown.

@@ -23,9 +23,8 @@ public sealed partial class LokalesDateisystem : IDateisystem
     public bool IstLokal => true;
     /// Außerhalb von Windows kommen die Fähigkeiten hinzu, die Unix-Rechte voraussetzen.
     public Faehigkeiten Faehigkeiten =>
-        Faehigkeiten.Auflisten | Faehigkeiten.Info | Faehigkeiten.Anlegen | Faehigkeiten.Loeschen |
-        Faehigkeiten.Umbenennen | Faehigkeiten.Zeit |
-        (OperatingSystem.IsWindows() ? Faehigkeiten.Keine : Faehigkeiten.Aichen | Faehigkeiten.Schreibrecht);
+        Faehigkeiten.Fortsetzen | Faehigkeiten.ZeitSetzen |
+        (OperatingSystem.IsWindows() ? Faehigkeiten.Keine : Faehigkeiten.Rechte);
     /// Windows unterscheidet bei Namen nicht zwischen Groß- und Kleinschreibung: ‚Readme.txt‘ ist dieselbe Datei wie
     /// ‚README.TXT‘. Auf dem Mac ist das Dateisystem bei der Voreinstellung genauso.
     public bool OhneGrossKlein => OperatingSystem.IsWindows() || OperatingSystem.IsMacOS();

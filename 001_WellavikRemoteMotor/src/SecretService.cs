@@ -27,11 +27,12 @@ internal sealed class SecretService : IAsyncDisposable
     }
 
     /// <summary>
-    /// Connects to the bus and opens a plain session. Returns null when no bus can be reached. Any
+    /// Connects to the bus (null: the one in DBUS_SESSION_BUS_ADDRESS) and opens a plain session.
+    /// Returns null when no bus can be reached. Any
     /// failure after connecting disposes the bus before rethrowing, so the caller never receives a
     /// half-built service.
     /// </summary>
-    public static async Task<SecretService?> VerbindeAsync(string adresse, CancellationToken abbruch)
+    public static async Task<SecretService?> VerbindeAsync(string? adresse, CancellationToken abbruch)
     {
         var bus = await DBusBus.VerbindeAsync(adresse, null, abbruch).ConfigureAwait(false);
         if (bus is null)

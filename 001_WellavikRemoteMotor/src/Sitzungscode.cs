@@ -16,8 +16,9 @@ public sealed record Sitzungscodes(string Adresse, string Skript, string Ssh, st
 public static class Sitzungscode
 {
     /// <summary>
-    /// Builds the address with the password, while the script uses the address without it; ssh and
-    /// scp stay empty for protocols they do not cover.
+    /// Builds the address with its parameters (fingerprint, name), while the script uses the bare
+    /// address and passes the fingerprint as a switch; ssh and scp stay empty for protocols they do
+    /// not cover. No code holds the password.
     /// </summary>
     public static Sitzungscodes Erzeuge(Sitzungsprofil profil)
     {
@@ -42,7 +43,7 @@ public static class Sitzungscode
         // free of locale formatting.
         if (profil.ZeitlimitSekunden > 0) parameter.Add("-timeout=" + profil.ZeitlimitSekunden.ToString(CultureInfo.InvariantCulture));
 
-        string skript = $"# Kennwort mit -password=… oder beim Verbinden abfragen lassen\r\nopen \"{profil.AlsAdresse(kennwort: false)}\"{(parameter.Count > 0 ? " " + string.Join(' ', parameter) : "")}\r\nls\r\nexit";
+        string skript = $"# Kennwort mit -password=… oder beim Verbinden abfragen lassen\r\nopen \"{profil.AlsAdresse(mitParametern: false)}\"{(parameter.Count > 0 ? " " + string.Join(' ', parameter) : "")}\r\nls\r\nexit";
 
         // Port 22 and unset ports are left out; for example, port 2222 yields "-p 2222" for ssh
         // and "-P 2222" for scp.
@@ -80,7 +81,7 @@ public static class Sitzungscode
             aufruf.Add(Zitiere((profil.Benutzer.Length > 0 ? profil.Benutzer + "@" : "") + $"{host}:{ordner}"));
             scp = string.Join(' ', aufruf);
         }
-        return new Sitzungscodes(profil.AlsAdresse(kennwort: true), skript, ssh, scp);
+        return new Sitzungscodes(profil.AlsAdresse(mitParametern: true), skript, ssh, scp);
     }
 
     /// <summary>

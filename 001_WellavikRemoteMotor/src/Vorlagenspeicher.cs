@@ -50,11 +50,12 @@ public sealed class Vorlagenspeicher
     {
         ArgumentNullException.ThrowIfNull(vorlage);
         ArgumentException.ThrowIfNullOrWhiteSpace(vorlage.Name);
-        Vorlagen.RemoveAll(v => string.Equals(v.Name, vorlage.Name, StringComparison.OrdinalIgnoreCase));
-        // The name is trimmed after the duplicate check, so " Text" does not replace "Text" and
-        // both may end up stored. The settings are stored as a copy with OhneRueckfrage off, so
-        // later changes by the caller do not reach the stored preset.
-        Vorlagen.Add(vorlage with { Name = vorlage.Name.Trim(), Vorgaben = vorlage.Vorgaben.Kopie() with { OhneRueckfrage = false } });
+        string name = vorlage.Name.Trim();
+        Vorlagen.RemoveAll(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
+        // The name is trimmed before the duplicate check, so " Text" replaces "Text". The settings
+        // are stored as a copy with OhneRueckfrage off, so later changes by the caller do not reach
+        // the stored preset.
+        Vorlagen.Add(vorlage with { Name = name, Vorgaben = vorlage.Vorgaben.Kopie() with { OhneRueckfrage = false } });
         Speichere();
     }
 

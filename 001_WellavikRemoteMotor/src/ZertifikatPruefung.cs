@@ -186,7 +186,7 @@ internal sealed class Zertifikatswache
 			{
 				HostEntscheid entscheid = await dialog
 					.ZertifikatAsync(pruefung, abbruch).ConfigureAwait(false);
-				if (entscheid == HostEntscheid.Ablehnen)
+				if (entscheid == HostEntscheid.Abbrechen)
 				{
 					throw new RemoteException(
 						$"Zertifikat von {pruefung.Host}:{pruefung.Port} abgelehnt "
@@ -197,7 +197,7 @@ internal sealed class Zertifikatswache
 					// The session-wide entry is added for both trust choices so the retry passes
 					// Pruefe even when nothing is saved to the file.
 					Einmal.Add($"{pruefung.Host}:{pruefung.Port} {pruefung.FingerabdruckSha256}");
-					if (entscheid == HostEntscheid.VertrauenUndMerken)
+					if (entscheid == HostEntscheid.AnnehmenUndSpeichern)
 					{
 						// Wie beim Schlüsselmodul jeden parallel geschriebenen Eintrag
 						// erhalten, nicht den beim Start geladenen Bestand zurückschreiben.

@@ -65,7 +65,7 @@ public sealed class ZwischengespeichertesDateisystem : IDateisystem
     public Task<string> HeimatAsync(CancellationToken abbruch) => _innen.HeimatAsync(abbruch);
 
     /// <inheritdoc/>
-    public Task<string?> AbsoluterPfadAsync(string pfad, CancellationToken abbruch)
+    public Task<string> AbsoluterPfadAsync(string pfad, CancellationToken abbruch)
         => _innen.AbsoluterPfadAsync(pfad, abbruch);
 
     /// <inheritdoc/>

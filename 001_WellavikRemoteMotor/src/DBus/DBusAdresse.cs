@@ -11,7 +11,7 @@ internal static class DBusAdresse
 
 	/// <summary>Wählt aus einer Adressangabe den ersten zulässigen Unix-Pfad oder <c>null</c>.
 	/// Ein Wert mit ungültiger Prozentkodierung wird übergangen.</summary>
-	public static string? UnixPfad(string adressen)
+	public static string? UnixPfad(string? adressen)
 	{
 		// Over-long input is refused outright rather than scanned.
 		if (string.IsNullOrEmpty(adressen) || adressen.Length > 4096)

@@ -36,12 +36,12 @@ internal sealed partial class DBusBus : IAsyncDisposable
     }
 
     /// <summary>Der einmalige Name, den der Bus uns zuteilt.</summary>
-    public string Name { get; private set; }
+    public string Name { get; private set; } = "";
 
     /// <summary>Verbindet und meldet sich an. Liefert <see langword="null"/>, wenn kein unix-D-Bus angegeben ist.</summary>
     /// <param name="adresse">explizite `unix:path=…`-Adresse; sonst aus der Umgebungsvariablen `DBUS_SESSION_BUS_ADDRESS`.</param>
     /// <param name="benutzer">numerisch anzumeldender Nutzer; `null` nimmt den eigenen unix-Nutzer.</param>
-    public static async Task<DBusBus> VerbindeAsync(string? adresse, uint? benutzer, CancellationToken abbruch)
+    public static async Task<DBusBus?> VerbindeAsync(string? adresse, uint? benutzer, CancellationToken abbruch)
     {
         var pfad = DBusAdresse.UnixPfad(adresse ?? Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS"));
 
@@ -84,7 +84,7 @@ internal sealed partial class DBusBus : IAsyncDisposable
     private async Task MeldeAnAsync(uint benutzer, CancellationToken abbruch)
     {
         await _strom.WriteAsync(DBusAnmeldung.Beginn(benutzer), abbruch).ConfigureAwait(false);
-        var anmeldung = new DBusAnmeldung(ermittele: false);
+        var anmeldung = new DBusAnmeldung(mitDeskriptoren: false);
 
         while (!anmeldung.Fertig)
         {
@@ -191,7 +191,8 @@ internal sealed partial class DBusBus : IAsyncDisposable
                 if (_belegt > 0 && DBusNachricht.VersucheLesen(_puffer.AsSpan(0, _belegt), MaxNachricht, out var nachricht, out var verbraucht))
                 {
                     Verbrauche(verbraucht);
-                    return nachricht;
+                    // VersucheLesen sets the message whenever it returns true.
+                    return nachricht!;
                 }
             }
             catch (DBusFormatException fehler)

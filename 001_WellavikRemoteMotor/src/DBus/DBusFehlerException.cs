@@ -6,6 +6,13 @@ namespace Wellavik.Remote.Motor.DBus;
 /// Fehlername steht in <see cref="Name"/>.</summary>
 internal sealed class DBusFehlerException : RemoteException
 {
+	/// <summary>Eine Fehlerantwort mit ihrem Fehlernamen und ihrer Meldung.</summary>
+	public DBusFehlerException(string name, string meldung)
+		: base(meldung.Length > 0 ? $"{name}: {meldung}" : name)
+	{
+		Name = name;
+	}
+
 	/// <summary>
 	/// Holds the error name from the bus reply.
 	/// </summary>

@@ -519,6 +519,73 @@ internal ref partial struct DBusLeser(ReadOnlySpan<byte> daten, int stelle = 0)
         }
     }
 
+    /// <summary>Ueberspringt den Wert des Typs an Stelle <paramref name="i"/> der (geprueften)
+    /// Signatur und setzt <paramref name="i"/> hinter diesen Typ.</summary>
+    private void UeberspringeEinen(scoped ReadOnlySpan<char> signatur, ref int i, int tiefe)
+    {
+        if (tiefe > MaxTiefe)
+        {
+            throw new DBusFormatException("Zu tief verschachtelt.");
+        }
+
+        var art = signatur[i++];
+        switch (art)
+        {
+            case 'y':
+                Byte();
+                return;
+            case 'n' or 'q':
+                Int16();
+                return;
+            case 'b':
+                Bool();
+                return;
+            case 'i' or 'u' or 'h':
+                UInt32();
+                return;
+            case 'x' or 't' or 'd':
+                Richte(8);
+                Brauche(8);
+                Stelle += 8;
+                return;
+            case 's' or 'o':
+                String();
+                return;
+            case 'g':
+                SignaturRoh();
+                return;
+            case 'v':
+                // A variant carries its own signature, which is checked before its value is skipped.
+                UeberspringeRoh(SignaturRoh(), tiefe + 1);
+                return;
+            case 'a':
+                var ende = Feld(Ausrichtung(signatur, i));
+                var element = i;
+                // An empty array still has an element type in the signature to step over.
+                DBusSignatur.UeberspringeTyp(signatur, ref i);
+                while (Stelle < ende)
+                {
+                    var j = element;
+                    UeberspringeEinen(signatur, ref j, tiefe + 1);
+                }
+                if (Stelle != ende)
+                {
+                    throw new DBusFormatException("Feldelement über das Feldende.");
+                }
+                return;
+            default:
+                // '(' or '{': the validated signature admits nothing else here.
+                Struktur();
+                var schluss = art == '(' ? ')' : '}';
+                while (signatur[i] != schluss)
+                {
+                    UeberspringeEinen(signatur, ref i, tiefe + 1);
+                }
+                i++;
+                return;
+        }
+    }
+
     private int LaengeEinerZeichenkette()
     {
         var laenge = UInt32();
