@@ -10,6 +10,7 @@ PAKETE=(
   lighttpd lighttpd-mod-webdav lighttpd-mod-openssl openssl
   putty-tools
   dbus-daemon gnome-keyring libsecret-tools xdg-utils desktop-file-utils
+  python3-flask-cors
 )
 
 fehlend=()
