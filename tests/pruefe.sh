@@ -11,6 +11,7 @@ PAKETE=(
   putty-tools
   dbus-daemon gnome-keyring libsecret-tools xdg-utils desktop-file-utils
   python3-flask-cors
+  xvfb x11-utils xauth curl
 )
 
 fehlend=()

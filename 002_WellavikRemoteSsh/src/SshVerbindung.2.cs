@@ -32,7 +32,7 @@ public sealed class SshVerbindung : IAsyncDisposable
     private readonly Dictionary<uint, SshKanal> _kanaele = [];
     private readonly Dictionary<uint, TaskCompletionSource<SshKanal>> _oeffnend = [];
     private readonly Queue<TaskCompletionSource<(bool, byte[])>> _globaleAntworten = new();
-    private readonly ConcurrentDictionary<string, Func<KanalWunsch, Func<SshKanal, Task>?>> _kanalArten = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, Func<KanalWunsch, Func<SshKanal, Task>?>[]> _kanalArten = new(StringComparer.Ordinal);
     private uint _naechsteId;
     private Exception? _fehler;
     private int _entsorgt;
@@ -79,16 +79,16 @@ public sealed class SshVerbindung : IAsyncDisposable
         return new SshVerbindung(transport, optionen ?? new VerbindungsOptionen());
     }
 
-    /// <summary>Meldet einen Bearbeiter für die Kanalart <paramref name="art"/> an.</summary>
+    /// <summary>Meldet einen weiteren Bearbeiter für die Kanalart <paramref name="art"/> an; er wird vor den schon angemeldeten gefragt.</summary>
     public void MeldeKanalArtAn(string art, Func<KanalWunsch, Func<SshKanal, Task>?> bearbeiter)
     {
-        _kanalArten[art] = bearbeiter;
+        _kanalArten.AddOrUpdate(art, [bearbeiter], (_, alte) => [bearbeiter, .. alte]);
     }
 
-    /// <summary>Meldet den Bearbeiter für die Kanalart <paramref name="art"/> wieder ab.</summary>
-    public void MeldeKanalArtAb(string art)
+    /// <summary>Meldet den Bearbeiter <paramref name="bearbeiter"/> für die Kanalart <paramref name="art"/> wieder ab.</summary>
+    public void MeldeKanalArtAb(string art, Func<KanalWunsch, Func<SshKanal, Task>?> bearbeiter)
     {
-        _kanalArten.TryRemove(art, out _);
+        _kanalArten.AddOrUpdate(art, [], (_, alte) => [.. alte.Where(b => b != bearbeiter)]);
     }
 
     /// <summary>Öffnet einen Kanal.</summary>
@@ -543,9 +543,10 @@ public sealed class SshVerbindung : IAsyncDisposable
     {
         (string art, uint lokal, uint fenster, uint maxPaket, byte[] rest) = wunsch;
         KanalWunsch anfrage = new(art, rest);
-        // A handler registered for the type takes priority; only when there is none is the general
+        // The handlers registered for the type take priority, newest first, and the first that
+        // answers with a handling gets the channel; only when there is none is the general
         // callback from the options asked. A null result counts as a refusal.
-        Func<SshKanal, Task>? bearbeiter = _kanalArten.TryGetValue(art, out Func<KanalWunsch, Func<SshKanal, Task>?>? art0) ? art0(anfrage) : _optionen.KanalAngefragt?.Invoke(anfrage);
+        Func<SshKanal, Task>? bearbeiter = _kanalArten.TryGetValue(art, out Func<KanalWunsch, Func<SshKanal, Task>?>[]? arten) && arten.Length > 0 ? arten.Select(b => b(anfrage)).FirstOrDefault(b => b is not null) : _optionen.KanalAngefragt?.Invoke(anfrage);
         if (bearbeiter is null)
         {
             SshSchreiber nein = new(64);

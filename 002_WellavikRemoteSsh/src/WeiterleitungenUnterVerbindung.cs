@@ -71,10 +71,13 @@ public sealed record WeiterleitungsRegel(
     /// <inheritdoc />
     public override string ToString() => Art switch
     {
-        WeiterleitungsArt.Lokal => $"L{Bindung}:{Port}:{ZielHost}:{ZielPort}",
-        WeiterleitungsArt.Dynamisch => $"D{Bindung}:{Port}",
-        _ => $"R{Bindung}:{Port}:{ZielHost}:{ZielPort}",
+        WeiterleitungsArt.Lokal => $"L{Klammer(Bindung)}:{Port}:{Klammer(ZielHost)}:{ZielPort}",
+        WeiterleitungsArt.Dynamisch => $"D{Klammer(Bindung)}:{Port}",
+        _ => $"R{Klammer(Bindung)}:{Port}:{Klammer(ZielHost)}:{ZielPort}",
     };
+
+    /// <summary>Setzt einen IPv6-Host in eckige Klammern, damit <see cref="Lies"/> ihn wieder liest.</summary>
+    private static string Klammer(string host) => host.Contains(':') ? $"[{host}]" : host;
 
     /// <summary>
     /// Teilt am Doppelpunkt, ohne einen in eckigen Klammern geschützten IPv6-Zielhost zu zerteilen.
@@ -131,14 +134,14 @@ public sealed class Weiterleitung : IAsyncDisposable
         WeiterleitungsRegel regel,
         TcpListener? lauscher,
         int port,
-        Func<Task> schleife)
+        Func<Weiterleitung, Task> schleife)
     {
         _verbindung = verbindung;
         Regel = regel;
         _lauscher = lauscher;
         Port = port;
 
-        _schleife = Task.Run(schleife);
+        _schleife = Task.Run(() => schleife(this));
     }
 
     /// <summary>Die Weiterleitung.</summary>
@@ -196,10 +199,11 @@ public sealed class Weiterleitung : IAsyncDisposable
                 : (int)new SshLeser(antwort).Zahl32();
 
             Weiterleitung? eigene = null;
-            eigene = new Weiterleitung(verbindung, regel, null, port, () => Task.CompletedTask);
+            eigene = new Weiterleitung(verbindung, regel, null, port, _ => Task.CompletedTask);
             // Incoming channels are matched to this forwarding by port in Eingehend. The announced
-            // port is used there, not the rule's 0.
-            verbindung.MeldeKanalArtAn("forwarded-tcpip", wunsch => eigene.Eingehend(wunsch));
+            // port is used there, not the rule's 0; other remote forwardings of the connection
+            // keep their own handlers beside this one.
+            verbindung.MeldeKanalArtAn("forwarded-tcpip", eigene.Eingehend);
             return eigene;
         }
 
@@ -220,7 +224,7 @@ public sealed class Weiterleitung : IAsyncDisposable
             regel,
             lauscher,
             gewaehlt,
-            () => lokal.LauscheAsync());
+            w => w.LauscheAsync());
         return lokal;
     }
 
@@ -235,6 +239,10 @@ public sealed class Weiterleitung : IAsyncDisposable
         // catches.
         await _ende.CancelAsync().ConfigureAwait(false);
         _lauscher?.Stop();
+        if (Regel.Art == WeiterleitungsArt.Entfernt)
+        {
+            _verbindung.MeldeKanalArtAb("forwarded-tcpip", Eingehend);
+        }
 
         if (Regel.Art == WeiterleitungsArt.Entfernt && _verbindung.IstVerbunden)
         {

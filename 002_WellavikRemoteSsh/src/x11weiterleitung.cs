@@ -117,7 +117,8 @@ public sealed class X11Weiterleitung
         var weiterleitung = new X11Weiterleitung(ziel, LiesCookie(xauthority, ziel));
         // The channel handler is registered before the request is sent, so channels opened right
         // after acceptance find it. It is removed again on refusal or on a remote error.
-        verbindung.MeldeKanalArtAn("x11", _ => weiterleitung.BedieneAsync);
+        Func<KanalWunsch, Func<SshKanal, Task>?> bearbeiter = _ => weiterleitung.BedieneAsync;
+        verbindung.MeldeKanalArtAn("x11", bearbeiter);
         try
         {
             // The request asks for a reply, so a refusal arrives as false rather than being
@@ -131,13 +132,13 @@ public sealed class X11Weiterleitung
             }, abbruch).ConfigureAwait(false);
             if (!angenommen)
             {
-                verbindung.MeldeKanalArtAb("x11");
+                verbindung.MeldeKanalArtAb("x11", bearbeiter);
             }
             return angenommen ? weiterleitung : null;
         }
         catch (RemoteException)
         {
-            verbindung.MeldeKanalArtAb("x11");
+            verbindung.MeldeKanalArtAb("x11", bearbeiter);
             return null;
         }
     }
