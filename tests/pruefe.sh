@@ -12,6 +12,7 @@ PAKETE=(
   dbus-daemon gnome-keyring libsecret-tools xdg-utils desktop-file-utils
   python3-flask-cors
   xvfb x11-utils xauth curl
+  proftpd-core proftpd-mod-crypto ftp-proxy
 )
 
 fehlend=()

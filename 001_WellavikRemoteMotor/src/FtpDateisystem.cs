@@ -39,11 +39,11 @@ public sealed class FtpDateisystem(FtpClient client, String name) : IDateisystem
             Faehigkeiten fae = Faehigkeiten.Fortsetzen;
 
             if (Client.Merkmale.Contains("MFMT"))
-                fae |= Faehigkeiten.SetzeZeit;
+                fae |= Faehigkeiten.ZeitSetzen;
 
             // A UNIX system type is taken to accept SITE CHMOD even when SITE is not announced.
             if (Client.Merkmale.Contains("SITE") || Client.Systemtyp.StartsWith("UNIX", StringComparison.OrdinalIgnoreCase))
-                fae |= Faehigkeiten.SetzeRechte;
+                fae |= Faehigkeiten.Rechte;
 
             // Any one of these hash commands is enough to offer checksums.
             if (Client.Merkmale.Overlaps(["HASH", "XSHA256", "XSHA1", "XMD5", "XCRC"]))
@@ -118,8 +118,16 @@ public sealed class FtpDateisystem(FtpClient client, String name) : IDateisystem
         => Client.OeffneSchreibenAsync(pfad, ab > 0, abbruch);
 
     /// <inheritdoc />
-    public Task ErstelleOrdnerAsync(String pfad, CancellationToken abbruch)
-        => Client.ErwarteAsync("MKD " + pfad, abbruch, 257, 250);
+    public async Task ErstelleOrdnerAsync(String pfad, CancellationToken abbruch) {
+
+        // A refused MKD is no error when the folder is already there.
+        try {
+            await Client.ErwarteAsync("MKD " + pfad, abbruch, 257, 250).ConfigureAwait(false);
+        } catch (FtpException) {
+            if (await InfoAsync(pfad, abbruch).ConfigureAwait(false) is not { Art: EintragArt.Ordner })
+                throw;
+        }
+    }
 
     /// <inheritdoc />
     public Task LoescheAsync(Dateieintrag eintrag, CancellationToken abbruch) {

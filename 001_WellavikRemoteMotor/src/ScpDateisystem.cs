@@ -153,8 +153,8 @@ public sealed partial class ScpDateisystem : IDateisystem, IAsyncDisposable
     /// <inheritdoc />
     public Task ErstelleOrdnerAsync(string pfad, CancellationToken abbruch)
     {
-        // mkdir without -p fails if the parent is missing or the folder already exists.
-        return Client.BefehlAsync("mkdir " + ScpClient.Shell(pfad), abbruch);
+        // With -p an existing folder is no error; missing parents are made too.
+        return Client.BefehlAsync("mkdir -p " + ScpClient.Shell(pfad), abbruch);
     }
 
     /// <inheritdoc />
@@ -238,6 +238,14 @@ public sealed partial class ScpDateisystem : IDateisystem, IAsyncDisposable
         private readonly string _pfad;
         private readonly uint _rechte;
         private bool _gesendet;
+
+        public SchreibPuffer(ScpDateisystem fs, string pfad, uint rechte)
+            : base(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose)
+        {
+            _fs = fs;
+            _pfad = pfad;
+            _rechte = rechte;
+        }
 
         public override async ValueTask DisposeAsync()
         {

@@ -44,18 +44,11 @@ public sealed class SftpDateisystem : IDateisystem
     /// </summary>
     public TimeSpan Zeitversatz { get; set; } = TimeSpan.Zero;
 
-    public Faehigkeiten Faehigkeiten => Faehigkeiten.Auflisten
-        | Faehigkeiten.Info
-        | Faehigkeiten.Lesen
-        | Faehigkeiten.Schreiben
-        | Faehigkeiten.Fortsetzen
-        | Faehigkeiten.OrdnerAngelegen
-        | Faehigkeiten.Loeschen
-        | (Client.HatErweiterung("copy-data") ? Faehigkeiten.KopiereAuf : 0)
-        | (Client.HatErweiterung("posix-rename@openssh.com") ? Faehigkeiten.AtomaresErsetzen : 0)
-        | Faehigkeiten.Zeit
-        | Faehigkeiten.Rechte
-        | (_verbindung is not null ? Faehigkeiten.Ausfuehren : 0);
+    public Faehigkeiten Faehigkeiten => Faehigkeiten.Fortsetzen
+        | (Client.HatErweiterung("copy-data") ? Faehigkeiten.ServerKopie : 0)
+        | (Client.HatErweiterung("posix-rename@openssh.com") ? Faehigkeiten.UmbenennenErsetzt : 0)
+        | Faehigkeiten.ZeitSetzen
+        | Faehigkeiten.Rechte;
 
     /// <summary>
     /// Verbindet das SFTP-Subsystem einer `SshVerbindung`: dieses
