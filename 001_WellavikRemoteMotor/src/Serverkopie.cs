@@ -76,7 +76,7 @@ public static class Serverkopie
         // Without ersetzen an existing target is kept; with it, it is overwritten only when older.
         UebertragungsOptionen optionen = new()
         {
-            Konflikt = ersetzen ? Konfliktregel.ÜberschreibenWennÄlter : Konfliktregel.Behalten
+            Konflikt = ersetzen ? Konfliktregel.NurNeuere : Konfliktregel.Ueberspringen
         };
         Uebertragung uebertragung = new(system, system, optionen);
 

@@ -58,10 +58,11 @@ public static class Sitzung
         // The caller's password is captured here so the Kennwort callback can hand it out once on
         // attempt 1. Later attempts always go to the dialog.
         string? erstesKennwort = kennwort;
+        string benutzer = string.IsNullOrEmpty(profil.Benutzer) ? Environment.UserName : profil.Benutzer;
         var optionen = new SshClientOptionen {
             Gssapi = profil.Gssapi,
             Host = profil.Host, Port = profil.WirksamerPort,
-            Benutzer = string.IsNullOrEmpty(profil.Benutzer) ? Environment.UserName : profil.Benutzer,
+            Benutzer = benutzer,
             Schluessel = schluessel,
             AgentVerwenden = profil.AgentVerwenden,
             ErwarteterFingerabdruck = profil.Hostschluessel is { Length: > 0 } hs ? hs : null,
@@ -71,8 +72,8 @@ public static class Sitzung
             Kennwort = async (versuch, a) =>
                 versuch == 1 && erstesKennwort is not null
                     ? erstesKennwort
-                    : await dialog.KennwortAsync("Kennwort für " + profil.Benutzer + "@" + profil.Host, a).ConfigureAwait(false),
-            NeuesKennwort = (wechsel, a) => NeuesKennwortAsync(dialog, profil.Benutzer + "@" + profil.Host, wechsel, a),
+                    : await dialog.KennwortAsync("Kennwort für " + benutzer + "@" + profil.Host, a).ConfigureAwait(false),
+            NeuesKennwort = (wechsel, a) => NeuesKennwortAsync(dialog, benutzer + "@" + profil.Host, wechsel, a),
             Tastatur = dialog.TastaturAsync,
             Banner = dialog.Banner,
             Protokoll = dialog.Protokoll,
@@ -281,7 +282,7 @@ public static class Sitzung
 
     /// <summary>Die ProxyOptionen zum Profil: ohne IP-Version gilt der Proxy des Profils, sonst eine Kopie davon
     /// mit der Adressfamilie aus dem Profil.</summary>
-    public static ProxyOptionen Netz(Sitzungsprofil profil)
+    public static ProxyOptionen? Netz(Sitzungsprofil profil)
     {
         ArgumentNullException.ThrowIfNull(profil);
         var familie = profil.IpVersion switch { "IPv4" => AddressFamily.InterNetwork, "IPv6" => AddressFamily.InterNetworkV6,
@@ -292,7 +293,7 @@ public static class Sitzung
         if (familie == AddressFamily.Unspecified) return profil.Proxy;
         ProxyOptionen? p = profil.Proxy;
         return new ProxyOptionen {
-            Art = p?.Art ?? ProxyArt.Keine, Host = p?.Host ?? "",
+            Art = p?.Art ?? ProxyArt.Keiner, Host = p?.Host ?? "",
             Port = p?.Port ?? 0, Benutzer = p?.Benutzer ?? "", Kennwort = p?.Kennwort ?? "",
             Befehl = p?.Befehl ?? @"connect %host %port\n",
             NamenAmProxyAufloesen = p?.NamenAmProxyAufloesen ?? true, Ausnahmen = p?.Ausnahmen ?? "",
@@ -300,16 +301,16 @@ public static class Sitzung
         };
     }
 
-    /// <summary>Der Proxy fuer WebDAV und S3: der Anwendungs-Proxy wird zum HTTP-Proxy, SOCKS bleibt SOCKS;
+    /// <summary>Der Proxy fuer WebDAV und S3: HTTP bleibt HTTP, SOCKS bleibt SOCKS;
     /// andere Arten gehen nicht.</summary>
     internal static IWebProxy? HttpProxy(ProxyOptionen? proxy)
     {
-        if (proxy is null || proxy.Art == ProxyArt.Keine) return null;
-        // Only application proxies, which become HTTP, and SOCKS4a/5 map to a URI scheme. Any
-        // other kind throws.
-        string schema = proxy.Art switch {                              // HTTP an der Stelle des SSH-Anwendungs-Proxys
-            ProxyArt.Anwendung => "http",
-            ProxyArt.Socks4a => "socks4a",
+        if (proxy is null || proxy.Art == ProxyArt.Keiner) return null;
+        // Only HTTP and SOCKS4/4a/5 map to a URI scheme; SOCKS4 becomes socks4a when the name is
+        // resolved at the proxy. Any other kind throws.
+        string schema = proxy.Art switch {
+            ProxyArt.Http => "http",
+            ProxyArt.Socks4 => proxy.NamenAmProxyAufloesen ? "socks4a" : "socks4",
             ProxyArt.Socks5 => "socks5",
             _ => throw new RemoteException($"Proxy-Art {proxy.Art} geht bei WebDAV und S3 nicht (nur HTTP und SOCKS)."),
         };

@@ -48,6 +48,8 @@ internal sealed class DavServer : IDisposable
         _basis = new Uri($"{(tls ? "https" : "http")}://127.0.0.1:{port}/");
     }
 
+    public int Port => _basis.Port;
+
     /// <summary>Der Ordner, den der Server zeigt.</summary>
     public string Wurzel => Path.Combine(_ordner, "wurzel");
 
