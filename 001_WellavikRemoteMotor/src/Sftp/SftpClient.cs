@@ -53,7 +53,14 @@ public sealed class SftpClient : IAsyncDisposable
             }
 
             // INIT and VERSION carry no request id; VERSION is read here, before the reader loop starts.
-            await kanal.SendeAsync(new byte[] { 0, 0, 0, 5, FxpInit, 0, 0, 0, 3 }, abbruch).ConfigureAwait(false);
+            try
+            {
+                await kanal.SendeAsync(new byte[] { 0, 0, 0, 5, FxpInit, 0, 0, 0, 3 }, abbruch).ConfigureAwait(false);
+            }
+            catch (InvalidOperationException)
+            {
+                // The server side has already ended and closed the channel; reading below reports that.
+            }
             byte[] antwort = await LiesPaketAsync(kanal.Ausgabe, abbruch).ConfigureAwait(false)
                 ?? throw new SftpException("Der SFTP-Server hat sich beendet.", FxConnectionLost);
             var client = new SftpClient(kanal, LiesVersion(antwort, out Dictionary<string, string> erweiterungen), erweiterungen);
