@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Wellavik.Remote.Scp;
 
 namespace Wellavik.Remote.Ftp;
 
@@ -36,24 +37,11 @@ internal static partial class FtpListe
     {
         if (Unix().Match(zeile) is { Success: true } u)
         {
-            string r = u.Groups["rechte"].Value;
-            uint rechte = 0;
-            for (int i = 0; i < 9; i++)
-            {
-                rechte |= (r[i] is '-' or 'S' or 'T' ? 0u : 1u) << (8 - i);
-                // s/S und t/T an den x-Stellen: Setuid 4000, Setgid 2000, Sticky 1000.
-                rechte |= (r[i] is 's' or 'S' or 't' or 'T' ? 0x200u : 0u) << ((8 - i) / 3);
-            }
-            string zeit = u.Groups["zeit"].Value;
-            DateTime datum = DateTime.ParseExact($"{u.Groups["monat"].Value} {u.Groups["tag"].Value} {(zeit.Contains(':') ? DateTime.UtcNow.Year : zeit)} {(zeit.Contains(':') ? zeit : "00:00")}",
-                "MMM d yyyy H:mm", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
-            // Ohne Jahr steht die Zeit der letzten zwölf Monate da: was in der Zukunft läge, ist vom Vorjahr.
-            datum = datum > DateTime.UtcNow.AddDays(1) ? datum.AddYears(-1) : datum;
             char art = u.Groups["art"].Value[0];
             string name = u.Groups["name"].Value;
             return new FtpEintrag(art == 'l' && name.Contains(" -> ", StringComparison.Ordinal) ? name[..name.IndexOf(" -> ", StringComparison.Ordinal)] : name,
                 art == 'd', art == 'l', long.Parse(u.Groups["groesse"].Value, CultureInfo.InvariantCulture),
-                new DateTimeOffset(datum), rechte, u.Groups["besitzer"].Value, u.Groups["gruppe"].Value);
+                LsZerleger.Zeit(u, DateTimeOffset.UtcNow), LsZerleger.Rechte(u.Groups["rechte"].Value), u.Groups["besitzer"].Value, u.Groups["gruppe"].Value);
         }
         if (Dos().Match(zeile) is { Success: true } d)
         {

@@ -43,7 +43,8 @@ public static partial class LsZerleger
         return eintraege;
     }
 
-    private static DateTimeOffset Zeit(Match m, DateTimeOffset jetzt)
+    /// <summary>Die Zeit aus den Gruppen <c>iso</c> und <c>zone</c> oder <c>monat</c>, <c>tag</c> und <c>zeit</c>; auch für FTP-Listen.</summary>
+    internal static DateTimeOffset Zeit(Match m, DateTimeOffset jetzt)
     {
         if (m.Groups["iso"].Success)
         {
@@ -53,7 +54,8 @@ public static partial class LsZerleger
                 zone[0] == '-' ? -versatz : versatz);
         }
 
-        int monat = Monate.IndexOf(m.Groups["monat"].Value, StringComparison.Ordinal) / 3 + 1;
+        int stelle = Monate.IndexOf(m.Groups["monat"].Value, StringComparison.OrdinalIgnoreCase);
+        int monat = stelle % 3 == 0 ? stelle / 3 + 1 : throw new FormatException("Unbekannter Monat: " + m.Groups["monat"].Value);
         int tag = int.Parse(m.Groups["tag"].Value, CultureInfo.InvariantCulture);
         string zeit = m.Groups["zeit"].Value;
         if (!zeit.Contains(':'))
@@ -68,7 +70,7 @@ public static partial class LsZerleger
     }
 
     /// <summary>Die neun Zeichen rwx als Zahl, mit s/S/t/T als setuid, setgid und sticky.</summary>
-    private static uint Rechte(string zeichen)
+    internal static uint Rechte(string zeichen)
     {
         uint rechte = 0;
         for (int i = 0; i < 9; i++)
