@@ -35,24 +35,16 @@ public static class Ed25519
     /// <summary>Berechnet aus der 32-Byte-Saat den öffentlichen Punkt (32 Bytes).</summary>
     public static void OeffentlicherSchluessel(ReadOnlySpan<byte> saat, Span<byte> punkt)
     {
-        PruefeLaenge(saat.Length, Rfc8032.Ed25519.SecretKeySize, nameof(saat));
-        PruefeLaenge(punkt.Length, Rfc8032.Ed25519.PublicKeySize, nameof(punkt));
+        Laengen.Pruefe(saat.Length, Rfc8032.Ed25519.SecretKeySize, nameof(saat));
+        Laengen.Pruefe(punkt.Length, Rfc8032.Ed25519.PublicKeySize, nameof(punkt));
         Rfc8032.Ed25519.GeneratePublicKey(saat, punkt);
     }
 
     /// <summary>Signiert <paramref name="daten"/> mit der 32-Byte-Saat; die Signatur hat 64 Bytes.</summary>
     public static void Signiere(ReadOnlySpan<byte> saat, ReadOnlySpan<byte> daten, Span<byte> signatur)
     {
-        PruefeLaenge(saat.Length, Rfc8032.Ed25519.SecretKeySize, nameof(saat));
-        PruefeLaenge(signatur.Length, Rfc8032.Ed25519.SignatureSize, nameof(signatur));
+        Laengen.Pruefe(saat.Length, Rfc8032.Ed25519.SecretKeySize, nameof(saat));
+        Laengen.Pruefe(signatur.Length, Rfc8032.Ed25519.SignatureSize, nameof(signatur));
         Rfc8032.Ed25519.Sign(saat, daten, signatur);
-    }
-
-    private static void PruefeLaenge(int laenge, int soll, string name)
-    {
-        if (laenge != soll)
-        {
-            throw new ArgumentException($"Erwartet werden {soll} Bytes, nicht {laenge}.", name);
-        }
     }
 }

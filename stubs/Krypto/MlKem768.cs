@@ -28,8 +28,8 @@ public static class MlKem768
     /// </summary>
     public static void ErzeugeSchluessel(Span<byte> oeffentlich, Span<byte> privat)
     {
-        PruefeLaenge(oeffentlich.Length, OeffentlichLaenge, nameof(oeffentlich));
-        PruefeLaenge(privat.Length, PrivatLaenge, nameof(privat));
+        Laengen.Pruefe(oeffentlich.Length, OeffentlichLaenge, nameof(oeffentlich));
+        Laengen.Pruefe(privat.Length, PrivatLaenge, nameof(privat));
 
         var erzeuger = new MLKemKeyPairGenerator();
         erzeuger.Init(new MLKemKeyGenerationParameters(new SecureRandom(), MLKemParameters.ml_kem_768));
@@ -60,9 +60,9 @@ public static class MlKem768
     /// </summary>
     public static void Entkapsle(ReadOnlySpan<byte> privat, ReadOnlySpan<byte> kapsel, Span<byte> geheimnis)
     {
-        PruefeLaenge(privat.Length, PrivatLaenge, nameof(privat));
-        PruefeLaenge(kapsel.Length, KapselLaenge, nameof(kapsel));
-        PruefeLaenge(geheimnis.Length, GeheimnisLaenge, nameof(geheimnis));
+        Laengen.Pruefe(privat.Length, PrivatLaenge, nameof(privat));
+        Laengen.Pruefe(kapsel.Length, KapselLaenge, nameof(kapsel));
+        Laengen.Pruefe(geheimnis.Length, GeheimnisLaenge, nameof(geheimnis));
 
         byte[] dk = privat.ToArray();
         try
@@ -75,14 +75,6 @@ public static class MlKem768
         finally
         {
             CryptographicOperations.ZeroMemory(dk);
-        }
-    }
-
-    private static void PruefeLaenge(int laenge, int soll, string name)
-    {
-        if (laenge != soll)
-        {
-            throw new ArgumentException($"Erwartet werden {soll} Bytes, nicht {laenge}.", name);
         }
     }
 }

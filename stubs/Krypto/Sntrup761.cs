@@ -25,8 +25,8 @@ public static class Sntrup761
     /// </summary>
     public static void ErzeugeSchluessel(Span<byte> oeffentlich, Span<byte> privat)
     {
-        PruefeLaenge(oeffentlich.Length, OeffentlichLaenge, nameof(oeffentlich));
-        PruefeLaenge(privat.Length, PrivatLaenge, nameof(privat));
+        Laengen.Pruefe(oeffentlich.Length, OeffentlichLaenge, nameof(oeffentlich));
+        Laengen.Pruefe(privat.Length, PrivatLaenge, nameof(privat));
 
         var erzeuger = new SNtruPrimeKeyPairGenerator();
         erzeuger.Init(new SNtruPrimeKeyGenerationParameters(new SecureRandom(), SNtruPrimeParameters.sntrup761));
@@ -55,9 +55,9 @@ public static class Sntrup761
     /// </summary>
     public static void Entkapsle(ReadOnlySpan<byte> privat, ReadOnlySpan<byte> kapsel, Span<byte> geheimnis)
     {
-        PruefeLaenge(privat.Length, PrivatLaenge, nameof(privat));
-        PruefeLaenge(kapsel.Length, KapselLaenge, nameof(kapsel));
-        PruefeLaenge(geheimnis.Length, GeheimnisLaenge, nameof(geheimnis));
+        Laengen.Pruefe(privat.Length, PrivatLaenge, nameof(privat));
+        Laengen.Pruefe(kapsel.Length, KapselLaenge, nameof(kapsel));
+        Laengen.Pruefe(geheimnis.Length, GeheimnisLaenge, nameof(geheimnis));
 
         byte[] sk = privat.ToArray();
         byte[]? ss = null;
@@ -80,14 +80,6 @@ public static class Sntrup761
             {
                 CryptographicOperations.ZeroMemory(ss);
             }
-        }
-    }
-
-    private static void PruefeLaenge(int laenge, int soll, string name)
-    {
-        if (laenge != soll)
-        {
-            throw new ArgumentException($"Erwartet werden {soll} Bytes, nicht {laenge}.", name);
         }
     }
 }

@@ -12,8 +12,8 @@ public static class X25519
     /// <summary>Berechnet den öffentlichen Punkt zum privaten Skalar (das Klemmen erledigt X25519 selbst).</summary>
     public static void OeffentlicherSchluessel(ReadOnlySpan<byte> privat, Span<byte> oeffentlich)
     {
-        PruefeLaenge(privat.Length, nameof(privat));
-        PruefeLaenge(oeffentlich.Length, nameof(oeffentlich));
+        Laengen.Pruefe(privat.Length, Rfc7748.X25519.PointSize, nameof(privat));
+        Laengen.Pruefe(oeffentlich.Length, Rfc7748.X25519.PointSize, nameof(oeffentlich));
         Rfc7748.X25519.ScalarMultBase(privat, oeffentlich);
     }
 
@@ -23,17 +23,9 @@ public static class X25519
     /// </summary>
     public static bool TryGemeinsamesGeheimnis(ReadOnlySpan<byte> privat, ReadOnlySpan<byte> punkt, Span<byte> geheimnis)
     {
-        PruefeLaenge(privat.Length, nameof(privat));
-        PruefeLaenge(punkt.Length, nameof(punkt));
-        PruefeLaenge(geheimnis.Length, nameof(geheimnis));
+        Laengen.Pruefe(privat.Length, Rfc7748.X25519.PointSize, nameof(privat));
+        Laengen.Pruefe(punkt.Length, Rfc7748.X25519.PointSize, nameof(punkt));
+        Laengen.Pruefe(geheimnis.Length, Rfc7748.X25519.PointSize, nameof(geheimnis));
         return Rfc7748.X25519.CalculateAgreement(privat, punkt, geheimnis);
-    }
-
-    private static void PruefeLaenge(int laenge, string name)
-    {
-        if (laenge != Rfc7748.X25519.PointSize)
-        {
-            throw new ArgumentException($"Erwartet werden {Rfc7748.X25519.PointSize} Bytes, nicht {laenge}.", name);
-        }
     }
 }
