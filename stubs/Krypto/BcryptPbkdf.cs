@@ -183,15 +183,13 @@ public static class BcryptPbkdf
     /// </summary>
     private sealed unsafe class Blowfish
     {
-        private readonly uint[] _p = new uint[18];
-        private readonly uint[] _s = new uint[4 * 256];
+        /// <summary>P-Feld (18 Wörter) und dahinter die vier S-Boxen (je 256 Wörter), in der Reihenfolge der Anfangswerte aus π.</summary>
+        private readonly uint[] _zustand = new uint[18 + 4 * 256];
 
         /// <summary>Setzt den Zustand auf die Anfangswerte aus π (Blowfish_initstate).</summary>
         public void Anfang()
         {
-            uint[] pi = Pi.Value;
-            Array.Copy(pi, 0, _p, 0, 18);
-            Array.Copy(pi, 18, _s, 0, 4 * 256);
+            Pi.Value.CopyTo(_zustand, 0);
         }
 
         /// <summary>
@@ -206,9 +204,9 @@ public static class BcryptPbkdf
         /// <summary>Verschlüsselt einen 64-Bit-Block (zwei Wörter) mit 16 Blowfish-Runden.</summary>
         public void Verschluessele(ref uint links, ref uint rechts)
         {
-            fixed (uint* p = _p, s = _s)
+            fixed (uint* p = _zustand)
             {
-                ulong block = Verschluessele(p, s, links, rechts);
+                ulong block = Verschluessele(p, p + 18, links, rechts);
                 links = (uint)(block >> 32);
                 rechts = (uint)block;
             }
@@ -217,8 +215,7 @@ public static class BcryptPbkdf
         /// <summary>Überschreibt den Zustand.</summary>
         public void Leere()
         {
-            Array.Clear(_p);
-            Array.Clear(_s);
+            Array.Clear(_zustand);
         }
 
         /// <summary>
@@ -228,7 +225,7 @@ public static class BcryptPbkdf
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
         private void Mische(byte[]? daten, byte[] schluessel)
         {
-            fixed (uint* p = _p, s = _s)
+            fixed (uint* p = _zustand)
             {
                 int j = 0;
                 for (int i = 0; i < 18; i++)
@@ -236,10 +233,11 @@ public static class BcryptPbkdf
                     p[i] ^= Wort(schluessel, ref j);
                 }
 
+                // P-Feld und S-Boxen liegen hintereinander und werden in einem Zug neu gefüllt.
                 j = 0;
                 uint links = 0;
                 uint rechts = 0;
-                for (int i = 0; i < 18; i += 2)
+                for (int i = 0; i < _zustand.Length; i += 2)
                 {
                     if (daten is not null)
                     {
@@ -247,26 +245,11 @@ public static class BcryptPbkdf
                         rechts ^= Wort(daten, ref j);
                     }
 
-                    ulong block = Verschluessele(p, s, links, rechts);
+                    ulong block = Verschluessele(p, p + 18, links, rechts);
                     links = (uint)(block >> 32);
                     rechts = (uint)block;
                     p[i] = links;
                     p[i + 1] = rechts;
-                }
-
-                for (int i = 0; i < 4 * 256; i += 2)
-                {
-                    if (daten is not null)
-                    {
-                        links ^= Wort(daten, ref j);
-                        rechts ^= Wort(daten, ref j);
-                    }
-
-                    ulong block = Verschluessele(p, s, links, rechts);
-                    links = (uint)(block >> 32);
-                    rechts = (uint)block;
-                    s[i] = links;
-                    s[i + 1] = rechts;
                 }
             }
         }
