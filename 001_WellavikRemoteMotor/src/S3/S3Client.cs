@@ -2,10 +2,10 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml.Linq;
 using Wellavik.Remote.Gemeinsam;
+using Wellavik.Remote.Motor;
 
 namespace Wellavik.Remote.S3;
 
@@ -24,19 +24,7 @@ public sealed class S3Client : IDisposable
     {
         ArgumentNullException.ThrowIfNull(optionen);
         Optionen = optionen;
-        // Ein eigener Verbindungsweg ersetzt den Proxy; ohne Proxy geht es direkt, nicht über den des Systems.
-        var handler = new SocketsHttpHandler
-        {
-            Proxy = optionen.Proxy,
-            UseProxy = optionen.Proxy is not null && optionen.Verbinde is null
-        };
-        if (optionen.Verbinde is { } verbinde)
-            handler.ConnectCallback = async (ziel, abbruch) =>
-                await verbinde(ziel.DnsEndPoint.Host, ziel.DnsEndPoint.Port, abbruch).ConfigureAwait(false);
-        if (optionen.ZertifikatPruefen is { } pruefen)
-            handler.SslOptions.RemoteCertificateValidationCallback = (_, zertifikat, _, fehler) =>
-                zertifikat is X509Certificate2 z && pruefen(z, fehler);
-        _http = new HttpClient(handler);
+        _http = new HttpClient(HttpWeg.Handler(optionen.Proxy, optionen.Verbinde, optionen.ZertifikatPruefen));
     }
 
     public S3Optionen Optionen { get; }

@@ -1,10 +1,10 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml.Linq;
 using Wellavik.Remote.Gemeinsam;
+using Wellavik.Remote.Motor;
 using Wellavik.Remote.Ssh;
 
 namespace Wellavik.Remote.WebDav;
@@ -30,23 +30,8 @@ public sealed class WebDavClient : IDisposable
         ArgumentNullException.ThrowIfNull(optionen);
         Basis = optionen.Basis;
         _zeitlimit = optionen.Zeitlimit;
-        SocketsHttpHandler handler = new()
-        {
-            // Ein eigener Weg zum Server geht vor dem Proxy.
-            UseProxy = optionen.Proxy is not null && optionen.Verbinde is null,
-            Proxy = optionen.Proxy,
-            ConnectTimeout = optionen.Zeitlimit,
-        };
-        if (optionen.Verbinde is { } verbinde)
-        {
-            handler.ConnectCallback = async (ziel, abbruch) =>
-                await verbinde(ziel.DnsEndPoint.Host, ziel.DnsEndPoint.Port, abbruch).ConfigureAwait(false);
-        }
-        if (optionen.ZertifikatPruefen is { } pruefen)
-        {
-            handler.SslOptions.RemoteCertificateValidationCallback = (_, zertifikat, _, fehler) =>
-                zertifikat is X509Certificate2 z && pruefen(z, fehler);
-        }
+        SocketsHttpHandler handler = HttpWeg.Handler(optionen.Proxy, optionen.Verbinde, optionen.ZertifikatPruefen);
+        handler.ConnectTimeout = optionen.Zeitlimit;
         _http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         // Basic gleich mit der ersten Anfrage, so muss kein Inhalt zweimal gesendet werden.
         if (optionen.Benutzer.Length > 0)
