@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using Wellavik.Remote.Gemeinsam;
 using Wellavik.Remote.Ssh;
+using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Ssh;
 
@@ -25,7 +26,7 @@ public sealed class ProxyDienste : IDisposable
         try
         {
             Echo = Lausche(s => s.CopyToAsync(s));
-            Leer = FreierPort();
+            Leer = Programm.FreierPort();
             Telnet = Lausche(async s =>
             {
                 var zeile = new List<byte>();
@@ -74,7 +75,7 @@ public sealed class ProxyDienste : IDisposable
     /// <summary>Schreibt die Konfiguration für einen freien Port, startet den Dienst im Vordergrund und wartet, bis der Port annimmt.</summary>
     private int Starte(string programm, Func<int, string> konfiguration, params string[] argumente)
     {
-        int port = FreierPort();
+        int port = Programm.FreierPort();
         string pfad = Path.Combine(_ordner, $"{programm}-{port}.conf");
         File.WriteAllText(pfad, konfiguration(port));
         var info = new ProcessStartInfo(Pfad(programm), [.. argumente, pfad]) { RedirectStandardError = true, RedirectStandardOutput = true };
@@ -111,15 +112,6 @@ public sealed class ProxyDienste : IDisposable
         p.StandardInput.Close();
         p.WaitForExit();
         return p.ExitCode;
-    }
-
-    private static int FreierPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     private int Lausche(Func<NetworkStream, Task> behandle)
