@@ -92,20 +92,32 @@ public sealed class AnmeldungTests : IDisposable
     }
 
     [Fact]
-    public async Task Geaenderter_Hostschluessel_wird_gefragt_und_abgebrochen()
+    public async Task Geaenderter_Hostschluessel_wird_gefragt_abgebrochen_und_ersetzt()
     {
         string bekannt = Path.Combine(_sshd.Ordner, "known_hosts");
-        File.WriteAllText(bekannt, BekannteHosts.Zeile("127.0.0.1", _sshd.Port, Sshd.Hostschluessel("rsa"), false) + "\n");
+        string widerrufen = "@revoked * " + Sshd.Hostschluessel("ecdsa").AlsOpenSshZeile();
+        File.WriteAllLines(bekannt, [BekannteHosts.Zeile("127.0.0.1", _sshd.Port, Sshd.Hostschluessel("rsa"), false), widerrufen]);
         HostStatus? gefragt = null;
+        HostEntscheid antwort = HostEntscheid.Abbrechen;
         SshClientOptionen optionen = _sshd.Optionen();
         optionen.BekannteHostsDateien = [bekannt];
         optionen.Transport.HostSchluessel = ["ssh-ed25519"];
         optionen.HostFragen = (stand, _, _) =>
         {
             gefragt = stand;
-            return ValueTask.FromResult(HostEntscheid.Abbrechen);
+            return ValueTask.FromResult(antwort);
         };
         await Assert.ThrowsAsync<HostschluesselException>(() => HinterLizenz.VerbindeAsync(optionen));
         Assert.Equal(HostStatus.Geaendert, gefragt);
+
+        antwort = HostEntscheid.AnnehmenUndSpeichern;
+        await (await HinterLizenz.VerbindeAsync(optionen)).DisposeAsync();
+        // Der alte Schlüssel zählt danach nicht mehr als bekannt, die @revoked-Zeile bleibt.
+        optionen.HostFragen = null;
+        optionen.Transport.HostSchluessel = ["rsa-sha2-512"];
+        await Assert.ThrowsAsync<HostschluesselException>(() => HinterLizenz.VerbindeAsync(optionen));
+        optionen.Transport.HostSchluessel = ["ssh-ed25519"];
+        await (await HinterLizenz.VerbindeAsync(optionen)).DisposeAsync();
+        Assert.Equal(widerrufen, File.ReadAllLines(bekannt)[0]);
     }
 }
