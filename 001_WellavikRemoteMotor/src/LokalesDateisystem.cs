@@ -172,8 +172,11 @@ public sealed partial class LokalesDateisystem : IDateisystem
     public Task LoescheAsync(Dateieintrag eintrag, CancellationToken abbruch)
     {
         ArgumentNullException.ThrowIfNull(eintrag);
-        // Eine Verknüpfung wird nur als Verknüpfung gelöscht, nie rekursiv in ihr Ziel hinein.
-        if (eintrag.Art == EintragArt.Ordner) Directory.Delete(eintrag.Pfad, recursive: false);
+        // Eine Verknüpfung wird nur als Verknüpfung gelöscht, nie rekursiv in ihr Ziel hinein. Unter Windows ist
+        // eine Verknüpfung auf einen Ordner (auch eine Junction) selbst ein Ordner und geht nur so zu löschen.
+        if (eintrag.Art == EintragArt.Ordner
+            || (OperatingSystem.IsWindows() && File.GetAttributes(eintrag.Pfad).HasFlag(FileAttributes.Directory)))
+            Directory.Delete(eintrag.Pfad, recursive: false);
         else File.Delete(eintrag.Pfad);
         return Task.CompletedTask;
     }

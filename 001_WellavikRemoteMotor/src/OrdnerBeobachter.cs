@@ -20,6 +20,8 @@ public sealed class OrdnerBeobachter : IAsyncDisposable
     private int _wartet;
     private readonly SemaphoreSlim _signal = new(0);
     private readonly CancellationTokenSource _ende = new();
+    /// <summary>Lässt immer nur einen Abgleich zugleich laufen.</summary>
+    private readonly SemaphoreSlim _abgleich = new(1, 1);
 
     /// <summary>
     /// Den lokalen Ordner beobachten und Änderungen abgleichen. ruhe ist die Wartezeit nach
@@ -75,13 +77,21 @@ public sealed class OrdnerBeobachter : IAsyncDisposable
     /// </summary>
     public async Task<int> GleicheAbAsync(CancellationToken abbruch)
     {
-        var abgang = await Synchronisierung.PlaneAsync(LokalesDateisystem.Instanz, _lokal,
-            _entfernt, _ziel, _optionen, abbruch).ConfigureAwait(false);
-        // Abgleiche counts up only if both planning and execution succeed.
-        var geschrieben = await Synchronisierung.FuehreAusAsync(abgang, LokalesDateisystem.Instanz, _lokal,
-            _entfernt, _ziel, abbruch: abbruch).ConfigureAwait(false);
-        Abgleiche++;
-        return geschrieben;
+        await _abgleich.WaitAsync(abbruch).ConfigureAwait(false);
+        try
+        {
+            var abgang = await Synchronisierung.PlaneAsync(LokalesDateisystem.Instanz, _lokal,
+                _entfernt, _ziel, _optionen, abbruch).ConfigureAwait(false);
+            // Abgleiche counts up only if both planning and execution succeed.
+            var geschrieben = await Synchronisierung.FuehreAusAsync(abgang, LokalesDateisystem.Instanz, _lokal,
+                _entfernt, _ziel, abbruch: abbruch).ConfigureAwait(false);
+            Abgleiche++;
+            return geschrieben;
+        }
+        finally
+        {
+            _abgleich.Release();
+        }
     }
 
     /// <inheritdoc />
@@ -128,7 +138,9 @@ public sealed class OrdnerBeobachter : IAsyncDisposable
                 var geschrieben = await GleicheAbAsync(_ende.Token).ConfigureAwait(false);
                 Abgeglichen?.Invoke(this, $"{geschrieben} Änderungen übertragen");
             }
-            catch (Exception fehler) when (fehler is RemoteException or IOException or UnauthorizedAccessException)
+            // Jeder Fehler eines Abgleichs, auch der eines Ereignisbearbeiters, wird gemeldet und beendet die Beobachtung
+            // nicht; nur das Ende der Beobachtung selbst beendet die Schleife.
+            catch (Exception fehler) when (fehler is not OperationCanceledException || !_ende.IsCancellationRequested)
             {
                 Abgeglichen?.Invoke(this, "Fehler: " + fehler.Message);
             }

@@ -257,22 +257,36 @@ public sealed class S3Dateisystem(S3Client client) : IDateisystem, IAsyncDisposa
 
         public override async ValueTask DisposeAsync()
         {
-            // The flag is set before the upload, so a second dispose never uploads again, even if
-            // the first upload threw.
-            if (!_gesendet)
+            try
             {
-                _gesendet = true;
-                // Buffered bytes must reach the temporary file before the upload reads it back.
-                await base.FlushAsync().ConfigureAwait(false);
-                // Rewinds so the upload reads from the first byte; the stream itself is the upload
-                // source.
-                Position = 0;
-                // No token reaches dispose, so the upload cannot be cancelled from here.
-                await client.SchreibeAsync(bucket, schluessel, this, CancellationToken.None)
-                    .ConfigureAwait(false);
+                // The flag is set before the upload, so a second dispose never uploads again, even if
+                // the first upload threw.
+                if (!_gesendet)
+                {
+                    _gesendet = true;
+                    // Buffered bytes must reach the temporary file before the upload reads it back.
+                    await base.FlushAsync().ConfigureAwait(false);
+                    // Rewinds so the upload reads from the first byte; the stream itself is the upload
+                    // source.
+                    Position = 0;
+                    // No token reaches dispose, so the upload cannot be cancelled from here.
+                    await client.SchreibeAsync(bucket, schluessel, this, CancellationToken.None)
+                        .ConfigureAwait(false);
+                }
             }
-            // Closing the base stream removes the temporary file because of DeleteOnClose.
-            await base.DisposeAsync().ConfigureAwait(false);
+            finally
+            {
+                // Closing the base stream removes the temporary file because of DeleteOnClose, also
+                // after a failed upload.
+                await base.DisposeAsync().ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>Ein Dispose oder Close ohne await lädt ebenso hoch.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && !_gesendet) DisposeAsync().AsTask().GetAwaiter().GetResult();
+            else base.Dispose(disposing);
         }
     }
 }

@@ -249,26 +249,39 @@ public sealed partial class ScpDateisystem : IDateisystem, IAsyncDisposable
 
         public override async ValueTask DisposeAsync()
         {
-            // The flag is set before the upload, so a repeated DisposeAsync, or one that follows a
-            // failed upload, does not send the file again.
-            if (!_gesendet)
+            try
             {
-                _gesendet = true;
-                // The flush is needed so that Length includes bytes still held in the FileStream
-                // buffer.
-                await base.FlushAsync().ConfigureAwait(false);
+                // The flag is set before the upload, so a repeated DisposeAsync, or one that follows a
+                // failed upload, does not send the file again.
+                if (!_gesendet)
+                {
+                    _gesendet = true;
+                    // The flush is needed so that Length includes bytes still held in the FileStream
+                    // buffer.
+                    await base.FlushAsync().ConfigureAwait(false);
 
-                var laenge = this.Length;
-                // The upload reads from the start of the file, after everything has been written.
-                this.Position = 0;
+                    var laenge = this.Length;
+                    // The upload reads from the start of the file, after everything has been written.
+                    this.Position = 0;
 
-                // CancellationToken.None is used because closing has no token. The upload
-                // therefore cannot be cancelled once it has started.
-                await _fs.Client.LadeHochAsync(this, laenge, _pfad, _rechte,
-                    null, CancellationToken.None).ConfigureAwait(false);
+                    // CancellationToken.None is used because closing has no token. The upload
+                    // therefore cannot be cancelled once it has started.
+                    await _fs.Client.LadeHochAsync(this, laenge, _pfad, _rechte,
+                        null, CancellationToken.None).ConfigureAwait(false);
+                }
             }
+            finally
+            {
+                // Also after a failed upload the temporary file is closed and deleted.
+                await base.DisposeAsync().ConfigureAwait(false);
+            }
+        }
 
-            await base.DisposeAsync().ConfigureAwait(false);
+        /// <summary>Ein Dispose oder Close ohne await lädt ebenso hoch.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && !_gesendet) DisposeAsync().AsTask().GetAwaiter().GetResult();
+            else base.Dispose(disposing);
         }
     }
 }

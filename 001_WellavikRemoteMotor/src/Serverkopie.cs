@@ -73,10 +73,10 @@ public static class Serverkopie
             return true;
         }
 
-        // Without ersetzen an existing target is kept; with it, it is overwritten only when older.
+        // Without ersetzen an existing target is kept; with it, it is overwritten like on the server.
         UebertragungsOptionen optionen = new()
         {
-            Konflikt = ersetzen ? Konfliktregel.NurNeuere : Konfliktregel.Ueberspringen
+            Konflikt = ersetzen ? Konfliktregel.Ueberschreiben : Konfliktregel.Ueberspringen
         };
         Uebertragung uebertragung = new(system, system, optionen);
 

@@ -57,7 +57,7 @@ public static class Sitzungscode
             if (profil.Benutzer.Length > 0) aufruf.Add($"-l {Zitiere(profil.Benutzer)}");
             if (string.IsNullOrEmpty(profil.Schluesseldatei) is false) aufruf.Add($"-i {Zitiere(profil.Schluesseldatei)}");
             if (string.IsNullOrEmpty(profil.Sprunghost) is false) aufruf.Add($"-J {Zitiere(profil.Sprunghost)}");
-            if (string.IsNullOrEmpty(profil.Hostschluessel) is false) aufruf.Add($"-o HostKey={profil.Hostschluessel}");
+            if (string.IsNullOrEmpty(profil.Hostschluessel) is false) aufruf.Add($"-o HostKey={Zitiere(profil.Hostschluessel)}");
             aufruf.Add(Zitiere(profil.Host));
             ssh = string.Join(' ', aufruf);
         }
@@ -67,7 +67,7 @@ public static class Sitzungscode
         {
             var aufruf = new List<string> { "kremote scp" };
             if (port is not null) aufruf.Add($"-P {port}");
-            if (string.IsNullOrEmpty(profil.Hostschluessel) is false) aufruf.Add($"-hostkey {profil.Hostschluessel}");
+            if (string.IsNullOrEmpty(profil.Hostschluessel) is false) aufruf.Add($"-hostkey {Zitiere(profil.Hostschluessel)}");
             if (string.IsNullOrEmpty(profil.Schluesseldatei) is false) aufruf.Add($"-i {Zitiere(profil.Schluesseldatei)}");
             if (profil.Protokoll is Protokoll.Scp) aufruf.Add("-scp");
             // Exactly one trailing slash: "/var/www//" becomes "/var/www/", and an empty folder

@@ -265,6 +265,7 @@ public sealed class Sitzungsprofil
                 "http" or "dav" => (Protokoll.WebDav, Verschluesselung.Keine),
                 "davs" or "https" => (Protokoll.WebDav, Verschluesselung.Tls),
                 "s3" => (Protokoll.S3, Verschluesselung.Tls),
+                "s3http" => (Protokoll.S3, Verschluesselung.Keine),
                 "telnet" => (Protokoll.Telnet, Verschluesselung.Keine),
                 "rlogin" => (Protokoll.Rlogin, Verschluesselung.Keine),
                 "raw" => (Protokoll.Raw, Verschluesselung.Keine),
@@ -380,7 +381,7 @@ public sealed class Sitzungsprofil
     /// <summary>
     /// Inverse of AusAdresse, but the password is never written. The port is left out when it
     /// equals the default, and the remote folder is written unescaped. Http and https profiles come
-    /// back as "dav" or "davs".
+    /// back as "dav" or "davs", S3 without encryption as "s3http".
     /// </summary>
     public string AlsAdresse(bool mitParametern = false)
     {
@@ -393,7 +394,7 @@ public sealed class Sitzungsprofil
             Protokoll.Ftp => Verschluesselung == Verschluesselung.Tls ? "ftpes" : "ftp",
             Protokoll.FtpsImplizit => "ftps",
             Protokoll.WebDav => Verschluesselung == Verschluesselung.Keine ? "dav" : "davs",
-            Protokoll.S3 => "s3",
+            Protokoll.S3 => Verschluesselung == Verschluesselung.Keine ? "s3http" : "s3",
             Protokoll.Telnet => "telnet",
             Protokoll.Rlogin => "rlogin",
             Protokoll.Raw => "raw",

@@ -148,18 +148,17 @@ public static class Synchronisierung
         string relativ, SyncOptionen optionen,
         List<SyncAktion> plan, CancellationToken abbruch)
     {
-        // Names match case-insensitively only when the local file system says so; with
-        // ToDictionary, two remote names differing only in case then throw a duplicate-key
-        // exception.
+        // Names match case-insensitively only when the local file system says so; of two names
+        // differing only in case, the first listed stands for both.
         StringComparer vergleich = lokal.OhneGrossKlein
             ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
         IReadOnlyList<Dateieintrag> hier = await lokal.ListeAsync(
             lokalerOrdner, abbruch).ConfigureAwait(false);
-        Dictionary<string, Dateieintrag> links = hier.ToDictionary(
+        Dictionary<string, Dateieintrag> links = hier.DistinctBy(e => e.Name, vergleich).ToDictionary(
             e => e.Name, vergleich);
         hier = await entfernt.ListeAsync(entfernterOrdner, abbruch)
             .ConfigureAwait(false);
-        Dictionary<string, Dateieintrag> rechts = hier.ToDictionary(
+        Dictionary<string, Dateieintrag> rechts = hier.DistinctBy(e => e.Name, vergleich).ToDictionary(
             e => e.Name, vergleich);
         // The check counts planned actions plus both listings of this level, so a tree of five
         // million entries stops with an exception before further comparison.
@@ -347,8 +346,10 @@ public static class Synchronisierung
             if (optionen.Richtung == SyncRichtung.NachEntfernt)
             {
                 // Toward remote, an older local file is uploaded only when time is not a criterion
-                // or in mirror mode, which forces the source onto the target.
+                // or in mirror mode, which forces the source onto the target; equal times upload,
+                // as they download toward local.
                 if (lokalNeuer
+                    || (r!.Geaendert ?? DateTimeOffset.MinValue) - (l!.Geaendert ?? DateTimeOffset.MinValue) <= optionen.ZeitToleranz
                     || !optionen.Kriterien.HasFlag(SyncKriterium.Zeit)
                     || optionen.Modus == SyncModus.Spiegeln)
                 {

@@ -111,16 +111,30 @@ public sealed class WebDavDateisystem(WebDavClient client) : IDateisystem
 
         public override async ValueTask DisposeAsync()
         {
-            // Set before the upload, so a second dispose never uploads again.
-            if (!_gesendet)
+            try
             {
-                _gesendet = true;
-                await base.FlushAsync().ConfigureAwait(false);
-                Position = 0;
-                // No token reaches dispose, so the upload cannot be cancelled from here.
-                await client.SchreibeAsync(pfad, this, ab, CancellationToken.None).ConfigureAwait(false);
+                // Set before the upload, so a second dispose never uploads again.
+                if (!_gesendet)
+                {
+                    _gesendet = true;
+                    await base.FlushAsync().ConfigureAwait(false);
+                    Position = 0;
+                    // No token reaches dispose, so the upload cannot be cancelled from here.
+                    await client.SchreibeAsync(pfad, this, ab, CancellationToken.None).ConfigureAwait(false);
+                }
             }
-            await base.DisposeAsync().ConfigureAwait(false);
+            finally
+            {
+                // Also after a failed upload the temporary file is closed and deleted.
+                await base.DisposeAsync().ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>Ein Dispose oder Close ohne await lädt ebenso hoch.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && !_gesendet) DisposeAsync().AsTask().GetAwaiter().GetResult();
+            else base.Dispose(disposing);
         }
     }
 }

@@ -41,6 +41,7 @@ public sealed class SpeicherTests
     [InlineData("ftpes://[::1]:21/pub", null, "ftpes://[::1]/pub")]
     [InlineData("https://dav.example/ordner", null, "davs://dav.example/ordner")]
     [InlineData("serial:///dev/ttyS0", null, "serial:///dev/ttyS0")]
+    [InlineData("s3http://h:9000/b", null, "s3http://h:9000/b")]
     [InlineData("h.example", null, "sftp://h.example")]
     public void AdresseGelesenUndGeschrieben(string adresse, string? kennwort, string geschrieben)
     {
@@ -80,6 +81,11 @@ public sealed class SpeicherTests
         Assert.Contains("open \"sftp://anna@h.example:2222/srv/\" -hostkey=\"SHA256:abc\"\r\n", c.Skript);
         Assert.Equal("kremote ssh -p 2222 -l anna -o HostKey=SHA256:abc h.example", c.Ssh);
         Assert.Equal("kremote scp -P 2222 -hostkey SHA256:abc datei.txt anna@h.example:/srv/", c.Scp);
+        // Ein Fingerabdruck mit Leerzeichen bleibt ein Argument.
+        p.Hostschluessel = "ssh-ed25519 255 SHA256:abc";
+        c = Sitzungscode.Erzeuge(p);
+        Assert.Equal("kremote ssh -p 2222 -l anna -o HostKey='ssh-ed25519 255 SHA256:abc' h.example", c.Ssh);
+        Assert.StartsWith("kremote scp -P 2222 -hostkey 'ssh-ed25519 255 SHA256:abc' datei.txt", c.Scp);
     }
 
     [Fact]

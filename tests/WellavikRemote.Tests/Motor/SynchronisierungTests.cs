@@ -1,3 +1,4 @@
+using System.Reflection;
 using Wellavik.Remote.Motor;
 
 namespace Wellavik.Remote.Tests.Motor;
@@ -65,11 +66,36 @@ public sealed class SynchronisierungTests : IDisposable
         Assert.Equal(erwartet, await PlaneAsync(new() { Kriterien = kriterien, Richtung = richtung, Modus = modus }));
     }
 
+    /// <summary>Das lokale Dateisystem, das wie unter Windows Groß- und Kleinschreibung nicht unterscheidet.</summary>
+    public class OhneGrossKleinSystem : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? methode, object?[]? argumente) =>
+            methode!.Name == "get_" + nameof(IDateisystem.OhneGrossKlein) ? true : methode.Invoke(Lokal, argumente);
+    }
+
+    [Fact]
+    public async Task Zwei_Namen_nur_in_der_Schreibweise_verschieden_gelten_ohne_Gross_und_Klein_als_einer()
+    {
+        _r.Schreibe("A.txt", "a", Zeit);
+        _r.Schreibe("a.txt", "b", Zeit);
+        var plan = await Synchronisierung.PlaneAsync(DispatchProxy.Create<IDateisystem, OhneGrossKleinSystem>(), _l.Pfad,
+            Lokal, _r.Pfad, new SyncOptionen { Richtung = SyncRichtung.NachLokal });
+        Assert.Equal("herunterladen:a.txt", $"{Assert.Single(plan).Art}:{plan[0].Relativ}".ToLowerInvariant());
+    }
+
     [Fact]
     public async Task Beobachter_laedt_neue_und_geaenderte_Dateien_hoch()
     {
         await using OrdnerBeobachter beobachter = new(_l.Pfad, Lokal, _r.Pfad,
             new SyncOptionen { ZeitToleranz = TimeSpan.Zero }, TimeSpan.FromMilliseconds(100));
+        // Ein Bearbeiter, der wirft, beendet die Beobachtung nicht.
+        bool geworfen = false;
+        beobachter.Abgeglichen += (_, _) =>
+        {
+            if (geworfen) return;
+            geworfen = true;
+            throw new InvalidOperationException("Bearbeiter");
+        };
         _l["unter/neu.txt"] = "eins";
         await Probeordner.WarteAsync(() => File.Exists(_r.Weg("unter/neu.txt")) && _r["unter/neu.txt"] == "eins");
         File.AppendAllText(_l.Weg("unter/neu.txt"), " zwei");

@@ -230,7 +230,10 @@ public sealed class SitzungTests : IClassFixture<Proftpd>, IClassFixture<Moto>, 
         string ordner = await SchreibeUndListeAsync(fs, art is "lokal" or "sftp" or "scp" ? _ordner.Pfad : "");
         string quelle = ordner + "/a.txt", alt = ordner + "/alt.txt", behalten = ordner + "/behalten.txt";
         await SchreibeAsync(fs, alt, "alt");
-        await SchreibeAsync(fs, behalten, "alt");
+        // Auch ein ohne await geschlossener Strom lädt hoch.
+        using (Stream strom = await fs.OeffneSchreibenAsync(behalten, 0, null, default))
+            strom.Write("alt"u8);
+        Assert.Equal("alt", await LiesAsync(fs, behalten));
         if (fs.Faehigkeiten.HasFlag(Faehigkeiten.ZeitSetzen))
             await fs.SetzeZeitAsync(alt, new DateTimeOffset(2001, 1, 1, 0, 0, 0, TimeSpan.Zero), default);
         Dateieintrag datei = (await fs.InfoAsync(quelle, default))!;
@@ -253,6 +256,11 @@ public sealed class SitzungTests : IClassFixture<Proftpd>, IClassFixture<Moto>, 
                 Assert.False(await kopie);
             Assert.Equal("alt", await LiesAsync(fs, behalten));
         }
+        // Mit Ersetzen wird auch ein neueres Ziel überschrieben, wie es die Server selbst tun.
+        if (fs.Faehigkeiten.HasFlag(Faehigkeiten.ZeitSetzen))
+            await fs.SetzeZeitAsync(behalten, new DateTimeOffset(2099, 1, 1, 0, 0, 0, TimeSpan.Zero), default);
+        await Serverkopie.KopiereAsync(fs, datei, behalten, default, ersetzen: true);
+        Assert.Equal("neu", await LiesAsync(fs, behalten));
 
         string text = Serverinfo.AlsText(Serverinfo.Lies(fs));
         Assert.StartsWith($"[Protokoll]\nSitzung: {fs.Name}\n" + (protokoll is null ? "\n[Fähigkeiten]" : $"Protokoll: {protokoll}\n"), text);

@@ -28,6 +28,7 @@ internal sealed class DavServer : IDisposable
             server.document-root = "{Wurzel}"
             server.bind = "127.0.0.1"
             server.port = {port}
+            server.stat-cache-engine = "disable"
             server.modules = ("mod_webdav", "mod_auth", "mod_authn_file", "mod_openssl")
             webdav.activate = "enable"
             webdav.is-readonly = "disable"
