@@ -74,31 +74,49 @@ public sealed class Bearbeitung : IAsyncDisposable
         // Example: "a;b$.txt" becomes "a_b_.txt".
         var lokal = Path.Combine(ordner.FullName, SichererName(Pfade.Name(pfad)));
 
-        await new Uebertragung(entfernt, LokalesDateisystem.Instanz,
-            new UebertragungsOptionen { TemporaererName = false })
-            .UebertrageDateiAsync(pfad, lokal, abbruch)
-            .ConfigureAwait(false);
+        try
+        {
+            await new Uebertragung(entfernt, LokalesDateisystem.Instanz,
+                new UebertragungsOptionen { TemporaererName = false })
+                .UebertrageDateiAsync(pfad, lokal, abbruch)
+                .ConfigureAwait(false);
+        }
+        catch
+        {
+            // Ohne Datei gibt es nichts zu bearbeiten; der Ordner bleibt nicht liegen.
+            ordner.Delete(true);
+            throw;
+        }
 
         var bearbeitung = new Bearbeitung(entfernt, pfad, lokal);
 
-        if (editor is null)
+        try
         {
-            var anlage = new ProcessStartInfo(lokal) { UseShellExecute = true };
-            // The handle is released at once; the program is not waited for.
-            Process.Start(anlage)?.Dispose();
+            if (editor is null)
+            {
+                var anlage = new ProcessStartInfo(lokal) { UseShellExecute = true };
+                // The handle is released at once; the program is not waited for.
+                Process.Start(anlage)?.Dispose();
+            }
+            // Der Editor ist ein Befehl des Benutzers und läuft über die Shell; {0} steht für den
+            // lokalen Pfad, fehlt es, wird der Pfad in Anführungszeichen angehängt.
+            else if (editor.Length > 0)
+            {
+                // Example: "code -w" gives code -w "/tmp/…/f.txt". Braces other than {0} in the
+                // command make string.Format throw a FormatException.
+                var zeile = string.Format(CultureInfo.InvariantCulture,
+                    editor.Contains("{0}", StringComparison.Ordinal) ? editor : editor + " \"{0}\"", lokal);
+                var anlage = OperatingSystem.IsWindows()
+                    ? new ProcessStartInfo("cmd.exe") { ArgumentList = { "/c", zeile } }
+                    : new ProcessStartInfo("/bin/sh") { ArgumentList = { "-c", zeile } };
+                Process.Start(anlage)?.Dispose();
+            }
         }
-        // Der Editor ist ein Befehl des Benutzers und läuft über die Shell; {0} steht für den
-        // lokalen Pfad, fehlt es, wird der Pfad in Anführungszeichen angehängt.
-        else if (editor.Length > 0)
+        catch
         {
-            // Example: "code -w" gives code -w "/tmp/…/f.txt". Braces other than {0} in the
-            // command make string.Format throw a FormatException.
-            var zeile = string.Format(CultureInfo.InvariantCulture,
-                editor.Contains("{0}", StringComparison.Ordinal) ? editor : editor + " \"{0}\"", lokal);
-            var anlage = OperatingSystem.IsWindows()
-                ? new ProcessStartInfo("cmd.exe") { ArgumentList = { "/c", zeile } }
-                : new ProcessStartInfo("/bin/sh") { ArgumentList = { "-c", zeile } };
-            Process.Start(anlage)?.Dispose();
+            // Startet kein Editor, endet die Bearbeitung samt Beobachter und Ordner gleich wieder.
+            await bearbeitung.DisposeAsync().ConfigureAwait(false);
+            throw;
         }
 
         return bearbeitung;

@@ -125,7 +125,13 @@ public static class Sitzung
         if (!string.IsNullOrEmpty(profil.Sprunghost)) {
             Sitzungsprofil? hostProfil = sprunghost?.Invoke(profil.Sprunghost)
                 ?? Sitzungsprofil.AusAdresse(profil.Sprunghost, out _);
-            optionen.Sprunghost = await SshOptionenAsync(hostProfil, dialog, null, sprunghost, abbruch).ConfigureAwait(false);
+            try {
+                optionen.Sprunghost = await SshOptionenAsync(hostProfil, dialog, null, sprunghost, abbruch).ConfigureAwait(false);
+            } catch {
+                // Noch gehoert der Mitschnitt keinem Transport: ohne Optionen wird er hier geschlossen.
+                (optionen.Transport.Mitschnitt as IDisposable)?.Dispose();
+                throw;
+            }
         }
         return optionen;
     }
@@ -329,7 +335,7 @@ public static class Sitzung
         return await wache.VerbindeAsync<IDateisystem>(dialog, async () => {
             T system = erzeuge();
             try { await probe(system).ConfigureAwait(false); }
-            catch (Exception) when (wache.Abgelehnt is not null) {
+            catch (Exception e) when (wache.Abgelehnt is not null || e is OperationCanceledException) {
                 await system.DisposeAsync().ConfigureAwait(false);   // nicht liegenlassen
                 throw;
             }

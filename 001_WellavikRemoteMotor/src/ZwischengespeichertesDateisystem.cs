@@ -17,6 +17,8 @@ public sealed class ZwischengespeichertesDateisystem : IDateisystem
         new(StringComparer.Ordinal);
     private IDateisystem _innen;
     private TimeSpan _haltbarkeit;
+    /// <summary>Zählt jedes Leeren, damit eine Liste, die währenddessen unterwegs war, nicht gespeichert wird.</summary>
+    private long _geleert;
 
     /// <summary>Umhüllt <paramref name="innen"/>.</summary>
     /// <param name="innen">Das wirkliche Dateisystem.</param>
@@ -54,6 +56,7 @@ public sealed class ZwischengespeichertesDateisystem : IDateisystem
     /// <param name="ordner">Der Ordner, sonst <see langword="null"/> für den ganzen Zwischenspeicher.</param>
     public void Leere(string? ordner = null)
     {
+        Interlocked.Increment(ref _geleert);
         if(ordner is null) _ordner.Clear();
         else _ordner.TryRemove(ordner, out _);
     }
@@ -80,10 +83,11 @@ public sealed class ZwischengespeichertesDateisystem : IDateisystem
         }
         // Concurrent misses for the same folder each go to the network; the last one to finish
         // wins the slot.
+        long geleert = Interlocked.Read(ref _geleert);
         IReadOnlyList<Dateieintrag> liste = await _innen.ListeAsync(pfad, abbruch).ConfigureAwait(false);
         // The timestamp is taken after the listing arrives, so a slow listing still stays valid
-        // for the full lifetime.
-        _ordner[pfad] = (DateTime.UtcNow, liste);
+        // for the full lifetime; a listing during which a change cleared the cache is not stored.
+        if (Interlocked.Read(ref _geleert) == geleert) _ordner[pfad] = (DateTime.UtcNow, liste);
         return liste;
     }
 
@@ -120,7 +124,7 @@ public sealed class ZwischengespeichertesDateisystem : IDateisystem
         LeereEltern(eintrag.Pfad);
         // A deleted folder may itself have a cached listing; it is dropped too so a folder
         // recreated under the same name never shows old contents.
-        _ordner.TryRemove(eintrag.Pfad, out _);
+        Leere(eintrag.Pfad);
         return _innen.LoescheAsync(eintrag, abbruch);
     }
 
@@ -131,6 +135,9 @@ public sealed class ZwischengespeichertesDateisystem : IDateisystem
         // which may be the same folder.
         LeereEltern(alt);
         LeereEltern(neu);
+        // Like a deleted folder, a renamed one takes its listing along, so a new folder under the
+        // old name never shows old contents.
+        Leere(alt);
         return _innen.UmbenenneAsync(alt, neu, ersetzen, abbruch);
     }
 
@@ -158,6 +165,6 @@ public sealed class ZwischengespeichertesDateisystem : IDateisystem
         // Local paths follow the platform's separator rules, remote ones the helper's; a root path
         // has no parent and leaves the cache untouched.
         string? eltern = _innen.IstLokal ? Path.GetDirectoryName(pfad) : Pfade.Eltern(pfad);
-        if(eltern is not null) _ordner.TryRemove(eltern, out _);
+        if(eltern is not null) Leere(eltern);
     }
 }
