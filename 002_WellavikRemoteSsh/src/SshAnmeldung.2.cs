@@ -432,7 +432,12 @@ public static class SshAnmeldung
                         break;
                     case GssapiFehler or GssapiFehlertoken:
                         su.Protokoll?.Invoke("GSSAPI: Fehler vom Server.");
-                        return false;
+                        // Danach kommt die Ablehnung des Servers (RFC 4462 §3.8, §3.9); sie gehört noch zu diesem
+                        // Verfahren und nicht zum nächsten.
+                        do r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+                        while (r.Span[0] is GssapiFehler or GssapiFehlertoken);
+                        return Werte(r.Span) ?? throw new ProtokollException(
+                            "Unerwartete Nachricht bei gssapi-with-mic.");
                     default:
                         var e = Werte(r.Span) ?? throw new ProtokollException(
                             "Unerwartete Nachricht bei gssapi-with-mic.");

@@ -21,6 +21,8 @@ public sealed class SshKanal : IAsyncDisposable
     private readonly SemaphoreSlim _sendeSperre = new(1, 1);
     private readonly object _sperre = new();
     private readonly Queue<TaskCompletionSource<bool>> _antworten = new();
+    /// <summary>Hält Einreihen und Senden einer Anfrage zusammen, damit die Antworten in der Reihenfolge der Plätze kommen.</summary>
+    private readonly SemaphoreSlim _anfrageSperre = new(1, 1);
     private readonly TaskCompletionSource _geschlossen = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource<int?> _exitStatus = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -46,7 +48,7 @@ public sealed class SshKanal : IAsyncDisposable
     /// <summary>Die Kanalnummer auf unserer Seite.</summary>
     public uint LokaleId { get; }
     /// <summary>Die Kanalnummer auf der Gegenseite (erst nach der Bestätigung gültig).</summary>
-    public uint EntfernteId { get; private set; }
+    public uint EntfernteId { get; private set; } = uint.MaxValue;
     /// <summary>Die größte Paket-Nutzlast, die die Gegenstelle annimmt.</summary>
     public int MaxPaketGegenstelle { get; private set; }
     /// <summary>Das eigene Anfangsfenster.</summary>
@@ -131,19 +133,39 @@ public sealed class SshKanal : IAsyncDisposable
         inhalt?.Invoke(daten);
 
         TaskCompletionSource<bool>? antwort = null;
-        if (mitAntwort)
+        await _anfrageSperre.WaitAsync(abbruch).ConfigureAwait(false);
+        try
         {
-            antwort = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (mitAntwort)
+            {
+                antwort = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                lock (_sperre)
+                {
+                    // After a CLOSE no answer can arrive, so the request is failed at once instead of
+                    // waiting for ever.
+                    if (_closeEmpfangen)
+                        return false;
+                    _antworten.Enqueue(antwort); // FIFO; die Gegenstelle muss in der Reihenfolge antworten (RFC 4254, Abschnitt 5.4)
+                }
+            }
+            await _verbindung.Transport.SendeAsync(daten.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+        }
+        catch when (antwort is not null)
+        {
+            // Eine nicht gesendete Anfrage gibt ihren Platz frei, sonst nähme er die nächste Antwort.
             lock (_sperre)
             {
-                // After a CLOSE no answer can arrive, so the request is failed at once instead of
-                // waiting for ever.
-                if (_closeEmpfangen)
-                    return false;
-                _antworten.Enqueue(antwort); // FIFO; die Gegenstelle muss in der Reihenfolge antworten (RFC 4254, Abschnitt 5.4)
+                var uebrig = _antworten.Where(a => a != antwort).ToArray();
+                _antworten.Clear();
+                foreach (var a in uebrig)
+                    _antworten.Enqueue(a);
             }
+            throw;
         }
-        await _verbindung.Transport.SendeAsync(daten.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+        finally
+        {
+            _anfrageSperre.Release();
+        }
         // A request without want_reply counts as success as soon as it has been sent.
         return antwort is null || await antwort.Task.WaitAsync(abbruch).ConfigureAwait(false);
     }

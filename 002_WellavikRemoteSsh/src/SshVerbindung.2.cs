@@ -32,6 +32,8 @@ public sealed class SshVerbindung : IAsyncDisposable
     private readonly Dictionary<uint, SshKanal> _kanaele = [];
     private readonly Dictionary<uint, TaskCompletionSource<SshKanal>> _oeffnend = [];
     private readonly Queue<TaskCompletionSource<(bool, byte[])>> _globaleAntworten = new();
+    /// <summary>Hält Einreihen und Senden einer globalen Anfrage zusammen, damit die Antworten in der Reihenfolge der Plätze kommen.</summary>
+    private readonly SemaphoreSlim _globaleSperre = new(1, 1);
     private readonly ConcurrentDictionary<string, Func<KanalWunsch, Func<SshKanal, Task>?>[]> _kanalArten = new(StringComparer.Ordinal);
     private uint _naechsteId;
     private Exception? _fehler;
@@ -130,11 +132,14 @@ public sealed class SshVerbindung : IAsyncDisposable
         {
             await Transport.SendeAsync(schreiber.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
             // If the caller cancels, the entries in _kanaele and _oeffnend stay in place; a later
-            // confirmation then finds a completed waiter and the channel is disposed.
+            // confirmation then finds the waiter cancelled below and the channel is disposed.
             return await warten.Task.WaitAsync(abbruch).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
+            // Kam die Bestätigung schon, gibt es niemanden mehr, der den Kanal schließt.
+            if (!warten.TrySetCanceled(abbruch) && warten.Task.IsCompletedSuccessfully)
+                await kanal.DisposeAsync().ConfigureAwait(false);
             throw;
         }
     }
@@ -177,19 +182,39 @@ public sealed class SshVerbindung : IAsyncDisposable
         inhalt?.Invoke(schreiber);
 
         TaskCompletionSource<(bool, byte[])>? antwort = null;
-        if (mitAntwort)
+        await _globaleSperre.WaitAsync(abbruch).ConfigureAwait(false);
+        try
         {
-            // Replies to global requests carry no number, so they are matched to waiters by the
-            // order of the queue; the entry must therefore be made before sending.
-            antwort = new TaskCompletionSource<(bool, byte[])>(TaskCreationOptions.RunContinuationsAsynchronously);
+            if (mitAntwort)
+            {
+                // Replies to global requests carry no number, so they are matched to waiters by the
+                // order of the queue; the entry must therefore be made before sending.
+                antwort = new TaskCompletionSource<(bool, byte[])>(TaskCreationOptions.RunContinuationsAsynchronously);
+                lock (_sperre)
+                {
+                    WirfWennBeendet();
+                    _globaleAntworten.Enqueue(antwort);
+                }
+            }
+
+            await Transport.SendeAsync(schreiber.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+        }
+        catch when (antwort is not null)
+        {
+            // Eine nicht gesendete Anfrage gibt ihren Platz frei, sonst nähme er die nächste Antwort.
             lock (_sperre)
             {
-                WirfWennBeendet();
-                _globaleAntworten.Enqueue(antwort);
+                var uebrig = _globaleAntworten.Where(a => a != antwort).ToArray();
+                _globaleAntworten.Clear();
+                foreach (var a in uebrig)
+                    _globaleAntworten.Enqueue(a);
             }
+            throw;
         }
-
-        await Transport.SendeAsync(schreiber.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+        finally
+        {
+            _globaleSperre.Release();
+        }
         // Without a requested reply the result always counts as accepted with an empty reply.
         return antwort is null ? (true, Array.Empty<byte>()) : await antwort.Task.WaitAsync(abbruch).ConfigureAwait(false);
     }

@@ -141,6 +141,12 @@ public sealed class X11Weiterleitung
             verbindung.MeldeKanalArtAb("x11", bearbeiter);
             return null;
         }
+        catch
+        {
+            // Abgebrochen oder anders gescheitert: die Weiterleitung gibt es nicht, also auch ihren Bearbeiter nicht.
+            verbindung.MeldeKanalArtAb("x11", bearbeiter);
+            throw;
+        }
     }
 
     /// <summary>
@@ -250,20 +256,29 @@ public sealed class X11Weiterleitung
         }
 
         string? socket = Display.SocketPfad;
-        System.Net.Sockets.Socket buchse;
-        if (socket is not null)
+        System.Net.Sockets.Socket? buchse = null;
+        try
         {
-            buchse = new System.Net.Sockets.Socket(
-                System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
-            await buchse.ConnectAsync(new System.Net.Sockets.UnixDomainSocketEndPoint(socket)).ConfigureAwait(false);
-        }
-        else
-        {
-            buchse = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp)
+            if (socket is not null)
             {
-                NoDelay = true,
-            };
-            await buchse.ConnectAsync(Display.Host!, Display.Port).ConfigureAwait(false);
+                buchse = new System.Net.Sockets.Socket(
+                    System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.IP);
+                await buchse.ConnectAsync(new System.Net.Sockets.UnixDomainSocketEndPoint(socket)).ConfigureAwait(false);
+            }
+            else
+            {
+                buchse = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp)
+                {
+                    NoDelay = true,
+                };
+                await buchse.ConnectAsync(Display.Host!, Display.Port).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            // Ist der X-Server nicht da, bleibt die Buchse nicht offen liegen.
+            buchse?.Dispose();
+            throw;
         }
 
         Stream strom = new System.Net.Sockets.NetworkStream(buchse, ownsSocket: true);

@@ -33,6 +33,10 @@ public sealed class KanalTests : IDisposable
         await using SshKanal kanal = await verbindung.OeffneSitzungAsync(default);
         Assert.True(await kanal.SetzeUmgebungAsync("WELLAVIK_X", "grün", default));
         Assert.False(await kanal.SetzeUmgebungAsync("ANDERE_X", "nein", default));
+        // Gleichzeitige Anfragen bekommen jede ihre eigene Antwort.
+        bool[] antworten = await Task.WhenAll(Enumerable.Range(0, 40).Select(i =>
+            Task.Run(() => kanal.SetzeUmgebungAsync((i % 2 == 0 ? "WELLAVIK_" : "ANDERE_") + i, "x", default))));
+        Assert.Equal(Enumerable.Range(0, 40).Select(i => i % 2 == 0), antworten);
         Assert.True(await kanal.StarteBefehlAsync("printf '%s:%s:' \"$WELLAVIK_X\" \"$ANDERE_X\"; cat; echo fehler >&2; exit 3", default));
         await kanal.SendeAsync("hallo"u8.ToArray(), default);
         await kanal.SendeEofAsync(default);

@@ -46,7 +46,7 @@ public sealed partial class KerberosTests
             {
                 Programm.WarteAufPort(kdcPort, kdc);
                 Programm.LaufMit("kinit", [Sshd.Benutzer], Sshd.Kennwort + "\n", 0);
-                using Sshd gssapi = Sshd.Starte("GSSAPIAuthentication yes", "GSSAPIStrictAcceptorCheck no", "PasswordAuthentication no");
+                using Sshd gssapi = Sshd.Starte("GSSAPIAuthentication yes", "GSSAPIStrictAcceptorCheck no");
                 List<string> protokoll = [];
                 SshClientOptionen optionen = gssapi.Optionen();
                 optionen.Host = "localhost";
@@ -55,6 +55,23 @@ public sealed partial class KerberosTests
                 optionen.Protokoll = protokoll.Add;
                 await (await HinterLizenz.VerbindeAsync(optionen)).DisposeAsync();
                 Assert.Contains("Angemeldet mit gssapi-with-mic.", protokoll);
+
+                // Ein neuer Schlüssel des Dienstes: das gespeicherte Ticket passt nicht mehr, der sshd schickt ein
+                // Fehlertoken und seine Ablehnung, und die Anmeldung geht mit dem Kennwort weiter.
+                File.Delete($"{ordner}/keytab");
+                Programm.Lauf("kadmin.local", "-r", Realm, "-q", $"ktadd -k {ordner}/keytab host/localhost");
+                List<int> versuche = [];
+                optionen.Kennwort = (versuch, _) =>
+                {
+                    versuche.Add(versuch);
+                    return ValueTask.FromResult<string?>(Sshd.Kennwort);
+                };
+                protokoll.Clear();
+                await (await HinterLizenz.VerbindeAsync(optionen)).DisposeAsync();
+                Assert.Equal(["GSSAPI: Fehler vom Server.", "Angemeldet mit password."],
+                    protokoll.Where(z => z.Contains("Fehler") || z.StartsWith("Angemeldet")));
+                // Die Ablehnung gehörte zu GSSAPI: das erste Kennwort gilt schon.
+                Assert.Equal([1], versuche);
             }
             finally
             {

@@ -85,6 +85,37 @@ public sealed class WeiterleitungTests : IDisposable
         Assert.Equal((1, 2), (erste.Verbindungen, zweite.Verbindungen));
     }
 
+    [Fact]
+    public async Task Abgebrochenes_Oeffnen_gibt_seinen_Kanal_frei()
+    {
+        // Die Warteschlange des Lauschers ist voll: der Verbindungsaufbau des sshd und mit ihm die Bestätigung hängen.
+        using Socket lauscher = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        lauscher.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        lauscher.Listen(0);
+        int port = ((IPEndPoint)lauscher.LocalEndPoint!).Port;
+        using TcpClient fuellung = new();
+        await fuellung.ConnectAsync(IPAddress.Loopback, port);
+        SshClientOptionen optionen = _sshd.Optionen();
+        optionen.Verbindung.MaxKanaele = 1;
+        await using SshVerbindung verbindung = await HinterLizenz.VerbindeAsync(optionen);
+        using CancellationTokenSource frist = new(TimeSpan.FromMilliseconds(500));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => verbindung.OeffneTcpAsync("127.0.0.1", port, "127.0.0.1", 0, frist.Token));
+        _ = Task.Run(async () => { while (true) (await lauscher.AcceptAsync()).Dispose(); });
+        // Die späte Bestätigung schließt den Kanal wieder, und sein Platz wird frei.
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                await using SshKanal kanal = await verbindung.OeffneSitzungAsync(default);
+                break;
+            }
+            catch (InvalidOperationException) when (i < 100)
+            {
+                await Task.Delay(100);
+            }
+        }
+    }
+
     [Theory]
     [InlineData("--socks4", "127.0.0.1")]
     [InlineData("--socks4a", "localhost")]
