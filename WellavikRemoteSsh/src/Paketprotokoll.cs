@@ -115,7 +115,7 @@ public sealed class Paketprotokoll : IMitschnitt, IDisposable
         // as session data, everything else as a password.
         _innen.Schreibe(richtung, "ssh-nutzlast-teil", daten[..geheim]);
         _innen.SchreibeGeheimnis(richtung,
-            nummer is 94 or 95 ? "sitzungsdaten" : "kennwort", daten[geheim..]);
+            nummer is SshVerbindung.ChannelData or SshVerbindung.ChannelExtendedData ? "sitzungsdaten" : "kennwort", daten[geheim..]);
     }
 
     public void SchreibeGeheimnis(Richtung richtung, string art, ReadOnlySpan<byte> geheimnis)
@@ -138,13 +138,13 @@ public sealed class Paketprotokoll : IMitschnitt, IDisposable
             SshLeser leser = new(daten[1..]);
             switch (nummer)
             {
-                case 50:
+                case SshAnmeldung.Request:
                     leser.Text();
                     leser.Text();
                     // The +1 also moves past the boolean after "password", so the head includes
                     // that flag and the secret starts at the password string.
                     return leser.Text().SequenceEqual("password"u8) ? daten.Length - leser.Rest + 1 : -1;
-                case 61:
+                case SshAnmeldung.InfoResponse:
                     return 1;
                 default:
                     return -1;
@@ -164,8 +164,8 @@ public sealed class Paketprotokoll : IMitschnitt, IDisposable
     /// </summary>
     private static int Datenkopf(byte nummer, ReadOnlySpan<byte> daten) => nummer switch
     {
-        94 => Math.Min(daten.Length, 5),
-        95 => Math.Min(daten.Length, 9),
+        SshVerbindung.ChannelData => Math.Min(daten.Length, 5),
+        SshVerbindung.ChannelExtendedData => Math.Min(daten.Length, 9),
         _ => -1,
     };
 
