@@ -44,7 +44,7 @@ public sealed class SshTransport : IAsyncDisposable, IDisposable, ISshAnmeldeTra
         _optionen = optionen;
         _mitschnitt = optionen.Mitschnitt ?? KeinMitschnitt.Instanz;
         _mitschnittGehoertMir = optionen.MitschnittGehoertMir;
-        _paket = new Paketschicht(stream, optionen.Mitschnitt, 262144);
+        _paket = new Paketschicht(stream, optionen.Mitschnitt, Paketschicht.VorgabeMaxPaket);
     }
 
     /// <summary>Die Kennung des Servers aus dem Versionsaustausch.</summary>
@@ -391,8 +391,8 @@ public sealed class SshTransport : IAsyncDisposable, IDisposable, ISshAnmeldeTra
             // These pseudo-algorithms go only into the first KEXINIT, so Aushandlung.Waehle sees
             // them only when _ersterKex is true, and _strictKex is fixed once from that first
             // result.
-            kex.Add("ext-info-c");                   // RFC 8308: der Server darf EXT_INFO senden.
-            kex.Add("kex-strict-c-v00@openssh.com"); // OpenSSH: Strict KEX, nur im ersten Tausch
+            kex.Add(Aushandlung.ExtInfoClient);   // RFC 8308: der Server darf EXT_INFO senden.
+            kex.Add(Aushandlung.StrictKexClient); // OpenSSH: Strict KEX, nur im ersten Tausch
         }
         IReadOnlyList<string> komp = _optionen.Kompression ? ["zlib@openssh.com", "none"] : ["none"];
         return new KexInit
@@ -609,7 +609,7 @@ public sealed class SshTransport : IAsyncDisposable, IDisposable, ISshAnmeldeTra
             {
                 var namen = System.Text.Encoding.ASCII.GetString(wert)
                     .Split(',', StringSplitOptions.RemoveEmptyEntries);
-                if (namen.Length > 1024)
+                if (namen.Length > SshLeser.MaxNamen)
                     throw new ProtokollException("server-sig-algs mit zu vielen Namen.");
                 ServerSignaturalgorithmen = namen;
             }
