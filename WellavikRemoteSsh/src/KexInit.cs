@@ -9,7 +9,7 @@ namespace Wellavik.Remote.Ssh;
 /// </summary>
 public sealed class KexInit
 {
-	public const byte Nummer = 20;
+	public const byte Nummer = SshNachricht.KexInit;
 
 	public byte[] Cookie { get; init; } = RandomNumberGenerator.GetBytes(16);
 	public IReadOnlyList<string> Kex { get; set; } = Array.Empty<string>();
