@@ -55,7 +55,7 @@ public sealed class KexInit
 		SshLeser r = new(nutzlast);
 		if (r.Byte() != Nummer)
 			throw new ProtokollException("Erwartet war SSH_MSG_KEXINIT.");
-		KexInit to = new()
+		KexInit ergebnis = new()
 		{
 			Cookie = r.Roh(16).ToArray(),
 			Kex = r.NamenListe(),
@@ -76,7 +76,7 @@ public sealed class KexInit
 			throw new ProtokollException("SSH_MSG_KEXINIT hat überzählige Bytes.");
 		// The received bytes are kept unchanged, not re-encoded, so the exchange hash matches what
 		// the peer sent.
-		to.Roh = nutzlast.ToArray();
-		return to;
+		ergebnis.Roh = nutzlast.ToArray();
+		return ergebnis;
 	}
 }
