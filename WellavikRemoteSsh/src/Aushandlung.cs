@@ -51,16 +51,16 @@ public static class Aushandlung
         var kex = kexClient.Count > 0 && kexServer.Count > 0 && kexClient[0] == kexServer[0]
             ? kexClient[0]
             : Erster(kexClient, kexServer, "Schlüsseltausch");
-        var chiffre1 = Erster(client.ChiffreClientServer, server.ChiffreClientServer, "Chiffre Client→Server");
-        var chiffre2 = Erster(client.ChiffreServerClient, server.ChiffreServerClient, "Chiffre Server→Client");
+        var chiffreClientServer = Erster(client.ChiffreClientServer, server.ChiffreClientServer, "Chiffre Client→Server");
+        var chiffreServerClient = Erster(client.ChiffreServerClient, server.ChiffreServerClient, "Chiffre Server→Client");
 
         return new Aushandlungsergebnis(
             Kex: kex,
             HostSchluessel: Erster(client.HostSchluessel, server.HostSchluessel, "Hostschlüssel"),
-            ChiffreClientServer: chiffre1,
-            ChiffreServerClient: chiffre2,
-            MacClientServer: IstAead(chiffre1) ? "" : Erster(client.MacClientServer, server.MacClientServer, "MAC Client→Server"),
-            MacServerClient: IstAead(chiffre2) ? "" : Erster(client.MacServerClient, server.MacServerClient, "MAC Server→Client"),
+            ChiffreClientServer: chiffreClientServer,
+            ChiffreServerClient: chiffreServerClient,
+            MacClientServer: IstAead(chiffreClientServer) ? "" : Erster(client.MacClientServer, server.MacClientServer, "MAC Client→Server"),
+            MacServerClient: IstAead(chiffreServerClient) ? "" : Erster(client.MacServerClient, server.MacServerClient, "MAC Server→Client"),
             KompressionClientServer: Erster(client.KompressionClientServer, server.KompressionClientServer, "Kompression Client→Server"),
             KompressionServerClient: Erster(client.KompressionServerClient, server.KompressionServerClient, "Kompression Server→Client"),
             StrictKex: ersterAustausch && client.Kex.Contains(StrictKexClient) && server.Kex.Contains(StrictKexServer),
