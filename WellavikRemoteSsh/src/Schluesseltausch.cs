@@ -285,10 +285,10 @@ public static class Schluesseltausch
         byte[] k;
         try
         {
-            using ECDiffieHellman des = ECDiffieHellman.Create(serverParam);
+            using ECDiffieHellman seiner = ECDiffieHellman.Create(serverParam);
             // Only CryptographicException from importing the point or from the agreement becomes a
             // ProtokollException.
-            k = meiner.DeriveRawSecretAgreement(des.PublicKey);
+            k = meiner.DeriveRawSecretAgreement(seiner.PublicKey);
         }
         catch (CryptographicException ausnahme)
         {
