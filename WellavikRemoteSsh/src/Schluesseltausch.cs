@@ -478,7 +478,7 @@ public static class Schluesseltausch
     internal static byte[] Austauschhash(HashAlgorithmName hash, KexEingaben eingaben,
         ReadOnlySpan<byte> hostBlob, Action<SshSchreiber> mitte, ReadOnlySpan<byte> kMpint)
     {
-        SshSchreiber w = new(GexBevorzugt);
+        SshSchreiber w = new(4096);
         w.Text(eingaben.VersionClient);
         w.Text(eingaben.VersionServer);
         w.Text(eingaben.KexInitClient);
