@@ -103,7 +103,7 @@ public sealed class Paketprotokoll : IMitschnitt, IDisposable
         byte nummer = daten[0];
         // Password and keyboard-interactive secrets are only searched for in outgoing payloads;
         // channel data is split in both directions.
-        int geheim = richtung == Richtung.Ausgabe ? Geheimer(nummer, daten) : -1;
+        int geheim = richtung == Richtung.Ausgabe ? GeheimnisAnfang(nummer, daten) : -1;
         if (geheim < 0 && OhneSitzungsdaten) geheim = Datenkopf(nummer, daten);
         if (geheim < 0)
         {
@@ -129,7 +129,7 @@ public sealed class Paketprotokoll : IMitschnitt, IDisposable
     /// <c>USERAUTH_INFO_RESPONSE</c> gleich hinter dem Typbyte; -1, wenn nichts geheim ist.
     /// Lässt sich die Nutzlast nicht lesen, gilt alles hinter dem Typbyte als geheim.
     /// </summary>
-    private static int Geheimer(byte nummer, ReadOnlySpan<byte> daten)
+    private static int GeheimnisAnfang(byte nummer, ReadOnlySpan<byte> daten)
     {
         try
         {
