@@ -92,19 +92,19 @@ public sealed class SshSchreiber
         int uebersprungen = 0;
         while (uebersprungen < betrag.Length && betrag[uebersprungen] == 0)
             uebersprungen++;
-        var zaehler = betrag[uebersprungen..];
-        if (zaehler.IsEmpty)
+        var ohneNullen = betrag[uebersprungen..];
+        if (ohneNullen.IsEmpty)
         {
             Zahl32(0);       // die Null steht ohne Inhalt (RFC 4251, Abschnitt 5)
             return;
         }
         // Example: the amount 00 00 FF becomes length 2 with content 00 FF; the amount 7F stays a
         // single byte.
-        int vorne = zaehler[0] >= 0x80 ? 1 : 0;
-        Zahl32((uint)(zaehler.Length + vorne));
+        int vorne = ohneNullen[0] >= 0x80 ? 1 : 0;
+        Zahl32((uint)(ohneNullen.Length + vorne));
         if (vorne == 1)
             Byte(0x00);
-        Roh(zaehler);
+        Roh(ohneNullen);
     }
 
     private Span<byte> Platz(int anzahl)
