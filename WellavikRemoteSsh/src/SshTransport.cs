@@ -582,9 +582,9 @@ public sealed class SshTransport : IAsyncDisposable, IDisposable, ISshAnmeldeTra
     {
         if (laenge == 0)
             return [];
-        var boden = new byte[laenge];
-        Schluesselableitung.Ableite(kex.Hash, kex.KMpint, kex.H, buchstabe, _sitzungsId!, boden);
-        return boden;
+        var ergebnis = new byte[laenge];
+        Schluesselableitung.Ableite(kex.Hash, kex.KMpint, kex.H, buchstabe, _sitzungsId!, ergebnis);
+        return ergebnis;
     }
 
     // --- Einzelne Nachrichten ---
