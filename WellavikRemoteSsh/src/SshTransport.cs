@@ -548,19 +548,19 @@ public sealed class SshTransport : IAsyncDisposable, IDisposable, ISshAnmeldeTra
     /// <summary>Leitet die sechs Schlüsselgrößen ab und baut daraus die beiden Paketchiffren (RFC 4253, Kapitel 7.2).</summary>
     private (IPaketChiffre senden, IPaketChiffre empfangen) LeiteChiffrenAb(Aushandlungsergebnis ergebnis, KexErgebnis kex)
     {
-        var l1 = PaketChiffren.Laengen(ergebnis.ChiffreClientServer, ergebnis.MacClientServer);
-        var l2 = PaketChiffren.Laengen(ergebnis.ChiffreServerClient, ergebnis.MacServerClient);
+        var sendeLaengen = PaketChiffren.Laengen(ergebnis.ChiffreClientServer, ergebnis.MacClientServer);
+        var empfangsLaengen = PaketChiffren.Laengen(ergebnis.ChiffreServerClient, ergebnis.MacServerClient);
         var geheimnisse = new byte[6][];
         try
         {
             // Letters A to F follow RFC 4253: A, C, E for client to server, B, D, F for server to
             // client; a length of 0 gives an empty field.
-            geheimnisse[0] = Leite(kex, (byte)'A', l1.Iv);
-            geheimnisse[1] = Leite(kex, (byte)'B', l2.Iv);
-            geheimnisse[2] = Leite(kex, (byte)'C', l1.Schluessel);
-            geheimnisse[3] = Leite(kex, (byte)'D', l2.Schluessel);
-            geheimnisse[4] = Leite(kex, (byte)'E', l1.Mac);
-            geheimnisse[5] = Leite(kex, (byte)'F', l2.Mac);
+            geheimnisse[0] = Leite(kex, (byte)'A', sendeLaengen.Iv);
+            geheimnisse[1] = Leite(kex, (byte)'B', empfangsLaengen.Iv);
+            geheimnisse[2] = Leite(kex, (byte)'C', sendeLaengen.Schluessel);
+            geheimnisse[3] = Leite(kex, (byte)'D', empfangsLaengen.Schluessel);
+            geheimnisse[4] = Leite(kex, (byte)'E', sendeLaengen.Mac);
+            geheimnisse[5] = Leite(kex, (byte)'F', empfangsLaengen.Mac);
             var sende = PaketChiffren.Erzeuge(ergebnis.ChiffreClientServer, ergebnis.MacClientServer, geheimnisse[2], geheimnisse[0], geheimnisse[4]);
             var empfang = PaketChiffren.Erzeuge(ergebnis.ChiffreServerClient, ergebnis.MacServerClient, geheimnisse[3], geheimnisse[1], geheimnisse[5]);
             return (sende, empfang);
