@@ -158,9 +158,9 @@ public static class Versionsaustausch
         var rest = zeile[(ende + 1)..];
         // Only the first space separates. Any later spaces remain part of the comment, and an
         // empty comment after a trailing space becomes "" rather than null.
-        var leerAbMarke = rest.IndexOf(' ', StringComparison.Ordinal);
-        var software = leerAbMarke < 0 ? rest : rest[..leerAbMarke];
-        var kommentar = leerAbMarke < 0 ? null : rest[(leerAbMarke + 1)..];
+        var leerzeichen = rest.IndexOf(' ', StringComparison.Ordinal);
+        var software = leerzeichen < 0 ? rest : rest[..leerzeichen];
+        var kommentar = leerzeichen < 0 ? null : rest[(leerzeichen + 1)..];
 
         if (software.Length == 0)
         {
