@@ -33,7 +33,7 @@ public sealed class TransportTests
         Task<KexErgebnis> client = Schluesseltausch.FuehreAusAsync("mlkem768x25519-sha256", server, eingaben, CancellationToken.None);
 
         SshLeser init = new(await server.VomClient.Reader.ReadAsync());
-        Assert.Equal(30, init.Byte());
+        Assert.Equal(Schluesseltausch.KexdhInit, init.Byte());
         byte[] cInit = init.Text().ToArray();
         var ek = MLKemPublicKeyParameters.FromEncoding(MLKemParameters.ml_kem_768, cInit[..1184]);
         MLKemEncapsulator kapsler = new(MLKemParameters.ml_kem_768);
@@ -47,7 +47,7 @@ public sealed class TransportTests
         X25519.ScalarMult(privat, 0, cInit, 1184, geheimnisse, 32);
 
         SshSchreiber antwort = new(2048);
-        antwort.Byte(31);
+        antwort.Byte(Schluesseltausch.KexdhReply);
         antwort.Text([1, 2, 3]);
         antwort.Text([.. kapsel, .. punkt]);
         antwort.Text([4, 5]);
