@@ -9,7 +9,7 @@ namespace Wellavik.Remote.Ssh;
 public static class SshAnmeldung
 {
     public const byte Request = 50, Failure = 51, Success = 52, Banner = 53;
-    public const byte Antwort60 = 60, InfoResponse = 61, GssapiToken = 61, GssapiFehler = 64, GssapiFehlertoken = 65, GssapiMic = 66;
+    public const byte InfoRequest = 60, InfoResponse = 61, GssapiToken = 61, GssapiFehler = 64, GssapiFehlertoken = 65, GssapiMic = 66;
 
     /// <summary>Der Kerberos-OID im ASN.1-Kodierungskopf (RFC 4462 §3.3).</summary>
     public static ReadOnlySpan<byte> KerberosOid => [0x06, 0x09, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x12, 0x01, 0x02, 0x02];
@@ -494,7 +494,7 @@ public static class SshAnmeldung
             for (int runde = 0; runde < MaxTastaturRunden; runde++)
             {
                 var r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
-                if (r.Span[0] != Antwort60)
+                if (r.Span[0] != InfoRequest)
                 {
                     var e = Werte(r.Span) ?? throw new ProtokollException(
                         "Unerwartete Antwort bei keyboard-interactive.");
