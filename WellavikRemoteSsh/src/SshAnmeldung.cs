@@ -35,7 +35,7 @@ public static class SshAnmeldung
 
         // SSH_MSG_SERVICE_REQUEST
         var sw = new SshSchreiber(MaxTastaturRunden);
-        sw.Byte(5);
+        sw.Byte(SshNachricht.ServiceRequest);
         sw.Text("ssh-userauth");
         await transport.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
 
@@ -43,7 +43,7 @@ public static class SshAnmeldung
         var ls = new SshLeser(r.Span);
         // Anything other than message 6 naming ssh-userauth means the server refused the service;
         // sign-in cannot proceed.
-        if (ls.Byte() != 6 || ls.TextAscii() != "ssh-userauth")
+        if (ls.Byte() != SshNachricht.ServiceAccept || ls.TextAscii() != "ssh-userauth")
             throw new ProtokollException("Der Server hat den Dienst ssh-userauth nicht angenommen.");
 
         var lauf = new Lauf(transport, optionen);
@@ -214,8 +214,8 @@ public static class SshAnmeldung
             var art = ls.Byte();
             // A failure reply replaces the offered list and the partial-success flag; success
             // leaves both as they were.
-            if (art == 51) { _angeboten = ls.NamenListe(); _teilerfolg = ls.Bool(); return false; }
-            if (art == 52) return true;
+            if (art == Failure) { _angeboten = ls.NamenListe(); _teilerfolg = ls.Bool(); return false; }
+            if (art == Success) return true;
             return null;
         }
 
