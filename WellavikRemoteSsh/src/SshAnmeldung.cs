@@ -34,7 +34,7 @@ public static class SshAnmeldung
         ArgumentNullException.ThrowIfNull(optionen);
 
         // SSH_MSG_SERVICE_REQUEST
-        var sw = new SshSchreiber(MaxTastaturRunden);
+        var sw = new SshSchreiber(32);
         sw.Byte(SshNachricht.ServiceRequest);
         sw.Text("ssh-userauth");
         await transport.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
@@ -137,7 +137,7 @@ public static class SshAnmeldung
         public async Task<string> AusfuehrenAsync(CancellationToken abbruch)
         {
             // 1) Eine none-Anfrage zeigt den Server, was er bietet.
-            var sw = new SshSchreiber(MaxFragen);
+            var sw = new SshSchreiber(64);
             SchreibeKopf(sw, su.Benutzer, "none");
             await st.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
             // The none request needs no credentials; its failure reply fills the offered list that
@@ -375,7 +375,7 @@ public static class SshAnmeldung
             if (!su.Gssapi || su.GssapiZiel is null) return false;
 
             // userauth-request mit dem Kerberos-OID (RFC 4462 §3.2)
-            var sw = new SshSchreiber(MaxFragen);
+            var sw = new SshSchreiber(64);
             SchreibeKopf(sw, su.Benutzer, "gssapi-with-mic");
             // Exactly one mechanism is offered, so the server's reply must name this same OID.
             sw.Zahl32(1);
@@ -484,7 +484,7 @@ public static class SshAnmeldung
         {
             // Die erste Anfrage bleibt leer; der Server schickt die erste Aufforderung.
             var gefragt = false;
-            var sw = new SshSchreiber(MaxFragen);
+            var sw = new SshSchreiber(64);
             SchreibeKopf(sw, su.Benutzer, "keyboard-interactive");
             // Language and submethods are sent empty.
             sw.Text("");   // Sprache: immer leer
