@@ -46,8 +46,7 @@ public static class SshAnmeldung
         if (ls.Byte() != SshNachricht.ServiceAccept || ls.TextAscii() != "ssh-userauth")
             throw new ProtokollException("Der Server hat den Dienst ssh-userauth nicht angenommen.");
 
-        var lauf = new Lauf(transport, optionen);
-        return await lauf.AusfuehrenAsync(abbruch).ConfigureAwait(false);
+        return await new Lauf(transport, optionen).AusfuehrenAsync(abbruch).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -202,9 +201,8 @@ public static class SshAnmeldung
         private async Task<bool> ErgebnisAsync(CancellationToken abbruch)
         {
             var r = await SshAnmeldung.EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
-            var e = Werte(r.Span) ?? throw new ProtokollException(
+            return Werte(r.Span) ?? throw new ProtokollException(
                 $"Unerwartete Nachricht {r.Span[0]} während der Anmeldung.");
-            return e;
         }
 
         /// <summary>Nachrichten 51 und 52 auswerten; sonst <see langword="null"/>.</summary>
@@ -385,9 +383,8 @@ public static class SshAnmeldung
             if (r.Span[0] != 60)   // SSH_MSG_USERAUTH_GSSAPI_RESPONSE
             {
                 su.Protokoll?.Invoke("GSSAPI: Server lehnt Kerberos ab.");
-                var e = Werte(r.Span) ?? throw new ProtokollException(
+                return Werte(r.Span) ?? throw new ProtokollException(
                     "Unerwartete Antwort bei gssapi-with-mic.");
-                return e;
             }
             // The reply's OID is compared byte for byte with the one sent; any other choice aborts
             // the sign-in.
@@ -439,9 +436,8 @@ public static class SshAnmeldung
                         return Werte(r.Span) ?? throw new ProtokollException(
                             "Unerwartete Nachricht bei gssapi-with-mic.");
                     default:
-                        var e = Werte(r.Span) ?? throw new ProtokollException(
+                        return Werte(r.Span) ?? throw new ProtokollException(
                             "Unerwartete Nachricht bei gssapi-with-mic.");
-                        return e;
                 }
             }
             // Mutual authentication was required, so a context that finished unauthenticated fails
