@@ -135,7 +135,7 @@ public static class SshAnmeldung
 
         public async Task<string> AusfuehrenAsync(CancellationToken abbruch)
         {
-            // 1) Eine none-Anfrage zeigt den Server, was er bietet.
+            // Eine none-Anfrage zeigt den Server, was er bietet.
             var sw = new SshSchreiber(64);
             SchreibeKopf(sw, su.Benutzer, "none");
             await st.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
@@ -143,7 +143,7 @@ public static class SshAnmeldung
             // the loop below depends on.
             if (await ErgebnisAsync(abbruch).ConfigureAwait(false)) return Erfolg("none");
 
-            // 2) Verfahren nach der Reihenfolge des Clients, dann was der Server nachreicht.
+            // Verfahren nach der Reihenfolge des Clients, dann was der Server nachreicht.
             var versucht = new HashSet<string>(StringComparer.Ordinal);
             // At most 16 passes, each started only by a partial success; without one the loop ends
             // after the first pass.
