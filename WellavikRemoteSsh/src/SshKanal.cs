@@ -86,7 +86,7 @@ public sealed class SshKanal : IAsyncDisposable
                 // out as 32,768, 32,768, 32,768 and 1,696.
                 int erlaubt = await WarteAufFensterAsync(
                     Math.Min(daten.Length, Math.Min(MaxPaketGegenstelle, _sendePuffer.Length - 9)), abbruch).ConfigureAwait(false);
-                _sendePuffer[0] = 94; // MSG_CHANNEL_DATA (RFC 4254, Abschnitt 5.2)
+                _sendePuffer[0] = SshVerbindung.ChannelData; // MSG_CHANNEL_DATA (RFC 4254, Abschnitt 5.2)
                 BinaryPrimitives.WriteUInt32BigEndian(_sendePuffer.AsSpan(1), EntfernteId);
                 BinaryPrimitives.WriteUInt32BigEndian(_sendePuffer.AsSpan(5), (uint)erlaubt);
                 // The send lock keeps the shared buffer to one writer, so a packet is never mixed
@@ -112,7 +112,7 @@ public sealed class SshKanal : IAsyncDisposable
             if (_eofGesendet || _closeGesendet)
                 return;
             _eofGesendet = true;
-            await _verbindung.SendeKanalNachrichtAsync(96, EntfernteId, null, abbruch).ConfigureAwait(false); // MSG_CHANNEL_EOF (RFC 4254, Abschnitt 5.3)
+            await _verbindung.SendeKanalNachrichtAsync(SshVerbindung.ChannelEof, EntfernteId, null, abbruch).ConfigureAwait(false); // MSG_CHANNEL_EOF (RFC 4254, Abschnitt 5.3)
         }
         finally
         {
@@ -126,7 +126,7 @@ public sealed class SshKanal : IAsyncDisposable
         Action<SshSchreiber>? inhalt, CancellationToken abbruch)
     {
         var daten = new SshSchreiber(128);
-        daten.Byte(98); // MSG_CHANNEL_REQUEST (RFC 4254, Abschnitt 5.4)
+        daten.Byte(SshVerbindung.ChannelRequest); // MSG_CHANNEL_REQUEST (RFC 4254, Abschnitt 5.4)
         daten.Zahl32(EntfernteId);
         daten.Text(name);
         daten.Bool(mitAntwort);
@@ -261,7 +261,7 @@ public sealed class SshKanal : IAsyncDisposable
         }
         // A dead transport cannot carry the CLOSE, but the local state is still brought to an end.
         if (senden && !_verbindung.Transport.IstGetrennt)
-            await _verbindung.SendeKanalNachrichtAsync(97, EntfernteId, null, abbruch).ConfigureAwait(false); // MSG_CHANNEL_CLOSE (RFC 4254, Abschnitt 5.3)
+            await _verbindung.SendeKanalNachrichtAsync(SshVerbindung.ChannelClose, EntfernteId, null, abbruch).ConfigureAwait(false); // MSG_CHANNEL_CLOSE (RFC 4254, Abschnitt 5.3)
         PruefeGeschlossen();
     }
 
@@ -458,7 +458,7 @@ public sealed class SshKanal : IAsyncDisposable
             _verbrauchtSeitAnpassung = 0;
         }
         var daten = new SshSchreiber(16);
-        daten.Byte(93); // MSG_CHANNEL_WINDOW_ADJUST (RFC 4254, Abschnitt 5.2)
+        daten.Byte(SshVerbindung.ChannelWindowAdjust); // MSG_CHANNEL_WINDOW_ADJUST (RFC 4254, Abschnitt 5.2)
         daten.Zahl32(EntfernteId);
         daten.Zahl32((uint)zuMelden);
         // This runs in the reader's callback, so the send is not awaited and any failure is left
