@@ -391,11 +391,11 @@ public sealed class SshVerbindung : IAsyncDisposable
             case GlobalRequest:
                 {
                     string name = leser.TextAscii();
-                    bool wahr = leser.Bool();
+                    bool mitAntwort = leser.Bool();
                     // Without a registered handler every global request from the other side is
                     // refused; the rest of the message after name and flag is handed on unread.
                     bool angenommen = _optionen.GlobaleAnfrage?.Invoke(name, nachricht[^leser.Rest..]) ?? false;
-                    if (wahr)
+                    if (mitAntwort)
                     {
                         await Transport.SendeAsync(new[] { angenommen ? RequestSuccess : RequestFailure }, _ende.Token).ConfigureAwait(false);
                     }
