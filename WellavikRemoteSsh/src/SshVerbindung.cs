@@ -341,7 +341,7 @@ public sealed class SshVerbindung : IAsyncDisposable
             BeendeAlles(_fehler);
             // Only protocol errors and disconnects with a reason other than 11 (by application)
             // end the loop with an error, and only if no local shutdown was requested.
-            if ((ausnahme is ProtokollException || ausnahme is SshGetrenntException { Grund: not 11u }) && !_ende.IsCancellationRequested)
+            if ((ausnahme is ProtokollException || ausnahme is SshGetrenntException { Grund: not (uint)TrennGrund.VomBenutzer }) && !_ende.IsCancellationRequested)
             {
                 throw;
             }
