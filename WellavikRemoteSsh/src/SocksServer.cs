@@ -84,9 +84,9 @@ public static class SocksServer
                 await GenauAsync(stream, await ByteAsync(stream, abbruch).ConfigureAwait(false), abbruch).ConfigureAwait(false)),
             _ => throw new ProtokollException("SOCKS 5: unbekannte Adressart."),
         };
-        byte[] ziele = await GenauAsync(stream, 2, abbruch).ConfigureAwait(false);
+        byte[] portBytes = await GenauAsync(stream, 2, abbruch).ConfigureAwait(false);
         // The port follows the address and is big-endian here too.
-        return (host, (ziele[0] << 8) | ziele[1], 5);
+        return (host, (portBytes[0] << 8) | portBytes[1], 5);
     }
 
     /// <summary>Antwortet dem Programm, ob die Verbindung zustande kam.</summary>
