@@ -179,7 +179,7 @@ public sealed class X11Weiterleitung
                 ushort art = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(daten.AsSpan(stelle));
                 stelle += 2;
                 byte[] adresse = Feld(daten, ref stelle);
-                string schirm = System.Text.Encoding.ASCII.GetString(Feld(daten, ref stelle));
+                string anzeigenummer = System.Text.Encoding.ASCII.GetString(Feld(daten, ref stelle));
                 string protokoll = System.Text.Encoding.ASCII.GetString(Feld(daten, ref stelle));
                 byte[] cookie = Feld(daten, ref stelle);
                 if (protokoll != Protokoll)
@@ -187,7 +187,7 @@ public sealed class X11Weiterleitung
                     continue;
                 }
                 // An empty display number in an entry matches any display.
-                if (schirm == nummer || schirm == "")
+                if (anzeigenummer == nummer || anzeigenummer == "")
                 {
                     // An entry with family 65535 or a family 256 entry naming this machine is
                     // taken at once. Any other match is kept only as a fallback, and the first
