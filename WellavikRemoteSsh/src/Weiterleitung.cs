@@ -198,8 +198,7 @@ public sealed class Weiterleitung : IAsyncDisposable
                 ? regel.Port
                 : (int)new SshLeser(antwort).Zahl32();
 
-            Weiterleitung? eigene = null;
-            eigene = new Weiterleitung(verbindung, regel, null, port, _ => Task.CompletedTask);
+            var eigene = new Weiterleitung(verbindung, regel, null, port, _ => Task.CompletedTask);
             // Incoming channels are matched to this forwarding by port in Eingehend. The announced
             // port is used there, not the rule's 0; other remote forwardings of the connection
             // keep their own handlers beside this one.
@@ -218,14 +217,12 @@ public sealed class Weiterleitung : IAsyncDisposable
         // system actually assigned.
         var gewaehlt = ((IPEndPoint)lauscher.LocalEndpoint).Port;
 
-        Weiterleitung? lokal = null;
-        lokal = new Weiterleitung(
+        return new Weiterleitung(
             verbindung,
             regel,
             lauscher,
             gewaehlt,
             w => w.LauscheAsync());
-        return lokal;
     }
 
     /// <summary>
