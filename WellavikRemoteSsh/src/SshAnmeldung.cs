@@ -121,24 +121,24 @@ public static class SshAnmeldung
     /// <summary>Ein Anmeldegang: Verfahren nach der Reihenfolge des Clients und den Setzungen des Servers.</summary>
     private sealed class Lauf
     {
-        private readonly ISshAnmeldeTransport st;
-        private readonly AnmeldeOptionen su;
+        private readonly ISshAnmeldeTransport _transport;
+        private readonly AnmeldeOptionen _optionen;
         /// <summary>Was der Server zuletzt angeboten hat (RFC 4252 §5.1).</summary>
         private IReadOnlyList<string> _angeboten = [];
         private bool _teilerfolg;
 
         public Lauf(ISshAnmeldeTransport transport, AnmeldeOptionen optionen)
         {
-            st = transport;
-            su = optionen;
+            _transport = transport;
+            _optionen = optionen;
         }
 
         public async Task<string> AusfuehrenAsync(CancellationToken abbruch)
         {
             // Eine none-Anfrage zeigt den Server, was er bietet.
             var sw = new SshSchreiber(64);
-            SchreibeKopf(sw, su.Benutzer, "none");
-            await st.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+            SchreibeKopf(sw, _optionen.Benutzer, "none");
+            await _transport.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
             // The none request needs no credentials; its failure reply fills the offered list that
             // the loop below depends on.
             if (await ErgebnisAsync(abbruch).ConfigureAwait(false)) return Erfolg("none");
@@ -150,7 +150,7 @@ public static class SshAnmeldung
             for (int runde = 0; runde < 16; runde++)
             {
                 var weiter = false;
-                foreach (var verfahren in su.Verfahren)
+                foreach (var verfahren in _optionen.Verfahren)
                 {
                     // A method runs only if the server's latest list names it, and at most once
                     // per sign-in; a duplicate in the client's list is skipped by the set.
@@ -173,7 +173,7 @@ public static class SshAnmeldung
                     // retried.
                     if (_teilerfolg)
                     {
-                        su.Protokoll?.Invoke($"Teilerfolg mit {verfahren}; weiter mit " +
+                        _optionen.Protokoll?.Invoke($"Teilerfolg mit {verfahren}; weiter mit " +
                                              string.Join(',', _angeboten));
                         weiter = true;
                         break;
@@ -186,21 +186,21 @@ public static class SshAnmeldung
             }
             // Reached when no offered method is left or all failed; the exception carries the
             // server's last offer for the caller.
-            throw new AnmeldungException($"Anmeldung als „{su.Benutzer}“ gescheitert; " +
+            throw new AnmeldungException($"Anmeldung als „{_optionen.Benutzer}“ gescheitert; " +
                 $"der Server bietet noch: {string.Join(", ", _angeboten)}.", _angeboten);
         }
 
         private string Erfolg(string verfahren)
         {
-            st.AnmeldungErfolgreich();
-            su.Protokoll?.Invoke("Angemeldet mit " + verfahren + ".");
+            _transport.AnmeldungErfolgreich();
+            _optionen.Protokoll?.Invoke("Angemeldet mit " + verfahren + ".");
             return verfahren;
         }
 
         /// <summary>Wertet die Antwort auf eine Anfrage aus; merkt sich Teilerfolg und Angebot.</summary>
         private async Task<bool> ErgebnisAsync(CancellationToken abbruch)
         {
-            var r = await SshAnmeldung.EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+            var r = await SshAnmeldung.EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
             return Werte(r.Span) ?? throw new ProtokollException(
                 $"Unerwartete Nachricht {r.Span[0]} während der Anmeldung.");
         }
@@ -221,7 +221,7 @@ public static class SshAnmeldung
 
         private async Task<bool> PublickeyAsync(CancellationToken abbruch)
         {
-            foreach (var sig in su.Schluessel)
+            foreach (var sig in _optionen.Schluessel)
             {
                 var schluessel = sig.Oeffentlich;
                 // Zertifikate laufen technisch wie ihr Schlüssel, die Anfrage nennt aber den Zertifikatsnamen.
@@ -232,15 +232,15 @@ public static class SshAnmeldung
 
                 // Erst nur fragen (try), das Private Key erst bei Bestätigung.
                 var sw = new SshSchreiber(schluessel.Blob.Length + 128);
-                SchreibeKopf(sw, su.Benutzer, "publickey");
+                SchreibeKopf(sw, _optionen.Benutzer, "publickey");
                 // False marks a query: the server answers with 60 if it would accept the key, so
                 // no signature is made for keys it refuses.
                 sw.Bool(false);
                 sw.Text(anfrageAlgorithmus);
                 sw.Text(schluessel.Blob);
-                await st.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+                await _transport.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
 
-                var r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+                var r = await EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
                 if (r.Span[0] != 60)   // kein PK_OK
                 {
                     if (Werte(r.Span) is null)
@@ -249,27 +249,27 @@ public static class SshAnmeldung
                     // the pass rather than try more keys.
                     if (_teilerfolg) return false;
                     // Der Server will diesen Schlüssel nicht - weiter mit dem nächsten.
-                    su.Protokoll?.Invoke($"Schlüssel {schluessel.FingerabdruckSha256} abgelehnt.");
+                    _optionen.Protokoll?.Invoke($"Schlüssel {schluessel.FingerabdruckSha256} abgelehnt.");
                     continue;
                 }
 
                 // Die Signatur bildet sich aus einem Puffer, den der Server nie schickt.
-                var daten = SignaturDaten(st.SitzungsId, su.Benutzer, anfrageAlgorithmus, schluessel.Blob);
+                var daten = SignaturDaten(_transport.SitzungsId, _optionen.Benutzer, anfrageAlgorithmus, schluessel.Blob);
                 // The signature algorithm may differ from the request algorithm: for an RSA
                 // certificate the request names the certificate form while signing uses plain
                 // rsa-sha2-512 or -256.
                 var signatur = await sig.SigniereAsync(signaturAlgorithmus, daten, abbruch).ConfigureAwait(false);
                 var aw = new SshSchreiber(daten.Length + signatur.Length + 16);
-                SchreibeKopf(aw, su.Benutzer, "publickey");
+                SchreibeKopf(aw, _optionen.Benutzer, "publickey");
                 aw.Bool(true);
                 aw.Text(anfrageAlgorithmus);
                 aw.Text(schluessel.Blob);
                 aw.Text(signatur);
-                await st.SendeAsync(aw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+                await _transport.SendeAsync(aw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
 
                 if (await ErgebnisAsync(abbruch).ConfigureAwait(false))
                 {
-                    su.Protokoll?.Invoke($"Schlüssel {schluessel.Typ} {schluessel.FingerabdruckSha256} angenommen.");
+                    _optionen.Protokoll?.Invoke($"Schlüssel {schluessel.Typ} {schluessel.FingerabdruckSha256} angenommen.");
                     return true;
                 }
                 if (_teilerfolg) return false;
@@ -295,7 +295,7 @@ public static class SshAnmeldung
             if (nackt is not RsaSchluessel)
                 return (schluessel.Typ, nackt.Typ);
 
-            var server = st.ServerSignaturalgorithmen;
+            var server = _transport.ServerSignaturalgorithmen;
             // sha2-512 is preferred over sha2-256; with no server list at all both are assumed
             // acceptable and 512 is chosen.
             foreach (var algorithmus in new[] { "rsa-sha2-512", "rsa-sha2-256" })
@@ -311,23 +311,23 @@ public static class SshAnmeldung
 
         private async Task<bool> KennwortAsync(CancellationToken abbruch)
         {
-            if (su.Kennwort is null) return false;
-            for (int versuch = 1; versuch <= su.MaxKennwortVersuche; versuch++)
+            if (_optionen.Kennwort is null) return false;
+            for (int versuch = 1; versuch <= _optionen.MaxKennwortVersuche; versuch++)
             {
-                var kennwort = await su.Kennwort(versuch, abbruch).ConfigureAwait(false);
+                var kennwort = await _optionen.Kennwort(versuch, abbruch).ConfigureAwait(false);
                 // A null password from the callback cancels the whole sign-in, not just this
                 // method.
                 if (kennwort is null) throw new AnmeldungException("Anmeldung vom Benutzer abgebrochen.");
 
                 var sw = new SshSchreiber(128);
-                SchreibeKopf(sw, su.Benutzer, "password");
+                SchreibeKopf(sw, _optionen.Benutzer, "password");
                 sw.Bool(false);
                 sw.Text(kennwort);
-                await st.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+                await _transport.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
                 // The buffer holding the password is cleared right after sending.
                 sw.Leere();
 
-                var r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+                var r = await EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
                 int wechselVersuch = 0;
                 // SSH_MSG_USERAUTH_PASSWD_CHANGEREQ (RFC 4252 §8)
                 while (r.Span[0] == 60)
@@ -339,20 +339,20 @@ public static class SshAnmeldung
                     ls.Byte();
                     var meldung = Bereinige(ls.TextUtf8(), 1024, erlaubeZeilen: true);
 
-                    var neu = su.NeuesKennwort is null ? null
-                        : await su.NeuesKennwort(new KennwortWechsel(meldung), abbruch).ConfigureAwait(false);
+                    var neu = _optionen.NeuesKennwort is null ? null
+                        : await _optionen.NeuesKennwort(new KennwortWechsel(meldung), abbruch).ConfigureAwait(false);
                     if (neu is null) throw new AnmeldungException("Der Server verlangt ein neues Kennwort.");
 
                     var wechsel = new SshSchreiber(128);
-                    SchreibeKopf(wechsel, su.Benutzer, "password");
+                    SchreibeKopf(wechsel, _optionen.Benutzer, "password");
                     wechsel.Bool(true);
                     // A change request carries the old password followed by the new one, with the
                     // flag set true.
                     wechsel.Text(kennwort);
                     wechsel.Text(neu);
-                    await st.SendeAsync(wechsel.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+                    await _transport.SendeAsync(wechsel.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
                     wechsel.Leere();
-                    r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+                    r = await EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
                     wechselVersuch++;
                 }
                 var e = Werte(r.Span) ?? throw new ProtokollException("Unerwartete Antwort auf die Kennwortanmeldung.");
@@ -370,19 +370,19 @@ public static class SshAnmeldung
         {
             // GSSAPI needs both the switch and a target name; otherwise the method counts as
             // failed without sending anything.
-            if (!su.Gssapi || su.GssapiZiel is null) return false;
+            if (!_optionen.Gssapi || _optionen.GssapiZiel is null) return false;
 
             // userauth-request mit dem Kerberos-OID (RFC 4462 §3.2)
             var sw = new SshSchreiber(64);
-            SchreibeKopf(sw, su.Benutzer, "gssapi-with-mic");
+            SchreibeKopf(sw, _optionen.Benutzer, "gssapi-with-mic");
             // Exactly one mechanism is offered, so the server's reply must name this same OID.
             sw.Zahl32(1);
             sw.Text(KerberosOid);
-            await st.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
-            var r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+            await _transport.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+            var r = await EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
             if (r.Span[0] != 60)   // SSH_MSG_USERAUTH_GSSAPI_RESPONSE
             {
-                su.Protokoll?.Invoke("GSSAPI: Server lehnt Kerberos ab.");
+                _optionen.Protokoll?.Invoke("GSSAPI: Server lehnt Kerberos ab.");
                 return Werte(r.Span) ?? throw new ProtokollException(
                     "Unerwartete Antwort bei gssapi-with-mic.");
             }
@@ -391,11 +391,11 @@ public static class SshAnmeldung
             if (!new SshLeser(r.Span[1..]).Text().SequenceEqual(KerberosOid))
                 throw new ProtokollException("Der Server hat ein nicht angebotenes GSSAPI-Verfahren gewählt.");
 
-            su.Protokoll?.Invoke("GSSAPI: Server nimmt Kerberos an.");
+            _optionen.Protokoll?.Invoke("GSSAPI: Server nimmt Kerberos an.");
             using var kontext = new NegotiateAuthentication(new NegotiateAuthenticationClientOptions
             {
                 Package = "Kerberos",
-                TargetName = su.GssapiZiel,
+                TargetName = _optionen.GssapiZiel,
                 RequiredProtectionLevel = ProtectionLevel.Sign,
                 RequireMutualAuthentication = true,
             });
@@ -409,7 +409,7 @@ public static class SshAnmeldung
                 if (status is not (NegotiateAuthenticationStatusCode.Completed
                     or NegotiateAuthenticationStatusCode.ContinueNeeded))
                 {
-                    su.Protokoll?.Invoke($"GSSAPI: {status} (kein Kerberos-Ticket für {su.GssapiZiel}?)");
+                    _optionen.Protokoll?.Invoke($"GSSAPI: {status} (kein Kerberos-Ticket für {_optionen.GssapiZiel}?)");
                     return false;
                 }
                 // An empty outgoing token is not sent, but a Completed status still ends the loop.
@@ -418,20 +418,20 @@ public static class SshAnmeldung
                     var tw = new SshSchreiber(blob.Length + 16);
                     tw.Byte(GssapiToken);
                     tw.Text(blob);
-                    await st.SendeAsync(tw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+                    await _transport.SendeAsync(tw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
                 }
                 if (status == NegotiateAuthenticationStatusCode.Completed) break;
-                r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+                r = await EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
                 switch (r.Span[0])
                 {
                     case GssapiToken:
                         token = new SshLeser(r.Span[1..]).Text().ToArray();
                         break;
                     case GssapiFehler or GssapiFehlertoken:
-                        su.Protokoll?.Invoke("GSSAPI: Fehler vom Server.");
+                        _optionen.Protokoll?.Invoke("GSSAPI: Fehler vom Server.");
                         // Danach kommt die Ablehnung des Servers (RFC 4462 §3.8, §3.9); sie gehört noch zu diesem
                         // Verfahren und nicht zum nächsten.
-                        do r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+                        do r = await EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
                         while (r.Span[0] is GssapiFehler or GssapiFehlertoken);
                         return Werte(r.Span) ?? throw new ProtokollException(
                             "Unerwartete Nachricht bei gssapi-with-mic.");
@@ -446,14 +446,14 @@ public static class SshAnmeldung
 
             // SSH_MSG_USERAUTH_GSSAPI_MIC (RFC 4462 §3.5) sendet die Prüfsumme.
             var daten = new SshSchreiber(256);
-            daten.Text(st.SitzungsId);
-            SchreibeKopf(daten, su.Benutzer, "gssapi-with-mic");
+            daten.Text(_transport.SitzungsId);
+            SchreibeKopf(daten, _optionen.Benutzer, "gssapi-with-mic");
             var prüfsumme = new System.Buffers.ArrayBufferWriter<byte>();
             kontext.ComputeIntegrityCheck(daten.Inhalt, prüfsumme);
             var mw = new SshSchreiber(prüfsumme.WrittenCount + 16);
             mw.Byte(GssapiMic);
             mw.Text(prüfsumme.WrittenSpan);
-            await st.SendeAsync(mw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+            await _transport.SendeAsync(mw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
 
             return await ErgebnisAsync(abbruch).ConfigureAwait(false);
         }
@@ -462,7 +462,7 @@ public static class SshAnmeldung
 
         private async Task<bool> TastaturAsync(CancellationToken abbruch)
         {
-            if (su.Tastatur is null) return false;
+            if (_optionen.Tastatur is null) return false;
             // The loop has no fixed bound in the for header; it ends through the return below at
             // the latest after the maximum password tries.
             for (int versuch = 1; ; versuch++)
@@ -470,9 +470,9 @@ public static class SshAnmeldung
                 var (erfolg, gescheitert) = await TastaturEinmalAsync(abbruch).ConfigureAwait(false);
                 // Nur auf 52 oder 51 ohne Teilerfolg und mit keyboard-interactive noch angeboten darf
                 // der Anmeldegang eine weitere userauth-request senden.
-                if (erfolg || !gescheitert || _teilerfolg || versuch >= su.MaxKennwortVersuche
+                if (erfolg || !gescheitert || _teilerfolg || versuch >= _optionen.MaxKennwortVersuche
                     || !_angeboten.Contains("keyboard-interactive")) return erfolg;
-                su.Protokoll?.Invoke("keyboard-interactive abgelehnt; erneut.");
+                _optionen.Protokoll?.Invoke("keyboard-interactive abgelehnt; erneut.");
             }
         }
 
@@ -481,15 +481,15 @@ public static class SshAnmeldung
             // Die erste Anfrage bleibt leer; der Server schickt die erste Aufforderung.
             var gefragt = false;
             var sw = new SshSchreiber(64);
-            SchreibeKopf(sw, su.Benutzer, "keyboard-interactive");
+            SchreibeKopf(sw, _optionen.Benutzer, "keyboard-interactive");
             // Language and submethods are sent empty.
             sw.Text("");   // Sprache: immer leer
             sw.Text("");   // Untermenüs: keine
-            await st.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+            await _transport.SendeAsync(sw.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
 
             for (int runde = 0; runde < MaxTastaturRunden; runde++)
             {
-                var r = await EmpfangeAsync(st, su, abbruch).ConfigureAwait(false);
+                var r = await EmpfangeAsync(_transport, _optionen, abbruch).ConfigureAwait(false);
                 if (r.Span[0] != InfoRequest)
                 {
                     var e = Werte(r.Span) ?? throw new ProtokollException(
@@ -517,7 +517,7 @@ public static class SshAnmeldung
 
                 // Ohne Fragen wird der Aufrufer nicht gefragt; die Antwort bleibt leer.
                 var antworten = anzahl == 0 ? []
-                    : await su.Tastatur(new TastaturAbfrage(anweisung, hinweis, fragen), abbruch)
+                    : await _optionen.Tastatur(new TastaturAbfrage(anweisung, hinweis, fragen), abbruch)
                         .ConfigureAwait(false);
                 if (antworten is null) throw new AnmeldungException("Anmeldung vom Benutzer abgebrochen.");
                 // The reply must match the question count one to one, or the server would misread
@@ -529,7 +529,7 @@ public static class SshAnmeldung
                 antwort.Byte(InfoResponse);
                 antwort.Zahl32(anzahl);
                 foreach (var a in antworten) antwort.Text(a);
-                await st.SendeAsync(antwort.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
+                await _transport.SendeAsync(antwort.Inhalt.ToArray(), abbruch).ConfigureAwait(false);
                 // The buffer with the answers is cleared after sending.
                 antwort.Leere();
             }
