@@ -322,10 +322,9 @@ public sealed class SshKanal : IAsyncDisposable
             _closeEmpfangen = true;
             warter = _fensterWarter;
             _fensterWarter = null;
-            var warteschlange = _antworten;
             int i = 0;
-            antwort = new TaskCompletionSource<bool>[warteschlange.Count];
-            foreach (var a in warteschlange)
+            antwort = new TaskCompletionSource<bool>[_antworten.Count];
+            foreach (var a in _antworten)
                 antwort[i++] = a;
             _antworten.Clear();
         }
@@ -356,10 +355,9 @@ public sealed class SshKanal : IAsyncDisposable
         {
             warter = _fensterWarter;
             _fensterWarter = null;
-            var warteschlange = _antworten;
             int i = 0;
-            antwort = new TaskCompletionSource<bool>[warteschlange.Count];
-            foreach (var a in warteschlange)
+            antwort = new TaskCompletionSource<bool>[_antworten.Count];
+            foreach (var a in _antworten)
                 antwort[i++] = a;
             _antworten.Clear();
         }
