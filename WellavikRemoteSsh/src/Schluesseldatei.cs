@@ -706,21 +706,19 @@ public static class Schluesseldatei
         var geschrieben = 0;
         while (geschrieben < laenge)
         {
-            var quelle = vorig;
-            var pwbytes = pw;
             // Only the first 8 bytes of the IV act as salt. Each round hashes the previous digest,
             // the password and this salt. Example: AES-256 needs 32 bytes, which takes two 16-byte
             // MD5 rounds; DES-EDE3 needs 24 bytes, which takes one full round and 8 bytes of the
             // second.
             var ivkopf = iv.AsSpan(0, 8);
-            var quelle2 = new byte[quelle.Length + pwbytes.Length + ivkopf.Length];
+            var quelle = new byte[vorig.Length + pw.Length + ivkopf.Length];
             var pos = 0;
-            new ReadOnlySpan<byte>(quelle).CopyTo(quelle2.AsSpan(pos, quelle.Length));
-            pos += quelle.Length;
-            new ReadOnlySpan<byte>(pwbytes).CopyTo(quelle2.AsSpan(pos, pwbytes.Length));
-            pos += pwbytes.Length;
-            ivkopf.CopyTo(quelle2.AsSpan(pos));
-            vorig = MD5.HashData(quelle2);
+            new ReadOnlySpan<byte>(vorig).CopyTo(quelle.AsSpan(pos, vorig.Length));
+            pos += vorig.Length;
+            new ReadOnlySpan<byte>(pw).CopyTo(quelle.AsSpan(pos, pw.Length));
+            pos += pw.Length;
+            ivkopf.CopyTo(quelle.AsSpan(pos));
+            vorig = MD5.HashData(quelle);
             // The last round may be cut short. For laenge 24 the rounds copy 16 and then 8 bytes.
             var n = Math.Min(vorig.Length, laenge - geschrieben);
             vorig.AsSpan(0, n).CopyTo(schluessel.AsSpan(geschrieben));
