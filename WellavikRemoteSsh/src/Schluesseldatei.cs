@@ -979,12 +979,12 @@ public static class Schluesseldatei
         byte[] macSchluessel;
         if (verschluesselung != "none")
         {
-            var (schluessel2, iv, mk) = PpkSchluessel(version, kennwort!, felder);
+            var (aesSchluessel, iv, mk) = PpkSchluessel(version, kennwort!, felder);
             macSchluessel = mk;
             using var aes = Aes.Create();
-            aes.Key = schluessel2;
+            aes.Key = aesSchluessel;
             chiffriert = aes.EncryptCbc(klartext, iv, PaddingMode.None);
-            CryptographicOperations.ZeroMemory(schluessel2);
+            CryptographicOperations.ZeroMemory(aesSchluessel);
         }
         else
         {
