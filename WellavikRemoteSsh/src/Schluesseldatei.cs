@@ -1030,12 +1030,12 @@ public static class Schluesseldatei
         {
             if (version == 2)
             {
-                var sha1Eingabe = new List<byte> { 0, 0, 0, 0 };
-                sha1Eingabe.AddRange(pw);
-                var erster = SHA1.HashData(sha1Eingabe.ToArray());
-                var sha1Eingabe2 = new List<byte> { 0, 0, 0, 1 };
-                sha1Eingabe2.AddRange(pw);
-                var zweiter = SHA1.HashData(sha1Eingabe2.ToArray());
+                var ersteEingabe = new List<byte> { 0, 0, 0, 0 };
+                ersteEingabe.AddRange(pw);
+                var erster = SHA1.HashData(ersteEingabe.ToArray());
+                var zweiteEingabe = new List<byte> { 0, 0, 0, 1 };
+                zweiteEingabe.AddRange(pw);
+                var zweiter = SHA1.HashData(zweiteEingabe.ToArray());
                 /// AES-256 braucht 32 Bytes: die 20 des ersten Hashes plus 12 des zweiten.
                 var schl = erster;
                 var iv = zweiter.AsSpan(0, 12);
