@@ -1038,13 +1038,13 @@ public static class Schluesseldatei
                 var zweiter = SHA1.HashData(zweiteEingabe.ToArray());
                 /// AES-256 braucht 32 Bytes: die 20 des ersten Hashes plus 12 des zweiten.
                 var schl = erster;
-                var iv = zweiter.AsSpan(0, 12);
-                var kombi = new byte[schl.Length + iv.Length];
+                var rest = zweiter.AsSpan(0, 12);
+                var kombi = new byte[schl.Length + rest.Length];
                 var pos = 0;
                 new ReadOnlySpan<byte>(schl).CopyTo(kombi.AsSpan(pos, schl.Length));
                 pos += schl.Length;
-                iv.CopyTo(kombi.AsSpan(pos, iv.Length));
-                pos += iv.Length;
+                rest.CopyTo(kombi.AsSpan(pos, rest.Length));
+                pos += rest.Length;
                 // PPK 2 always uses an IV of 16 zero bytes.
                 return (kombi, new byte[16], PpkMacSchluesselV2(kennwort));
             }
