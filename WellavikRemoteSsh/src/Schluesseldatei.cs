@@ -204,11 +204,11 @@ public static class Schluesseldatei
         try
         {
             var rest = new SshLeser(privat);
-            var prueflon = rest.Zahl32();
+            var pruefzahl = rest.Zahl32();
             // Both check numbers were written equal before encryption. After decrypting with a
             // wrong password they almost never match, so a mismatch is reported as a wrong
             // password and not as a damaged file. Unencrypted files must pass this check as well.
-            if (prueflon != rest.Zahl32())
+            if (pruefzahl != rest.Zahl32())
             {
                 throw new KennwortException("Das Kennwort der Schlüsseldatei ist falsch.");
             }
@@ -305,13 +305,13 @@ public static class Schluesseldatei
             ableitung.Text(salt);
             ableitung.Zahl32((uint)runden);
         }
-        /// Der verschlüsselte Teil: Prüflon, Schlüssel, Kommentar, Polsterung.
+        /// Der verschlüsselte Teil: Prüfzahl, Schlüssel, Kommentar, Polsterung.
         var teil = new SshSchreiber(4096);
         // The range 0 to int.MaxValue−1 always fits in the uint that is written. Writing the value
         // twice lets the reader detect a wrong password.
-        var prueflon = RandomNumberGenerator.GetInt32(int.MaxValue);
-        teil.Zahl32((uint)prueflon);
-        teil.Zahl32((uint)prueflon);
+        var pruefzahl = RandomNumberGenerator.GetInt32(int.MaxValue);
+        teil.Zahl32((uint)pruefzahl);
+        teil.Zahl32((uint)pruefzahl);
         schluessel.SchreibeOpenSshPrivat(teil);
         teil.Text(schluessel.Kommentar);
         byte polster = 1;
