@@ -122,7 +122,7 @@ public static class Schluesseldatei
     public static string Schreibe(PrivaterSchluessel schluessel, SchluesselFormat format, string? kennwort = null, int bcryptRunden = 16)
     {
         ArgumentNullException.ThrowIfNull(schluessel);
-        var text = format switch
+        return format switch
         {
             SchluesselFormat.OpenSsh => SchreibeOpenSsh(schluessel, kennwort, bcryptRunden),
             SchluesselFormat.PpkV3 => SchreibePpk(schluessel, kennwort, 3),
@@ -130,7 +130,6 @@ public static class Schluesseldatei
             SchluesselFormat.Pkcs8 => SchreibePkcs8(schluessel, kennwort),
             _ => throw new ArgumentOutOfRangeException(nameof(format)),
         };
-        return text;
     }
 
     // ------------------------------------------------------------------ OpenSSH.
