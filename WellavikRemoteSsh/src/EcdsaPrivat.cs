@@ -59,7 +59,7 @@ public sealed class EcdsaPrivat : PrivaterSchluessel
         var oeffentlich = (EcdsaSchluessel)(Oeffentlich is Zertifikat zertifikat ? zertifikat.Schluessel : Oeffentlich);
         schreiber.Text(oeffentlich.Typ);
         schreiber.Text(_kurve);
-        schreiber.Text((ReadOnlySpan<byte>)oeffentlich.Punkt);
+        schreiber.Text(oeffentlich.Punkt);
         schreiber.MpintVorzeichenlos(parameter.D!);
         // The exported D is a fresh copy, so wiping it leaves the key object intact.
         CryptographicOperations.ZeroMemory(parameter.D!);

@@ -39,13 +39,13 @@ public sealed class Ed25519Privat : PrivaterSchluessel
             : ((Ed25519Schluessel)Oeffentlich).Punkt;
 
         schreiber.Text("ssh-ed25519");
-        schreiber.Text((ReadOnlySpan<byte>)punkt);
+        schreiber.Text(punkt);
         // OpenSSH stores the private part as 64 bytes: the seed followed by the public point, e.g.
         // bytes 0 to 31 seed, 32 to 63 point.
         var erweitert = new byte[64];
         _saat.CopyTo(erweitert, 0);
         punkt.CopyTo(erweitert, 32);
-        schreiber.Text((ReadOnlySpan<byte>)erweitert);
+        schreiber.Text(erweitert);
         // The temporary buffer holds the seed, so it is wiped once it has been written.
         CryptographicOperations.ZeroMemory(erweitert);
     }

@@ -67,7 +67,7 @@ public abstract class PrivaterSchluessel : ISigner, IDisposable
         schreiber.Text(algorithmus);
         // The result is string(algorithm) followed by string(raw signature), the SSH signature
         // blob.
-        schreiber.Text((ReadOnlySpan<byte>)roh);
+        schreiber.Text(roh);
         return schreiber.Inhalt.ToArray();
     }
 
