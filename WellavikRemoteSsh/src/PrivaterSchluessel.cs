@@ -101,7 +101,7 @@ public abstract class PrivaterSchluessel : ISigner, IDisposable
 
     private static EcdsaPrivat ErzeugeEcdsa(string kurve, string kommentar)
     {
-        using var ecdsa = ECDsa.Create(EcdsaSchluessel.Kurve(kurve).Item1);
+        using var ecdsa = ECDsa.Create(EcdsaSchluessel.Kurve(kurve).Kurve);
         return EcdsaPrivat.AusParametern(kurve, ecdsa.ExportParameters(true), kommentar);
     }
 
