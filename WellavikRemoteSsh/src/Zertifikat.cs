@@ -172,7 +172,7 @@ public sealed class Zertifikat : OeffentlicherSchluessel
         return new Zertifikat(typ, blob, eingebettet, signiertBis)
         {
             Seriennummer = seriennummer,
-            Art = (ZertifikatArt)(int)artWert,
+            Art = (ZertifikatArt)artWert,
             Kennung = kennung,
             Prinzipale = prinzipale,
             GueltigAb = ab,
