@@ -533,8 +533,7 @@ public sealed class AgentServer : IAsyncDisposable
             CryptographicOperations.ZeroMemory(kennwort);
             // A fixed-time compare keeps the response time independent of how many bytes of the
             // hash match.
-            var passt = CryptographicOperations.FixedTimeEquals(probe, _sperrHash);
-            if (!passt)
+            if (!CryptographicOperations.FixedTimeEquals(probe, _sperrHash))
             {
                 return false;
             }
