@@ -512,9 +512,9 @@ public static class Schluesseldatei
             // The 3DES branch uses the same key length the switch above assigned to this OID.
             if (chiffreName == "1.2.840.113549.3.7")
             {
-                using var aes = TripleDES.Create();
-                aes.Key = schluessel;
-                klar = aes.DecryptCbc(verschluesselt, iv, PaddingMode.PKCS7);
+                using var des = TripleDES.Create();
+                des.Key = schluessel;
+                klar = des.DecryptCbc(verschluesselt, iv, PaddingMode.PKCS7);
             }
             else
             {
