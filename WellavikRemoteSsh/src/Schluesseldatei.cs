@@ -991,7 +991,7 @@ public static class Schluesseldatei
         }
         // The MAC is taken over the plaintext, not over the ciphertext, matching how LiesPpk
         // checks it after decrypting.
-        var fingerabdruck = PpkMac(version, macSchluessel, typ, verschluesselung, schluessel.Kommentar, oeffentlich.Blob, klartext);
+        var mac = PpkMac(version, macSchluessel, typ, verschluesselung, schluessel.Kommentar, oeffentlich.Blob, klartext);
         var text = new StringBuilder();
         text.Append(System.Globalization.CultureInfo.InvariantCulture, $"PuTTY-User-Key-File-{version}: {typ}\n");
         text.Append(System.Globalization.CultureInfo.InvariantCulture, $"Encryption: {verschluesselung}\n");
@@ -1005,7 +1005,7 @@ public static class Schluesseldatei
         }
         AppendZeilen(text, "Private-Lines", chiffriert);
         CryptographicOperations.ZeroMemory(klartext);
-        text.Append(System.Globalization.CultureInfo.InvariantCulture, $"Private-MAC: {Convert.ToHexStringLower(fingerabdruck)}\n");
+        text.Append(System.Globalization.CultureInfo.InvariantCulture, $"Private-MAC: {Convert.ToHexStringLower(mac)}\n");
         return text.ToString();
     }
 
