@@ -761,16 +761,16 @@ public static class Schluesseldatei
             {
                 continue;
             }
-            var schluessel = zeile[..sep];
+            var name = zeile[..sep];
             var wert = zeile[(sep + 2)..];
-            if (schluessel.StartsWith("PuTTY-User-Key-File-", StringComparison.Ordinal))
+            if (name.StartsWith("PuTTY-User-Key-File-", StringComparison.Ordinal))
             {
                 // 20 is the length of "PuTTY-User-Key-File-"; the rest of the name is the version
                 // number.
-                version = int.Parse(schluessel[20..], System.Globalization.CultureInfo.InvariantCulture);
+                version = int.Parse(name[20..], System.Globalization.CultureInfo.InvariantCulture);
                 typ = wert;
             }
-            else if (schluessel is "Public-Lines" or "Private-Lines")
+            else if (name is "Public-Lines" or "Private-Lines")
             {
                 var anzahl = int.Parse(wert, System.Globalization.CultureInfo.InvariantCulture);
                 // The count is capped and must fit within the remaining lines, so the slice below
@@ -780,7 +780,7 @@ public static class Schluesseldatei
                     throw new ProtokollException("PPK-Datei mit ungültiger Zeilenzahl.");
                 }
                 var blatt = Convert.FromBase64String(string.Concat(zeilen.AsSpan(i + 1, anzahl).ToArray()));
-                if (schluessel == "Public-Lines")
+                if (name == "Public-Lines")
                 {
                     oeffentlich = blatt;
                 }
@@ -792,7 +792,7 @@ public static class Schluesseldatei
             }
             else
             {
-                kopf[schluessel] = wert;
+                kopf[name] = wert;
             }
         }
         if (version is not 2 and not 3)
