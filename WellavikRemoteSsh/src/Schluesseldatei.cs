@@ -1036,12 +1036,11 @@ public static class Schluesseldatei
                 zweiteEingabe.AddRange(pw);
                 var zweiter = SHA1.HashData(zweiteEingabe.ToArray());
                 /// AES-256 braucht 32 Bytes: die 20 des ersten Hashes plus 12 des zweiten.
-                var schl = erster;
                 var rest = zweiter.AsSpan(0, 12);
-                var kombi = new byte[schl.Length + rest.Length];
+                var kombi = new byte[erster.Length + rest.Length];
                 var pos = 0;
-                new ReadOnlySpan<byte>(schl).CopyTo(kombi.AsSpan(pos, schl.Length));
-                pos += schl.Length;
+                new ReadOnlySpan<byte>(erster).CopyTo(kombi.AsSpan(pos, erster.Length));
+                pos += erster.Length;
                 rest.CopyTo(kombi.AsSpan(pos, rest.Length));
                 pos += rest.Length;
                 // PPK 2 always uses an IV of 16 zero bytes.
