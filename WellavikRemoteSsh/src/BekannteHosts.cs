@@ -172,7 +172,7 @@ public sealed class BekannteHosts
 		// Die Zeile mit demselben Abtrennen lesen, das Lies verwendet.
 		HostEintrag eintrag = Lies(new[] { zeile }).Eintraege[0];
 		// Without a file the new entry is numbered one past the highest number in memory.
-		int laufwert = _eintraege.Count == 0 ? 1 : _eintraege.Max(e => e.Zeile) + 1;
+		int nummer = _eintraege.Count == 0 ? 1 : _eintraege.Max(e => e.Zeile) + 1;
 		if (Datei != null)
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(Datei))!);
@@ -182,11 +182,11 @@ public sealed class BekannteHosts
 			string anfang = bisher.Length > 0 && !bisher.EndsWith('\n') ? "\n" : "";
 			// Example: "a\nb" has one newline plus one for the added separator, so the new line is
 			// line 3.
-			laufwert = bisher.Length == 0 ? 1 : bisher.Count(z => z == '\n') +
+			nummer = bisher.Length == 0 ? 1 : bisher.Count(z => z == '\n') +
 				(anfang.Length > 0 ? 1 : 0) + 1;
 			File.AppendAllText(Datei, anfang + zeile + "\n");
 		}
-		_eintraege.Add(eintrag with { Zeile = laufwert });
+		_eintraege.Add(eintrag with { Zeile = nummer });
 	}
 
 	/// <summary>Nimmt die gewöhnlichen Zeilen heraus, die zu diesem Host gehören,
