@@ -8,7 +8,7 @@ using Wellavik.Remote.Tests.Motor;
 
 namespace Wellavik.Remote.Tests.Ftp;
 
-/// <summary>M3 und M4 über FTP gegen proftpd: ohne TLS, mit explizitem und implizitem TLS, passiv und aktiv.</summary>
+/// <summary>Dateiarbeiten und Übertragung über FTP gegen proftpd: ohne TLS, mit explizitem und implizitem TLS, passiv und aktiv.</summary>
 public sealed class FtpTests(Proftpd ftpd) : IClassFixture<Proftpd>
 {
     private readonly string _ordner = "/t" + Guid.NewGuid().ToString("N")[..8];
@@ -25,7 +25,7 @@ public sealed class FtpTests(Proftpd ftpd) : IClassFixture<Proftpd>
         return await new StreamReader(strom).ReadToEndAsync();
     }
 
-    /// <summary>M3; Server 0 listet mit MLSD und kennt EPSV/EPRT, 1 spricht implizites TLS, 2 nur LIST, PASV und PORT.</summary>
+    /// <summary>Server 0 listet mit MLSD und kennt EPSV/EPRT, 1 spricht implizites TLS, 2 nur LIST, PASV und PORT.</summary>
     [Theory]
     [InlineData(FtpTls.Keines, false, 0)]
     [InlineData(FtpTls.Explizit, true, 0)]

@@ -4,7 +4,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M3 auf dem eigenen Rechner.</summary>
+/// <summary>Dateiarbeiten auf dem eigenen Rechner.</summary>
 [Collection("Umgebung")]
 public sealed class LokalesDateisystemTests
 {

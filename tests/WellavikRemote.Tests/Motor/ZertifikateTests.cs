@@ -8,7 +8,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M14: bekannte Zertifikate und die Rückfrage der Zertifikatswache.</summary>
+/// <summary>Bekannte Zertifikate und die Rückfrage der Zertifikatswache.</summary>
 public sealed class ZertifikateTests
 {
     /// <summary>Ein Dialog, der Zertifikate mit der Vorgabe der Schnittstelle beantwortet.</summary>

@@ -5,7 +5,7 @@ using Wellavik.Remote.Tests.Motor;
 
 namespace Wellavik.Remote.Tests.S3;
 
-/// <summary>M3, M4 und M15 gegen moto: S3 als Dateisystem, Übertragungen, ACLs.</summary>
+/// <summary>Gegen moto: S3 als Dateisystem, Übertragungen, ACLs.</summary>
 public sealed class S3Tests(Moto moto) : IClassFixture<Moto>
 {
     private static readonly LokalesDateisystem Lokal = LokalesDateisystem.Instanz;

@@ -9,7 +9,7 @@ using Wellavik.Remote.Tests.Motor;
 
 namespace Wellavik.Remote.Tests.Sftp;
 
-/// <summary>M3, M4, M5 und M9 auf SFTP und SCP gegen Debians sshd; der Ordner auf dem Server gehört dem Testbenutzer.</summary>
+/// <summary>Dateiarbeiten, Übertragung, Abgleich, Rechte und Besitzer auf SFTP und SCP gegen Debians sshd; der Ordner auf dem Server gehört dem Testbenutzer.</summary>
 public sealed class SftpScpTests : IDisposable
 {
     private static readonly LokalesDateisystem Lokal = LokalesDateisystem.Instanz;

@@ -73,7 +73,7 @@ internal sealed class DavServer : IDisposable
     }
 }
 
-/// <summary>M3 und M4 für WebDAV, die Kopie auf dem Server und die Fehlerwege.</summary>
+/// <summary>Dateiarbeiten und Übertragung für WebDAV, die Kopie auf dem Server und die Fehlerwege.</summary>
 public sealed class WebDavTests
 {
     private static async Task SchreibeAsync(IDateisystem system, string pfad, string inhalt, long ab = 0)
