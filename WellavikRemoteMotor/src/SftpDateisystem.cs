@@ -107,13 +107,12 @@ public sealed class SftpDateisystem : IDateisystem
             // A null result means the link target could not be stat'ed (dangling or inaccessible);
             // the entry then has no ZielArt and size 0.
             SftpEigenschaften? z = await ziel.ConfigureAwait(false);
-            Dateieintrag dateieintrag = dateieintraege[index] with
+            dateieintraege[index] = dateieintraege[index] with
             {
                 ZielArt = z is null ? null : (z.IstOrdner ? EintragArt.Ordner : EintragArt.Datei),
                 VerknuepfungsZiel = await linkziel.ConfigureAwait(false),
                 Groesse = z?.Groesse ?? 0,
             };
-            dateieintraege[index] = dateieintrag;
         }
 
         return dateieintraege;
@@ -184,7 +183,7 @@ public sealed class SftpDateisystem : IDateisystem
 
     private Dateieintrag Wandle(string name, string pfad, SftpEigenschaften e)
     {
-        var dateieintrag = new Dateieintrag
+        return new Dateieintrag
         {
             Name = name,
             Pfad = pfad,
@@ -204,7 +203,6 @@ public sealed class SftpDateisystem : IDateisystem
             GruppeId = e.Gid,
             Versteckt = name.StartsWith('.'),
         };
-        return dateieintrag;
     }
 
     private async Task LadeNamenAsync(IEnumerable<SftpEigenschaften> eigenschaften, CancellationToken abbruch)
@@ -245,12 +243,12 @@ public sealed class SftpDateisystem : IDateisystem
             {
                 // An empty name in the reply is cached as the numeric id, so that id is not asked
                 // for again.
-                _benutzer[uids[i]] = string.IsNullOrEmpty(namen.Benutzer[i]) ? uids[i].ToString(CultureInfo.InvariantCulture) : namen.Benutzer[i]!;
+                _benutzer[uids[i]] = string.IsNullOrEmpty(namen.Benutzer[i]) ? uids[i].ToString(CultureInfo.InvariantCulture) : namen.Benutzer[i];
             }
 
             for (int i = 0; i < gids.Count; i++)
             {
-                _gruppen[gids[i]] = string.IsNullOrEmpty(namen.Gruppen[i]) ? gids[i].ToString(CultureInfo.InvariantCulture) : namen.Gruppen[i]!;
+                _gruppen[gids[i]] = string.IsNullOrEmpty(namen.Gruppen[i]) ? gids[i].ToString(CultureInfo.InvariantCulture) : namen.Gruppen[i];
             }
         }
         catch (SftpException)
