@@ -186,10 +186,8 @@ public sealed partial class ScpDateisystem : IDateisystem, IAsyncDisposable
         var marke = zeit.ToUniversalTime().ToString("yyyyMMddHHmm.ss",
             CultureInfo.InvariantCulture);
 
-        var befehl = $"touch -t {marke} {ScpClient.Shell(pfad)}";
-
         // The prefix is placed before touch so that TZ applies to that command only.
-        return Client.BefehlAsync(befehl.Insert(0, "TZ=UTC "), abbruch);
+        return Client.BefehlAsync($"TZ=UTC touch -t {marke} {ScpClient.Shell(pfad)}", abbruch);
     }
 
     /// <inheritdoc />
