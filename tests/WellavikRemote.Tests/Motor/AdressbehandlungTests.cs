@@ -3,7 +3,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M18: Standardprogramm der Netzadressen unter Linux, in einem temporären HOME.</summary>
+/// <summary>Standardprogramm der Netzadressen unter Linux, in einem temporären HOME.</summary>
 [Collection("Umgebung")]
 public sealed class AdressbehandlungTests
 {

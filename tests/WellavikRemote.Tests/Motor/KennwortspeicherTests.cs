@@ -6,7 +6,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M17: Kennwörter im Secret Service eines eigenen Sitzungsbusses (gnome-keyring).</summary>
+/// <summary>Kennwörter im Secret Service eines eigenen Sitzungsbusses (gnome-keyring).</summary>
 [Collection("Umgebung")]
 public sealed class KennwortspeicherTests
 {

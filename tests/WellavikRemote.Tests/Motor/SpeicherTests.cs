@@ -3,7 +3,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M13: Speicher, Adressen, CSV, Sitzungscodes und Downloadziel.</summary>
+/// <summary>Speicher, Adressen, CSV, Sitzungscodes und Downloadziel.</summary>
 public sealed class SpeicherTests
 {
     [Fact]

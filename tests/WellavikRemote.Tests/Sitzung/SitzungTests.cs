@@ -13,7 +13,7 @@ using Wellavik.Remote.Tests.WebDav;
 
 namespace Wellavik.Remote.Tests.Sitzungen;
 
-/// <summary>M1, M10, M11 und M14: Dateisysteme über <see cref="Sitzung"/> gegen proftpd, lighttpd, moto und sshd.</summary>
+/// <summary>Dateisysteme über <see cref="Sitzung"/> gegen proftpd, lighttpd, moto und sshd.</summary>
 public sealed class SitzungTests : IClassFixture<Proftpd>, IClassFixture<Moto>, IDisposable
 {
     private readonly Proftpd _ftpd;

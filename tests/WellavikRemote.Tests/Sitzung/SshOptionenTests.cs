@@ -5,7 +5,7 @@ using Wellavik.Remote.Tests.Motor;
 
 namespace Wellavik.Remote.Tests.Sitzungen;
 
-/// <summary>M2: SSH-Optionen aus einem Sitzungsprofil.</summary>
+/// <summary>SSH-Optionen aus einem Sitzungsprofil.</summary>
 public sealed class SshOptionenTests
 {
     [Fact]
