@@ -308,9 +308,9 @@ public sealed class Sitzungsprofil
             foreach (string teil in teile.Skip(1))
             {
                 int gleich = teil.IndexOf('=', StringComparison.Ordinal);
-                string name2 = (gleich < 0 ? teil : teil[..gleich]).ToLowerInvariant();
+                string schluessel = (gleich < 0 ? teil : teil[..gleich]).ToLowerInvariant();
                 string wert = gleich < 0 ? "" : Uri.UnescapeDataString(teil[(gleich + 1)..]);
-                switch (name2)
+                switch (schluessel)
                 {
                     // The case order matters: for SSH protocols the fingerprint is normalised to a
                     // host-key form, while every other protocol keeps it verbatim as a TLS
