@@ -298,11 +298,11 @@ public sealed class Sitzungsprofil
         int vorHost = rest.LastIndexOf('@');
         if (vorHost >= 0)
         {
-            string teilchen = rest[..vorHost];
+            string benutzerinfo = rest[..vorHost];
             rest = rest[(vorHost + 1)..];
             // User info is "name[:password];key=value;...". Unknown keys are ignored, and a key
             // without "=" gets an empty value.
-            string[] teile = teilchen.Split(';');
+            string[] teile = benutzerinfo.Split(';');
             string name = teile[0];
             string? namesteil = null;
             foreach (string teil in teile.Skip(1))
