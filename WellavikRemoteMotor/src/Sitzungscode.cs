@@ -90,6 +90,6 @@ public static class Sitzungscode
     /// "it's" turns into 'it'\''s'.
     /// </summary>
     private static string Zitiere(string text) =>
-        text.Length > 0 && text.All(ziffer => char.IsAsciiLetterOrDigit(ziffer) || @"@%+=:,./-_[]~".Contains(ziffer, StringComparison.Ordinal))
+        text.Length > 0 && text.All(zeichen => char.IsAsciiLetterOrDigit(zeichen) || @"@%+=:,./-_[]~".Contains(zeichen, StringComparison.Ordinal))
             ? text : "'" + text.Replace("'", @"'\''", StringComparison.Ordinal) + "'";
 }
