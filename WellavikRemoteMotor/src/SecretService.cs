@@ -83,8 +83,8 @@ internal sealed class SecretService : IAsyncDisposable
         var ergebnis = (await _bus.RufeAsync(Dienst, Wurzel, "org.freedesktop.Secret.Service", "GetSecrets",
             "aoo", rumpf, abbruch).ConfigureAwait(false)).Leser();
         // GetSecrets answers a{o(oayays)}. An empty dictionary means the item yielded no secret.
-        var enthalten = ergebnis.Feld(8);
-        if (ergebnis.Stelle >= enthalten)
+        var ende = ergebnis.Feld(8);
+        if (ergebnis.Stelle >= ende)
         {
             return null;
         }
@@ -266,9 +266,9 @@ internal sealed class SecretService : IAsyncDisposable
 
     private static byte[] Bytes(ref DBusLeser leser)
     {
-        var anzahl = leser.Feld(1);
+        var ende = leser.Feld(1);
         // Feld returns the end position, so the length is the end minus the current position.
-        var ergebnis = new byte[anzahl - leser.Stelle];
+        var ergebnis = new byte[ende - leser.Stelle];
         for (var stelle = 0; stelle < ergebnis.Length; stelle++)
         {
             ergebnis[stelle] = leser.Byte();
