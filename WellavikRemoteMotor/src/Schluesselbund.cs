@@ -141,14 +141,14 @@ internal static partial class Schluesselbund
         // calls still produces the duplicate case below.
         Entferne(dienst, konto);
 
-        var daten_ = Daten(daten);
+        var cfDaten = Daten(daten);
 
         try
         {
-            // The dictionary is built with the kCFType callbacks, so it retains daten_ itself.
+            // The dictionary is built with the kCFType callbacks, so it retains cfDaten itself.
             // Releasing our own reference in the finally block therefore leaves the dictionary
             // valid until it is disposed.
-            using var abfrage = Woerterbuch.Aus(dienst, konto, (K.Value.Wert, daten_));
+            using var abfrage = Woerterbuch.Aus(dienst, konto, (K.Value.Wert, cfDaten));
 
             // Passing 0 as the result means SecItemAdd returns no reference, so there is nothing
             // to release here.
@@ -165,7 +165,7 @@ internal static partial class Schluesselbund
         {
             // The using above has already disposed the dictionary by this point. This release
             // drops the last reference that Daten created.
-            CFRelease(daten_);
+            CFRelease(cfDaten);
         }
     }
 
