@@ -65,12 +65,12 @@ public static partial class Entsperrung {
 
                 // Goes up two levels from Contents/MacOS to the bundle. For example,
                 // /Programme/X.app/Contents/MacOS gives /Programme/X.app.
-                String? inhalt = Path.GetDirectoryName(Path.GetDirectoryName(ordner));
+                String? bundle = Path.GetDirectoryName(Path.GetDirectoryName(ordner));
 
                 // The bundle is used only if its name ends in ".app", compared case-sensitively.
                 // Otherwise the executable's own folder is returned.
-                if (inhalt != null && inhalt.EndsWith(".app", StringComparison.Ordinal))
-                    return inhalt;
+                if (bundle != null && bundle.EndsWith(".app", StringComparison.Ordinal))
+                    return bundle;
             }
 
             return ordner;
