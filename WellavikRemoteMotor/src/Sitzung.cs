@@ -173,11 +173,11 @@ public static class Sitzung
         // the SSH options instead.
         if (profil.Protokoll is Protokoll.Ftp or Protokoll.FtpsImplizit or Protokoll.S3 or Protokoll.WebDav
             && !string.IsNullOrEmpty(profil.Sprunghost)) {
-            Sitzungsprofil ziel = sprunghost?.Invoke(profil.Sprunghost)
-                                  ?? Sitzungsprofil.AusAdresse(profil.Sprunghost, out _);
+            Sitzungsprofil sprungProfil = sprunghost?.Invoke(profil.Sprunghost)
+                                          ?? Sitzungsprofil.AusAdresse(profil.Sprunghost, out _);
             // The tunnel connection is opened first. From here on it must be disposed if opening
             // the inner file system fails, which the catch below does before rethrowing.
-            SshVerbindung verbindung = await SshClient.VerbindeAsync(await SshOptionenAsync(ziel, dialog, null, sprunghost, abbruch).ConfigureAwait(false), abbruch).ConfigureAwait(false);
+            SshVerbindung verbindung = await SshClient.VerbindeAsync(await SshOptionenAsync(sprungProfil, dialog, null, sprunghost, abbruch).ConfigureAwait(false), abbruch).ConfigureAwait(false);
             try {
                 // The copy drops the jump host, so the inner call connects through the tunnel's
                 // TCP streams instead of tunnelling again.
