@@ -48,7 +48,7 @@ public sealed class Arbeitsbereichspeicher
         // Over 100 tabs are cut to the first 100; at or under the limit the list is kept as
         // passed.
         var reiter = bereich.Reiter.Count <= MaxReiter
-            ? (IReadOnlyList<ArbeitsbereichReiter>)bereich.Reiter
+            ? bereich.Reiter
             : [.. bereich.Reiter.Take(MaxReiter)];
         // Removing the old entry before adding ensures at most one workspace per name, ignoring
         // case.
