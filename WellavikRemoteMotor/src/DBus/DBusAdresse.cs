@@ -35,7 +35,7 @@ internal static class DBusAdresse
 					continue;
 				}
 				string schluessel = teil[..gleich];
-				string? wert = Entschluessele(teil[(gleich + 1)..]);
+				string? wert = Dekodiere(teil[(gleich + 1)..]);
 				// The byte limit is strict (>=), leaving room for the NUL prefix of an abstract
 				// name and the terminating NUL of a path.
 				if (wert == null || wert.Length == 0 || wert.Contains('\0')
@@ -57,7 +57,7 @@ internal static class DBusAdresse
 		return null;
 	}
 
-	private static string? Entschluessele(string wert)
+	private static string? Dekodiere(string wert)
 	{
 		List<byte> bytes = new(wert.Length);
 		for (int i = 0; i < wert.Length; i++)
