@@ -391,15 +391,15 @@ public static class Synchronisierung
             - (r.Geaendert ?? DateTimeOffset.MinValue);
         // This direction test is one-sided: with a 2 s tolerance, local 10:00:03 against remote
         // 10:00:00 gives a 3 s lead and counts as local newer, but 10:00:01 does not.
-        bool zeitAnders = zeitUnterschied > optionen.ZeitToleranz;
+        bool linksNeuer = zeitUnterschied > optionen.ZeitToleranz;
         // A time difference counts only when both sides have a time and the absolute gap exceeds
         // the tolerance.
-        bool nummerisch = l.Geaendert is not null && r.Geaendert is not null
+        bool zeitAnders = l.Geaendert is not null && r.Geaendert is not null
             && zeitUnterschied.Duration() > optionen.ZeitToleranz;
-        bool anders = (optionen.Kriterien.HasFlag(SyncKriterium.Zeit) && nummerisch)
+        bool anders = (optionen.Kriterien.HasFlag(SyncKriterium.Zeit) && zeitAnders)
             || (optionen.Kriterien.HasFlag(SyncKriterium.Groesse)
                 && l.Groesse != r.Groesse);
-        return (anders, zeitAnders);
+        return (anders, linksNeuer);
     }
 
     /// <summary>Vergleicht zwei Dateien über SHA-256 ihres Inhalts.</summary>
