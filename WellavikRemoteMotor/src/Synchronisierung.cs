@@ -152,13 +152,13 @@ public static class Synchronisierung
         // differing only in case, the first listed stands for both.
         StringComparer vergleich = lokal.OhneGrossKlein
             ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
-        IReadOnlyList<Dateieintrag> hier = await lokal.ListeAsync(
+        IReadOnlyList<Dateieintrag> liste = await lokal.ListeAsync(
             lokalerOrdner, abbruch).ConfigureAwait(false);
-        Dictionary<string, Dateieintrag> links = hier.DistinctBy(e => e.Name, vergleich).ToDictionary(
+        Dictionary<string, Dateieintrag> links = liste.DistinctBy(e => e.Name, vergleich).ToDictionary(
             e => e.Name, vergleich);
-        hier = await entfernt.ListeAsync(entfernterOrdner, abbruch)
+        liste = await entfernt.ListeAsync(entfernterOrdner, abbruch)
             .ConfigureAwait(false);
-        Dictionary<string, Dateieintrag> rechts = hier.DistinctBy(e => e.Name, vergleich).ToDictionary(
+        Dictionary<string, Dateieintrag> rechts = liste.DistinctBy(e => e.Name, vergleich).ToDictionary(
             e => e.Name, vergleich);
         // The check counts planned actions plus both listings of this level, so a tree of five
         // million entries stops with an exception before further comparison.
