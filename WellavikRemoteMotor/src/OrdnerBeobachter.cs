@@ -80,10 +80,10 @@ public sealed class OrdnerBeobachter : IAsyncDisposable
         await _abgleich.WaitAsync(abbruch).ConfigureAwait(false);
         try
         {
-            var abgang = await Synchronisierung.PlaneAsync(LokalesDateisystem.Instanz, _lokal,
+            var plan = await Synchronisierung.PlaneAsync(LokalesDateisystem.Instanz, _lokal,
                 _entfernt, _ziel, _optionen, abbruch).ConfigureAwait(false);
             // Abgleiche counts up only if both planning and execution succeed.
-            var geschrieben = await Synchronisierung.FuehreAusAsync(abgang, LokalesDateisystem.Instanz, _lokal,
+            var geschrieben = await Synchronisierung.FuehreAusAsync(plan, LokalesDateisystem.Instanz, _lokal,
                 _entfernt, _ziel, abbruch: abbruch).ConfigureAwait(false);
             Abgleiche++;
             return geschrieben;
