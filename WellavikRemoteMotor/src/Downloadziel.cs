@@ -50,11 +50,11 @@ public sealed class Downloadziel
         // Relative paths are dropped silently, with no exception, so the file only ever holds an
         // absolute path.
         if (!Path.IsPathFullyQualified(ordner.Trim())) { return; }
-        string temuer = _datei + ".neu";
+        string temporaer = _datei + ".neu";
         // GetFullPath normalizes the path, so "C:\a\..\b" is stored as "C:\b".
-        File.WriteAllText(temuer, Path.GetFullPath(ordner.Trim()));
+        File.WriteAllText(temporaer, Path.GetFullPath(ordner.Trim()));
         // Writing to a side file and then moving it over the target means Ordner never reads a
         // half-written file.
-        File.Move(temuer, _datei, overwrite: true);
+        File.Move(temporaer, _datei, overwrite: true);
     }
 }
