@@ -30,27 +30,27 @@ public static class Ordnervergleich
         HashSet<string> hierAnders = new(vergleich), dortAnders = new(vergleich);
         foreach((string n, Dateieintrag eintrag) in hier)
         {
-            if(!andere.TryGetValue(n, out Dateieintrag? zum))
+            if(!andere.TryGetValue(n, out Dateieintrag? anderer))
             {
                 hierAnders.Add(n);
                 continue;
             }
             // A name that is a folder on either side counts as present on both and is never
             // reported, even if the other side holds a file.
-            if(eintrag.IstOrdnerArtig || zum.IstOrdnerArtig) continue;
+            if(eintrag.IstOrdnerArtig || anderer.IstOrdnerArtig) continue;
             // A missing time counts as the earliest possible one, so a dated file always counts as
             // newer than an undated one.
-            TimeSpan d = (eintrag.Geaendert ?? DateTimeOffset.MinValue) - (zum.Geaendert ?? DateTimeOffset.MinValue);
+            TimeSpan d = (eintrag.Geaendert ?? DateTimeOffset.MinValue) - (anderer.Geaendert ?? DateTimeOffset.MinValue);
             // Example with a tolerance of 2 s: here 10:00:05 against there 10:00:02 gives 3 s, so
             // only the left side is marked; a 2 s difference falls through to the size check.
             if(d > toleranz) hierAnders.Add(n);
-            else if(d < -toleranz) dortAnders.Add(zum.Name);
-            else if(nachGroesse && eintrag.Groesse != zum.Groesse)
+            else if(d < -toleranz) dortAnders.Add(anderer.Name);
+            else if(nachGroesse && eintrag.Groesse != anderer.Groesse)
             {
                 hierAnders.Add(n);
                 // On a size mismatch within tolerance neither side is newer, so both are marked;
                 // the right set uses that side's own spelling.
-                dortAnders.Add(zum.Name);
+                dortAnders.Add(anderer.Name);
             }
         }
         // Names present only on the right are added last, so every one-sided entry appears in
