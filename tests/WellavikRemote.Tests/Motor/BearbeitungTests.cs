@@ -2,7 +2,7 @@ using Wellavik.Remote.Motor;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M7: eine entfernte Datei im Editor bearbeiten.</summary>
+/// <summary>Eine entfernte Datei im Editor bearbeiten.</summary>
 public sealed class BearbeitungTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using Wellavik.Remote.Motor;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M8: Dateien mit Masken finden.</summary>
+/// <summary>Dateien mit Masken finden.</summary>
 public sealed class DateisucheTests
 {
     [Theory]

@@ -3,7 +3,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M16: Zwischenspeicher, Zeitversatz und Tunnelbesitz um das lokale Dateisystem.</summary>
+/// <summary>Zwischenspeicher, Zeitversatz und Tunnelbesitz um das lokale Dateisystem.</summary>
 public sealed class HuellenTests
 {
     private sealed class Tunnel : IAsyncDisposable

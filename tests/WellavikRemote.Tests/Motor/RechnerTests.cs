@@ -3,7 +3,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M19 und M20: Downloadmarken und die Suche nach Konfigurationsdateien.</summary>
+/// <summary>Downloadmarken und die Suche nach Konfigurationsdateien.</summary>
 public sealed class RechnerTests
 {
     [Fact]

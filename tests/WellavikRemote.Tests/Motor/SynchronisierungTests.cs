@@ -3,7 +3,7 @@ using Wellavik.Remote.Motor;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M5 und M6: Ordner planen und abgleichen, von Hand und durch den Beobachter.</summary>
+/// <summary>Ordner planen und abgleichen, von Hand und durch den Beobachter.</summary>
 public sealed class SynchronisierungTests : IDisposable
 {
     private static readonly LokalesDateisystem Lokal = LokalesDateisystem.Instanz;

@@ -4,7 +4,7 @@ using Wellavik.Remote.Motor;
 
 namespace Wellavik.Remote.Tests.Motor;
 
-/// <summary>M4: Dateien und Bäume übertragen, lokal nach lokal, nach jeder Regel der Optionen.</summary>
+/// <summary>Dateien und Bäume übertragen, lokal nach lokal, nach jeder Regel der Optionen.</summary>
 public sealed class UebertragungTests : IDisposable
 {
     private static readonly LokalesDateisystem Lokal = LokalesDateisystem.Instanz;

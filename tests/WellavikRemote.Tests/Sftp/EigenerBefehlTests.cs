@@ -4,7 +4,7 @@ using Wellavik.Remote.Tests.Hilfen;
 
 namespace Wellavik.Remote.Tests.Sftp;
 
-/// <summary>M12: eigene Befehle zusammensetzen und über SSH ausführen.</summary>
+/// <summary>Eigene Befehle zusammensetzen und über SSH ausführen.</summary>
 public sealed class EigenerBefehlTests
 {
     [Theory]
