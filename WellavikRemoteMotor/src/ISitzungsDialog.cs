@@ -11,7 +11,7 @@ public interface ISitzungsDialog
     ValueTask<HostEntscheid> ZertifikatAsync(ZertifikatPruefung pruefung, CancellationToken abbruch) => new(HostEntscheid.Abbrechen);
     ValueTask<string?> KennwortAsync(string aufforderung, CancellationToken abbruch);
     /// <summary>
-    /// Null presumably means the prompt was abandoned; this is not settled by the code shown.
+    /// Null means the user abandoned the prompt; the sign-in is then cancelled.
     /// </summary>
     ValueTask<string[]?> TastaturAsync(TastaturAbfrage abfrage, CancellationToken abbruch);
     void Banner(string text);
