@@ -43,7 +43,7 @@ public static class Schluesseldatei
         }
         if (text.Contains("BEGIN OPENSSH PRIVATE KEY", StringComparison.Ordinal))
         {
-            /// chiffre kommt vor dem öffentlichen Schlüssel; der Anfang genügt.
+            // chiffre kommt vor dem öffentlichen Schlüssel; der Anfang genügt.
             var leser = new SshLeser(OpenSshDaten(text));
             // Skips the marker without checking it; the next string is the cipher name.
             leser.Roh(OpenSshMagie.Length);
@@ -213,7 +213,7 @@ public static class Schluesseldatei
             }
             var schluessel = LiesOpenSshPrivat(ref rest);
             schluessel.Kommentar = rest.TextUtf8();
-            /// Polsterung: 1, 2, 3, … bis zur Blockgrösse.
+            // Polsterung: 1, 2, 3, … bis zur Blockgrösse.
             var erwartet = 1;
             // Any byte after the comment must continue the sequence 1, 2, 3, ….
             while (!rest.IstAmEnde)
@@ -297,14 +297,14 @@ public static class Schluesseldatei
         var chiffre = string.IsNullOrEmpty(kennwort) ? "none" : "aes256-ctr";
         var (schluesselbytes, ivbytes, block, _) = DateiChiffre(chiffre);
         var salt = RandomNumberGenerator.GetBytes(16);
-        /// Der Block der Schlüsselableitung, außerhalb des verschlüsselten Teils.
+        // Der Block der Schlüsselableitung, außerhalb des verschlüsselten Teils.
         var ableitung = new SshSchreiber(32);
         if (chiffre != "none")
         {
             ableitung.Text(salt);
             ableitung.Zahl32((uint)runden);
         }
-        /// Der verschlüsselte Teil: Prüfzahl, Schlüssel, Kommentar, Polsterung.
+        // Der verschlüsselte Teil: Prüfzahl, Schlüssel, Kommentar, Polsterung.
         var teil = new SshSchreiber(4096);
         // The range 0 to int.MaxValue−1 always fits in the uint that is written. Writing the value
         // twice lets the reader detect a wrong password.
@@ -347,7 +347,7 @@ public static class Schluesseldatei
         return Pem("OPENSSH PRIVATE KEY", datei.Inhalt, 70);
     }
 
-    /// <summary>Name → Schlüssel-, IV-Länge, Blockgrösse, Hängsellänge.</summary>
+    /// <summary>Name → Schlüssel-, IV-Länge, Blockgrösse, Tag-Länge.</summary>
     private static (int Schluessel, int Iv, int Block, int Auth) DateiChiffre(string chiffre)
         => chiffre switch
         {
@@ -537,7 +537,7 @@ public static class Schluesseldatei
         }
         catch (AsnContentException e)
         {
-            /// Die Polsterung kann auch bei falschem Kennwort zufällig stimmen.
+            // Die Polsterung kann auch bei falschem Kennwort zufällig stimmen.
             throw new KennwortException("Das Kennwort der Schlüsseldatei ist falsch.", e);
         }
         finally
@@ -1035,7 +1035,7 @@ public static class Schluesseldatei
                 var zweiteEingabe = new List<byte> { 0, 0, 0, 1 };
                 zweiteEingabe.AddRange(pw);
                 var zweiter = SHA1.HashData(zweiteEingabe.ToArray());
-                /// AES-256 braucht 32 Bytes: die 20 des ersten Hashes plus 12 des zweiten.
+                // AES-256 braucht 32 Bytes: die 20 des ersten Hashes plus 12 des zweiten.
                 var rest = zweiter.AsSpan(0, 12);
                 var kombi = new byte[erster.Length + rest.Length];
                 var pos = 0;
@@ -1082,7 +1082,7 @@ public static class Schluesseldatei
 
     private static byte[] PpkMacSchluesselV2(string kennwort)
     {
-        /// „putty-private-key-file-mac-key“ vor den UTF-8-Bytes des Kennworts.
+        // „putty-private-key-file-mac-key“ vor den UTF-8-Bytes des Kennworts.
         var vor = "putty-private-key-file-mac-key"u8;
         var pw = Encoding.UTF8.GetBytes(kennwort);
         var kombi = new byte[vor.Length + pw.Length];

@@ -11,7 +11,7 @@ namespace Wellavik.Remote.Ssh;
 /// </summary>
 public static class Schluesseltausch
 {
-    // Nachrichteennummern des Diffie-Hellman- und des ECDH-Verfahrens (RFC 4253 §8).
+    // Nachrichtennummern des Diffie-Hellman- und des ECDH-Verfahrens (RFC 4253 §8).
     public const byte KexdhInit  = 30;
     public const byte KexdhReply = 31;
 
