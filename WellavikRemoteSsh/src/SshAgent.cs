@@ -129,14 +129,14 @@ public sealed class SshAgent : IAsyncDisposable
         // exception is thrown.
         ort ??= StandardOrt;
         if (string.IsNullOrEmpty(ort)) return null;
-        const string pipenPrefix = @"\\.\pipe\";
+        const string pipePraefix = @"\\.\pipe\";
         try
         {
             // Paths with the pipe prefix use a named pipe and everything else uses a Unix socket.
             // The pipe name is passed without the prefix, with the server ".".
-            if (ort.StartsWith(pipenPrefix, StringComparison.OrdinalIgnoreCase))
+            if (ort.StartsWith(pipePraefix, StringComparison.OrdinalIgnoreCase))
             {
-                var pipe = new NamedPipeClientStream(".", ort[pipenPrefix.Length..],
+                var pipe = new NamedPipeClientStream(".", ort[pipePraefix.Length..],
                     PipeDirection.InOut, PipeOptions.Asynchronous);
                 // Waits at most 2000 ms; a timeout becomes a null result through the catch below.
                 await pipe.ConnectAsync(2000, abbruch).ConfigureAwait(false);
