@@ -249,44 +249,10 @@ public sealed class S3Dateisystem(S3Client client) : IDateisystem, IAsyncDisposa
     /// Puffert, was geschrieben wird, und lädt es erst beim Schließen hoch; S3 braucht die
     /// Länge im Voraus.
     /// </summary>
-    private sealed class Puffer(S3Client client, string bucket, string schluessel)
-        : FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None,
-            4096, FileOptions.DeleteOnClose)
+    private sealed class Puffer(S3Client client, string bucket, string schluessel) : Hochladepuffer
     {
-        private bool _gesendet;
-
-        public override async ValueTask DisposeAsync()
-        {
-            try
-            {
-                // The flag is set before the upload, so a second dispose never uploads again, even if
-                // the first upload threw.
-                if (!_gesendet)
-                {
-                    _gesendet = true;
-                    // Buffered bytes must reach the temporary file before the upload reads it back.
-                    await base.FlushAsync().ConfigureAwait(false);
-                    // Rewinds so the upload reads from the first byte; the stream itself is the upload
-                    // source.
-                    Position = 0;
-                    // No token reaches dispose, so the upload cannot be cancelled from here.
-                    await client.SchreibeAsync(bucket, schluessel, this, CancellationToken.None)
-                        .ConfigureAwait(false);
-                }
-            }
-            finally
-            {
-                // Closing the base stream removes the temporary file because of DeleteOnClose, also
-                // after a failed upload.
-                await base.DisposeAsync().ConfigureAwait(false);
-            }
-        }
-
-        /// <summary>Ein Dispose oder Close ohne await lädt ebenso hoch.</summary>
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && !_gesendet) DisposeAsync().AsTask().GetAwaiter().GetResult();
-            else base.Dispose(disposing);
-        }
+        // No token reaches dispose, so the upload cannot be cancelled from here.
+        protected override Task LadeHochAsync()
+            => client.SchreibeAsync(bucket, schluessel, this, CancellationToken.None);
     }
 }

@@ -230,56 +230,23 @@ public sealed partial class ScpDateisystem : IDateisystem, IAsyncDisposable
     /// Sammelt die Bytes in einer Datei und lädt sie erst beim Schließen hoch — die
     /// <c>scp -t</c>-Übertragung braucht die Länge vorab.
     /// </summary>
-    private sealed partial class SchreibPuffer : FileStream
+    private sealed partial class SchreibPuffer : Hochladepuffer
     {
         private readonly ScpDateisystem _fs;
         private readonly string _pfad;
         private readonly uint _rechte;
-        private bool _gesendet;
 
         public SchreibPuffer(ScpDateisystem fs, string pfad, uint rechte)
-            : base(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose)
         {
             _fs = fs;
             _pfad = pfad;
             _rechte = rechte;
         }
 
-        public override async ValueTask DisposeAsync()
-        {
-            try
-            {
-                // The flag is set before the upload, so a repeated DisposeAsync, or one that follows a
-                // failed upload, does not send the file again.
-                if (!_gesendet)
-                {
-                    _gesendet = true;
-                    // The flush is needed so that Length includes bytes still held in the FileStream
-                    // buffer.
-                    await base.FlushAsync().ConfigureAwait(false);
-
-                    var laenge = this.Length;
-                    // The upload reads from the start of the file, after everything has been written.
-                    this.Position = 0;
-
-                    // CancellationToken.None is used because closing has no token. The upload
-                    // therefore cannot be cancelled once it has started.
-                    await _fs.Client.LadeHochAsync(this, laenge, _pfad, _rechte,
-                        null, CancellationToken.None).ConfigureAwait(false);
-                }
-            }
-            finally
-            {
-                // Also after a failed upload the temporary file is closed and deleted.
-                await base.DisposeAsync().ConfigureAwait(false);
-            }
-        }
-
-        /// <summary>Ein Dispose oder Close ohne await lädt ebenso hoch.</summary>
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && !_gesendet) DisposeAsync().AsTask().GetAwaiter().GetResult();
-            else base.Dispose(disposing);
-        }
+        // After the flush, Length includes every byte written. CancellationToken.None is used
+        // because closing has no token. The upload therefore cannot be cancelled once it has
+        // started.
+        protected override Task LadeHochAsync()
+            => _fs.Client.LadeHochAsync(this, this.Length, _pfad, _rechte, null, CancellationToken.None);
     }
 }

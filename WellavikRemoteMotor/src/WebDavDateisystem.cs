@@ -103,38 +103,9 @@ public sealed class WebDavDateisystem(WebDavClient client) : IDateisystem
     /// <summary>
     /// Puffert, was geschrieben wird, und lädt es erst beim Schließen hoch, mit bekannter Länge.
     /// </summary>
-    private sealed class Puffer(WebDavClient client, string pfad, long ab)
-        : FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None,
-            4096, FileOptions.DeleteOnClose)
+    private sealed class Puffer(WebDavClient client, string pfad, long ab) : Hochladepuffer
     {
-        private bool _gesendet;
-
-        public override async ValueTask DisposeAsync()
-        {
-            try
-            {
-                // Set before the upload, so a second dispose never uploads again.
-                if (!_gesendet)
-                {
-                    _gesendet = true;
-                    await base.FlushAsync().ConfigureAwait(false);
-                    Position = 0;
-                    // No token reaches dispose, so the upload cannot be cancelled from here.
-                    await client.SchreibeAsync(pfad, this, ab, CancellationToken.None).ConfigureAwait(false);
-                }
-            }
-            finally
-            {
-                // Also after a failed upload the temporary file is closed and deleted.
-                await base.DisposeAsync().ConfigureAwait(false);
-            }
-        }
-
-        /// <summary>Ein Dispose oder Close ohne await lädt ebenso hoch.</summary>
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && !_gesendet) DisposeAsync().AsTask().GetAwaiter().GetResult();
-            else base.Dispose(disposing);
-        }
+        // No token reaches dispose, so the upload cannot be cancelled from here.
+        protected override Task LadeHochAsync() => client.SchreibeAsync(pfad, this, ab, CancellationToken.None);
     }
 }
