@@ -328,7 +328,7 @@ public static class Synchronisierung
                 }
                 return;
             }
-            (bool unterschiede, bool lokalNeuer) =
+            (bool unterschiede, bool lokalNeuer, bool entferntNeuer) =
                 Unterschied(l!, r!, optionen);
             // Content is hashed only when time and size found no difference; differing sizes skip
             // the hashing.
@@ -349,7 +349,7 @@ public static class Synchronisierung
                 // or in mirror mode, which forces the source onto the target; equal times upload,
                 // as they download toward local.
                 if (lokalNeuer
-                    || (r!.Geaendert ?? DateTimeOffset.MinValue) - (l!.Geaendert ?? DateTimeOffset.MinValue) <= optionen.ZeitToleranz
+                    || !entferntNeuer
                     || !optionen.Kriterien.HasFlag(SyncKriterium.Zeit)
                     || optionen.Modus == SyncModus.Spiegeln)
                 {
@@ -380,9 +380,9 @@ public static class Synchronisierung
     /// <summary>
     /// Entscheidung über Kriterien mit Toleranz: Betrag des Zeitunterschieds
     /// beim Kriterium Zeit, Größenunterschied beim Kriterium Größe; links
-    /// neuer, wenn der Vorsprung die Toleranz übersteigt.
+    /// neuer, wenn der Vorsprung die Toleranz übersteigt, rechts neuer ebenso.
     /// </summary>
-    private static (bool Unterschied, bool LinksNeuer) Unterschied(
+    private static (bool Unterschied, bool LinksNeuer, bool RechtsNeuer) Unterschied(
         Dateieintrag l, Dateieintrag r, SyncOptionen optionen)
     {
         // A missing time counts as the earliest possible, so a file with a time is newer than one
@@ -392,6 +392,7 @@ public static class Synchronisierung
         // This direction test is one-sided: with a 2 s tolerance, local 10:00:03 against remote
         // 10:00:00 gives a 3 s lead and counts as local newer, but 10:00:01 does not.
         bool linksNeuer = zeitUnterschied > optionen.ZeitToleranz;
+        bool rechtsNeuer = -zeitUnterschied > optionen.ZeitToleranz;
         // A time difference counts only when both sides have a time and the absolute gap exceeds
         // the tolerance.
         bool zeitAnders = l.Geaendert is not null && r.Geaendert is not null
@@ -399,7 +400,7 @@ public static class Synchronisierung
         bool anders = (optionen.Kriterien.HasFlag(SyncKriterium.Zeit) && zeitAnders)
             || (optionen.Kriterien.HasFlag(SyncKriterium.Groesse)
                 && l.Groesse != r.Groesse);
-        return (anders, linksNeuer);
+        return (anders, linksNeuer, rechtsNeuer);
     }
 
     /// <summary>Vergleicht zwei Dateien über SHA-256 ihres Inhalts.</summary>
