@@ -154,12 +154,7 @@ public sealed class SshKanal : IAsyncDisposable
         {
             // Eine nicht gesendete Anfrage gibt ihren Platz frei, sonst nähme er die nächste Antwort.
             lock (_sperre)
-            {
-                var uebrig = _antworten.Where(a => a != antwort).ToArray();
-                _antworten.Clear();
-                foreach (var a in uebrig)
-                    _antworten.Enqueue(a);
-            }
+                SshVerbindung.NimmHeraus(_antworten, antwort);
             throw;
         }
         finally

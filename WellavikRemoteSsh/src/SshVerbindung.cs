@@ -203,12 +203,7 @@ public sealed class SshVerbindung : IAsyncDisposable
         {
             // Eine nicht gesendete Anfrage gibt ihren Platz frei, sonst nähme er die nächste Antwort.
             lock (_sperre)
-            {
-                var uebrig = _globaleAntworten.Where(a => a != antwort).ToArray();
-                _globaleAntworten.Clear();
-                foreach (var a in uebrig)
-                    _globaleAntworten.Enqueue(a);
-            }
+                NimmHeraus(_globaleAntworten, antwort);
             throw;
         }
         finally
@@ -217,6 +212,15 @@ public sealed class SshVerbindung : IAsyncDisposable
         }
         // Without a requested reply the result always counts as accepted with an empty reply.
         return antwort is null ? (true, Array.Empty<byte>()) : await antwort.Task.WaitAsync(abbruch).ConfigureAwait(false);
+    }
+
+    /// <summary>Nimmt einen Platz aus einer Warteschlange von Antworten; die übrigen behalten ihre Reihenfolge.</summary>
+    internal static void NimmHeraus<T>(Queue<T> schlange, T platz) where T : class
+    {
+        var uebrig = schlange.Where(a => a != platz).ToArray();
+        schlange.Clear();
+        foreach (var a in uebrig)
+            schlange.Enqueue(a);
     }
 
     /// <summary>Prüft die Strecke mit einer globalen Anfrage und misst deren Dauer.</summary>
