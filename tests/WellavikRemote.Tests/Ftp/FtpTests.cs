@@ -9,6 +9,7 @@ using Wellavik.Remote.Tests.Motor;
 namespace Wellavik.Remote.Tests.Ftp;
 
 /// <summary>Dateiarbeiten und Übertragung über FTP gegen proftpd: ohne TLS, mit explizitem und implizitem TLS, passiv und aktiv.</summary>
+[Collection(Proftpd.Sammlung)]
 public sealed class FtpTests(Proftpd ftpd) : IClassFixture<Proftpd>
 {
     private readonly string _ordner = "/t" + Guid.NewGuid().ToString("N")[..8];

@@ -12,6 +12,13 @@ namespace Wellavik.Remote.Tests.Ftp;
 /// </summary>
 public sealed class Proftpd : IDisposable
 {
+    /// <summary>
+    /// Die Sammlung der Testklassen, die mit TLS zu einem eigenen proftpd unter dem Namen localhost sprechen. Sie laufen
+    /// nacheinander: SslStream hält unter Linux eine TLS-Sitzung je Rechnername, und eine Verbindung zum proftpd einer
+    /// anderen Klasse ersetzte sonst die Sitzung, die die nächste Datenverbindung wieder aufnehmen muss (425).
+    /// </summary>
+    public const string Sammlung = "Proftpd";
+
     public const string Benutzer = "wellavik-ftp";
     public const string Kennwort = "Wellavik-Ftp-1";
     private readonly string _ordner = Programm.TempOrdner();

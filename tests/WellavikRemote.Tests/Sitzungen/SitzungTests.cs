@@ -14,6 +14,7 @@ using Wellavik.Remote.Tests.WebDav;
 namespace Wellavik.Remote.Tests.Sitzungen;
 
 /// <summary>Dateisysteme über <see cref="Sitzung"/> gegen proftpd, lighttpd, moto und sshd.</summary>
+[Collection(Proftpd.Sammlung)]
 public sealed class SitzungTests : IClassFixture<Proftpd>, IClassFixture<Moto>, IDisposable
 {
     private readonly Proftpd _ftpd;
